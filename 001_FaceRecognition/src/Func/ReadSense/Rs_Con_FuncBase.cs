@@ -1,0 +1,76 @@
+using FaceRecognition.Model;
+using FaceRecognition.Model.ReadSense;
+using FaceRecognition.Common;
+using System;
+using System.Linq;
+using System.Text;
+
+namespace FaceRecognition.Func.ReadSense
+{
+    /// <summary>
+    /// 光线猎手服务功能抽象
+    /// </summary>
+    /// <typeparam name="T">服务方法返回类型</typeparam>
+    abstract class Rs_Con_FuncBase<T> : FuncBase<T, ServiceSettingData>
+    {
+        /// <summary>
+        /// 平台登录
+        /// </summary>
+        /// <param name="param">平台参数</param>
+        /// <returns>平台授权数据</returns>
+        internal override FuncResult<bool> SignIn(ServiceSettingData param)
+        {
+            FuncResult<bool> result = new FuncResult<bool>();
+            result.Status = FuncResultStatus.Fail;
+            result.Data = false;
+            try
+            {
+                var sb = new StringBuilder();
+                // The JSON is built by plain concatenation, so a quote or backslash in the account
+                // or password is not escaped.
+                sb.Append("{\"admin\": {\"phone\": \"");
+                sb.Append(param.Acc);
+                sb.Append("\",\"password\": \"");
+                sb.Append(param.Pwd);
+                sb.Append("\"}}");
+                var hr = HttpClient.SendData(ModelType.ReadSense, param.Url + "admins/sign_in",
+                    sb.ToString(), null, true, 30000, 60000);
+
+                var signInRes = HttpClient.DeserializeObject<SignInData>(hr);
+                // A reply without a token still returns Status Success but with Data false, so
+                // callers must check Data, not Status.
+                if (signInRes == null || string.IsNullOrEmpty(signInRes.auth_token))
+                {
+                    result.Msg = "未获取到平台授权信息";
+                }
+                else
+                {
+                    param.OtherData = signInRes;
+                    result.Data = true;
+                }
+                result.Status = FuncResultStatus.Success;
+            }
+            catch (Exception ex)
+            {
+                // Exception messages are matched by substring to tell bad credentials
+                // (unauthorized) apart from a wrong platform address (404).
+                if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("未经授权"))
+                {
+                    result.Msg = "平台账号或密码错误";
+                }
+                else if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("404"))
+                {
+                    result.Msg = "获取授权信息失败\r\n请检查平台地址，账号、密码是否正确";
+                }
+                else
+                {
+                    result.Msg = "获取授权信息失败";
+                }
+                var sb = new StringBuilder();
+                sb.Append("从平台获取授权信息出错");
+                LogWriter.WriteErrLog(sb.ToString(), ex);
+            }
+            return result;
+        }
+    }
+}
