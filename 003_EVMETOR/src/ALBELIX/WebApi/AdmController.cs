@@ -467,7 +467,7 @@ namespace EVMETOR.ALBELIX.WebApi
 
                         result.Data.LockNo = arrGrant[0];
                         result.Data.SerialNo = arrGrant[1];
-                        result.Data.State = (arrGrant[2].Equals("注册") ? LockState.Registered : LockState.UnRegistered);
+                        result.Data.State = (arrGrant[2].Equals("注册") ? LockState.Register : LockState.Unregister);
                         result.Data.ClientNumber = clientNumber;
                         result.Data.Customer = arrGrant[4];
                         result.Data.Area = arrGrant[5];

@@ -12,8 +12,6 @@ using EVMETOR.ESHOP5.Entity;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using EVMETOR.ESHOP5.PublicComponent;
-using EVMETOR.Core;
 using System.Globalization;
 
 namespace EVMETOR.ALBELIX.WebApi

@@ -9,11 +9,8 @@ using Newtonsoft.Json.Linq;
 using EVMETOR.ESHOP5.Domain.Mft.Implement;
 using System.Linq.Expressions;
 using EVMETOR.ESHOP5.AutoMapper;
-using EVMETOR.ESHOP5.Domain.Borr.Implement;
 using EVMETOR.ESHOP5.Domain;
-using EvmetorPayCore;
 using System.Web;
-using EVMETOR.ESHOP5.Application.Websocket.Dtos;
 
 namespace EVMETOR.ALBELIX.Application.Bas 
 {
@@ -25,6 +22,88 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
         EVMETOR.ESHOP5.Domain.Mft.Implement.DODomain do_Domin = new EVMETOR.ESHOP5.Domain.Mft.Implement.DODomain();
 
+
+        /// <summary>
+        /// 获取蛋糕预订单：符合流程条件的预订销售明细及其制作、配送状态（分页）
+        /// </summary>
+        public IResult GetCakeOrder(Dictionary<string, JToken> conditions, string currentOperId, string currentBranchNo, string currentBranchTradeType, int? pageIndex, int? pageSize)
+        {
+            try
+            {
+                IQueryable<t_CustomMake_flow> flows = Repository.t_CustomMake_flow;
+                foreach (var ex in CreateQueryDTOWhereExpression(conditions, currentBranchNo, currentBranchTradeType, currentOperId))
+                {
+                    flows = flows.Where(ex);
+                }
+                var query = from o in Repository.t_rm_order_saleflow
+                            join f in flows on new { no = o.flow_no, id = o.flow_id } equals new { no = f.sheet_no, id = f.flow_id }
+                            orderby o.flow_no descending, o.flow_id
+                            select new
+                            {
+                                sheet_no = o.flow_no,
+                                flow_id = o.flow_id,
+                                item_no = o.item_no,
+                                sale_qnty = o.sale_qnty,
+                                sale_price = o.sale_price,
+                                sale_money = o.sale_money,
+                                maf_price_memo = o.maf_price_memo,
+                                g_branch_no = o.g_branch_no,
+                                d_branch_no = o.d_branch_no,
+                                relation_mcid = o.relation_mcid,
+                                relation_doid = o.relation_doid,
+                                relation_diid = o.relation_diid,
+                                deal_branch_no = f.deal_branch_no,
+                                deal_type = f.deal_type,
+                                make_state = f.make_state,
+                                delevery_state = f.delevery_state
+                            };
+                int totalRecords = query.Count();
+                var page = pageIndex.HasValue && pageSize.HasValue ? query.Skip(pageSize.Value * (pageIndex.Value - 1)).Take(pageSize.Value) : query;
+                ir.Data = new
+                {
+                    totalRecords = totalRecords,
+                    data = page.ToList()
+                };
+            }
+            catch (Exception e)
+            {
+                Logger.Error("获取蛋糕预订单" + e.Message, e);
+                ir.State = false;
+                ir.Msg = e.Message;
+            }
+            return ir;
+        }
+
+        /// <summary>
+        /// 获取蛋糕制作流程：符合条件的流程及其操作日志（分页）
+        /// </summary>
+        public IResult GetCakeFlows(Dictionary<string, JToken> conditions, string currentOperId, string currentBranchNo, string currentBranchTradeType, int? pageIndex, int? pageSize)
+        {
+            try
+            {
+                int totalRecords = 0;
+                var t_cmfQuery = CreateQueryDTOWhereExpression(conditions, currentBranchNo, currentBranchTradeType, currentOperId);
+                var t_cmfs = Repository.Query<t_CustomMake_flow, string>(t_cmfQuery, s => s.sheet_no, false, pageIndex, pageSize, out totalRecords).ToList();
+                var sheetNos = t_cmfs.Select(s => s.sheet_no).Distinct().ToList();
+                var logs = Repository.t_CustomMake_flow_log.Where(l => sheetNos.Contains(l.sheet_no)).OrderBy(l => l.updated).ToList();
+                ir.Data = new
+                {
+                    totalRecords = totalRecords,
+                    data = t_cmfs.Select(s => new
+                    {
+                        flow = s,
+                        logs = logs.Where(l => l.sheet_no == s.sheet_no && l.flow_id == s.flow_id).ToList()
+                    }).ToList()
+                };
+            }
+            catch (Exception e)
+            {
+                Logger.Error("获取蛋糕制作流程" + e.Message, e);
+                ir.State = false;
+                ir.Msg = e.Message;
+            }
+            return ir;
+        }
 
         public IResult UpdateCakeFlowsState(Dictionary<string, JToken> conditions, string currentBranchNo, string CurrentOperId, string operName, string branchName, string CurrentStockNo, string CurrentStockName)
         {

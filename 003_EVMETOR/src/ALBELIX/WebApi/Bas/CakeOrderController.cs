@@ -88,7 +88,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
                 }
 
                 var paramDic = BakCommonController.CreateDic(data);
-                return this.cakeOrderAppService.UpdateCakeFlowsState(paramDic, this.CurrentBranchNo, this.CurrentOperId, this.CurrentBranchName, this.CurrentOperName, this.CurrentStockNo, this.CurrentStockName); 
+                return this.cakeOrderAppService.UpdateCakeFlowsState(paramDic, this.CurrentBranchNo, this.CurrentOperId, this.CurrentOperName, this.CurrentBranchName, this.CurrentStockNo, this.CurrentStockName); 
             }
             catch (Exception ex)
             {

@@ -16,7 +16,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
             message = string.Empty;
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData
                 {
@@ -114,7 +114,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
         {
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData
                 {
@@ -304,7 +304,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
                 Logger.LogNew(string.Format("GrantInfoSoftV2  Begin  operId:{0} branchNo :{1}  ", operId, branchNo));
                 result = new LockOperResult<LockGrantResultData>
                 {
-                    Code = LockOperResultCode.Failed,
+                    Code = LockOperResultCode.Failure,
                     Data = new LockGrantResultData(),
                     Message = string.Empty
                 };
@@ -393,7 +393,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
             {
                 result = new LockOperResult<LockLoginResultData>
                 {
-                    Code = LockOperResultCode.Failed,
+                    Code = LockOperResultCode.Failure,
                     Data = new LockLoginResultData(),
                     Message = string.Empty
                 };
@@ -538,7 +538,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
         {
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData()
             };
@@ -597,7 +597,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
         {
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData()
             };
@@ -637,7 +637,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
         {
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData()
             };
@@ -677,7 +677,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
         {
             result = new LockOperResult<LockLoginResultData>
             {
-                Code = LockOperResultCode.Failed,
+                Code = LockOperResultCode.Failure,
                 Message = string.Empty,
                 Data = new LockLoginResultData()
             };

@@ -1,0 +1,27 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EVMETOR.ESHOP5.Entity
+{
+    /// <summary>
+    /// 蛋糕定制流程日志
+    /// </summary>
+    public class t_CustomMake_flow_log
+    {
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+        public int id { get; set; }
+
+        public string sheet_no { get; set; }
+
+        public int flow_id { get; set; }
+
+        public string title { get; set; }
+
+        public string log_content { get; set; }
+
+        public string operid { get; set; }
+
+        public DateTime updated { get; set; }
+    }
+}

@@ -1,0 +1,451 @@
+// Stands in for Microsoft SQL Server: runs T-SQL statements (batches, procedures, variables,
+// transactions) on a SQLite file per database through Mono.Data.Sqlite.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+
+namespace SqlServerStandIn
+{
+    class SqlError : Exception
+    {
+        public int Number;
+        public SqlError(int number, string msg) : base(msg) { Number = number; }
+    }
+
+    class ReturnSignal : Exception
+    {
+        public int Value;
+        public ReturnSignal(int v) { Value = v; }
+    }
+
+    /// <summary>一条语句的结果：结果集、影响行数或事务变化</summary>
+    class Result
+    {
+        public List<Column> Cols;
+        public List<object[]> Rows;
+        public long Count = -1;
+        public int CurCmd;
+        public int Env;   // 8 begin, 9 commit, 10 rollback
+    }
+
+    /// <summary>一个数据库（SQLite 文件）的连接</summary>
+    class Db : IDisposable
+    {
+        static DbProviderFactory _factory;
+        static DbProviderFactory Factory
+        {
+            get
+            {
+                if (_factory == null)
+                {
+                    // Mono 的 GAC 里的 Mono.Data.Sqlite
+                    var t = Type.GetType("Mono.Data.Sqlite.SqliteFactory, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+                    _factory = (DbProviderFactory)t.GetField("Instance").GetValue(null);
+                }
+                return _factory;
+            }
+        }
+
+        public readonly DbConnection Conn;
+        public readonly string Name;
+        public int TxDepth;
+
+        public Db(string folder, string name)
+        {
+            Name = name;
+            Conn = Factory.CreateConnection();
+            Conn.ConnectionString = "Data Source=" + Path.Combine(folder, name + ".db") + ";Version=3;Pooling=False";
+            Conn.Open();
+            NonQuery("PRAGMA busy_timeout=20000");
+            NonQuery("PRAGMA journal_mode=WAL");
+            NonQuery("CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
+        }
+
+        public int NonQuery(string sql, Dictionary<string, object> ps = null)
+        {
+            using (var c = Command(sql, ps)) return c.ExecuteNonQuery();
+        }
+
+        public DbCommand Command(string sql, Dictionary<string, object> ps)
+        {
+            var c = Conn.CreateCommand();
+            c.CommandText = sql;
+            if (ps != null)
+                foreach (var kv in ps)
+                {
+                    var p = c.CreateParameter();
+                    p.ParameterName = kv.Key;
+                    p.Value = Bind(kv.Value);
+                    c.Parameters.Add(p);
+                }
+            return c;
+        }
+
+        /// <summary>值在 SQLite 里的存法：日期为文本，decimal 为 double</summary>
+        static object Bind(object v)
+        {
+            if (v == null) return DBNull.Value;
+            if (v is DateTime) return ((DateTime)v).ToString(Tds.DateFormat);
+            if (v is decimal) return (double)(decimal)v;
+            if (v is bool) return (bool)v ? 1L : 0L;
+            if (v is float) return (double)(float)v;
+            if (v is int || v is short || v is byte) return Convert.ToInt64(v);
+            return v;
+        }
+
+        public void Dispose()
+        {
+            try { if (TxDepth > 0) NonQuery("ROLLBACK"); } catch { }
+            Conn.Dispose();
+        }
+    }
+
+    /// <summary>执行 T-SQL</summary>
+    class Executor
+    {
+        readonly Db _db;
+        public Executor(Db db) { _db = db; }
+
+        static Dictionary<string, object> Scope(Dictionary<string, object> vars)
+        {
+            return vars == null ? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, object>(vars, StringComparer.OrdinalIgnoreCase);
+        }
+
+        public List<Result> Run(string sql, Dictionary<string, object> vars)
+        {
+            var results = new List<Result>();
+            var stmts = TSql.Split(TSql.Lex(sql));
+            try { RunList(stmts, 0, stmts.Count, Scope(vars), results); }
+            catch (ReturnSignal) { }
+            return results;
+        }
+
+        static bool IsMarker(List<Tok> s, string w) { return s.Count == 1 && s[0].Is(w); }
+
+        /// <summary>IF / BEGIN…END 的一个单元的结束位置</summary>
+        int UnitEnd(List<List<Tok>> st, int i)
+        {
+            if (i >= st.Count) return i;
+            if (IsMarker(st[i], "BEGIN"))
+            {
+                int d = 0;
+                for (int j = i; j < st.Count; j++)
+                {
+                    if (IsMarker(st[j], "BEGIN")) d++;
+                    if (IsMarker(st[j], "END") && --d == 0) return j + 1;
+                }
+                return st.Count;
+            }
+            if (st[i][0].Is("IF"))
+            {
+                int e = UnitEnd(st, i + 1);
+                if (e < st.Count && IsMarker(st[e], "ELSE")) e = UnitEnd(st, e + 1);
+                return e;
+            }
+            return i + 1;
+        }
+
+        void RunList(List<List<Tok>> st, int from, int to, Dictionary<string, object> vars, List<Result> results)
+        {
+            for (int i = from; i < to; i++)
+            {
+                var s = st[i];
+                if (s[0].Is("IF"))
+                {
+                    var cond = new List<Tok>(TSql.Lex("CASE WHEN"));
+                    cond.AddRange(s.Skip(1));
+                    cond.AddRange(TSql.Lex("THEN 1 ELSE 0 END"));
+                    bool yes = Convert.ToInt64(Scalar(cond, vars) ?? 0L) == 1;
+                    int e = UnitEnd(st, i + 1);
+                    if (yes) RunList(st, i + 1, e, vars, results);
+                    if (e < to && IsMarker(st[e], "ELSE"))
+                    {
+                        int e2 = UnitEnd(st, e + 1);
+                        if (!yes) RunList(st, e + 1, e2, vars, results);
+                        e = e2;
+                    }
+                    i = e - 1;
+                    continue;
+                }
+                Exec(s, vars, results);
+            }
+        }
+
+        static bool IsStringVar(Dictionary<string, object> vars, string name)
+        {
+            object v;
+            return vars.TryGetValue(name, out v) && v is string;
+        }
+
+        object Scalar(List<Tok> expr, Dictionary<string, object> vars)
+        {
+            var q = new List<Tok> { new Tok(K.Word, "SELECT") };
+            q.AddRange(expr);
+            var r = Query(q, vars);
+            return r.Rows != null && r.Rows.Count > 0 ? r.Rows[0][0] : null;
+        }
+
+        void Exec(List<Tok> s, Dictionary<string, object> vars, List<Result> results)
+        {
+            var f = s[0];
+            if (IsMarker(s, "BEGIN") || IsMarker(s, "END") || f.Is("PRINT") || f.Is("USE") || f.Is("GO")) return;
+            if (f.Is("DECLARE")) { Declare(s, vars); return; }
+            if (f.Is("SET"))
+            {
+                if (s.Count > 2 && s[1].Kind == K.Var && s[2].IsOp("="))
+                    vars[s[1].Text] = Scalar(s.Skip(3).ToList(), vars);
+                return; // SET NOCOUNT ON 之类的会话选项
+            }
+            if (f.Is("BEGIN") && s.Count > 1) { results.Add(Tx(8)); return; }
+            if (f.Is("COMMIT")) { results.Add(Tx(9)); return; }
+            if (f.Is("ROLLBACK")) { results.Add(Tx(10)); return; }
+            if (f.Is("RETURN")) throw new ReturnSignal(s.Count > 1 ? Convert.ToInt32(Scalar(s.Skip(1).ToList(), vars)) : 0);
+            if (f.Is("EXEC") || f.Is("EXECUTE")) { ExecCall(s, vars, results); return; }
+            if (f.Is("CREATE") && s.Count > 2 && (s[1].Is("PROC") || s[1].Is("PROCEDURE"))) { CreateProc(s); results.Add(new Result { Count = -1 }); return; }
+            if (f.Is("CREATE") && s.Count > 2 && s[1].Is("TABLE")) { CreateTable(s); results.Add(new Result { Count = -1 }); return; }
+            if (f.Is("SELECT") && s.Count > 2 && s[1].Kind == K.Var && s[2].IsOp("=")) { SelectAssign(s, vars); return; }
+            if (f.Is("CREATE")) s = s.Where(t => !t.Is("CLUSTERED") && !t.Is("NONCLUSTERED")).ToList();
+            results.Add(Query(s, vars));
+        }
+
+        Result Tx(int env)
+        {
+            if (env == 8) { if (_db.TxDepth++ == 0) _db.NonQuery("BEGIN"); }
+            else if (env == 9) { if (_db.TxDepth > 0 && --_db.TxDepth == 0) _db.NonQuery("COMMIT"); }
+            else { if (_db.TxDepth > 0) _db.NonQuery("ROLLBACK"); _db.TxDepth = 0; }
+            return new Result { Env = env };
+        }
+
+        public Result TxRequest(int env) { return Tx(env); }
+
+        void Declare(List<Tok> s, Dictionary<string, object> vars)
+        {
+            foreach (var d in TSql.SplitArgs(s, 1, s.Count))
+            {
+                if (d.Count == 0 || d[0].Kind != K.Var) continue;
+                int eq = d.FindIndex(t => t.IsOp("="));
+                if (d.Count > 1 && d[1].Is("TABLE")) throw new SqlError(50000, "table variables are not supported");
+                vars[d[0].Text] = eq > 0 ? Scalar(d.Skip(eq + 1).ToList(), vars) : null;
+            }
+        }
+
+        void SelectAssign(List<Tok> s, Dictionary<string, object> vars)
+        {
+            int d = 0, end = s.Count;
+            for (int i = 1; i < s.Count; i++)
+            {
+                if (s[i].Kind == K.LP) d++;
+                if (s[i].Kind == K.RP) d--;
+                if (d == 0 && s[i].Is("FROM")) { end = i; break; }
+            }
+            var names = new List<string>();
+            var q = new List<Tok> { s[0] };
+            foreach (var item in TSql.SplitArgs(s, 1, end))
+            {
+                if (names.Count > 0) q.Add(new Tok(K.Comma, ","));
+                names.Add(item[0].Text);
+                q.AddRange(item.Skip(2));
+            }
+            q.AddRange(s.Skip(end));
+            var r = Query(q, vars);
+            if (r.Rows != null && r.Rows.Count > 0)
+            {
+                var last = r.Rows[r.Rows.Count - 1];
+                for (int i = 0; i < names.Count; i++) vars[names[i]] = last[i];
+            }
+        }
+
+        void ExecCall(List<Tok> s, Dictionary<string, object> vars, List<Result> results)
+        {
+            int i = 1;
+            string name = s[i].Name;
+            while (i + 2 < s.Count && s[i + 1].IsOp(".")) { i += 2; name = s[i].Name; }
+            var named = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var pos = new List<object>();
+            foreach (var a in TSql.SplitArgs(s, i + 1, s.Count))
+            {
+                var arg = a.Where(t => !t.Is("OUTPUT") && !t.Is("OUT")).ToList();
+                if (arg.Count == 0) continue;
+                if (arg.Count > 2 && arg[0].Kind == K.Var && arg[1].IsOp("=")) named[arg[0].Text] = Scalar(arg.Skip(2).ToList(), vars);
+                else pos.Add(Scalar(arg, vars));
+            }
+            CallProc(name, named, pos, results);
+        }
+
+        public int CallProc(string name, Dictionary<string, object> named, List<object> pos, List<Result> results)
+        {
+            string text;
+            using (var c = _db.Command("SELECT body FROM __procs WHERE name = @n", new Dictionary<string, object> { { "@n", name } }))
+                text = c.ExecuteScalar() as string;
+            if (text == null) throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+            var t = TSql.Lex(text);
+            int i = 2;
+            while (i + 2 < t.Count && t[i + 1].IsOp(".")) i += 2;
+            i++;
+            if (i < t.Count && t[i].Kind == K.LP) i++;
+            var scope = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            int n = 0;
+            while (i < t.Count && t[i].Kind == K.Var)
+            {
+                string p = t[i++].Text;
+                List<Tok> def = null;
+                int d = 0;
+                while (i < t.Count && !(d == 0 && (t[i].Kind == K.Comma || t[i].Is("AS") || t[i].Kind == K.RP)))
+                {
+                    if (t[i].Kind == K.LP) d++;
+                    if (t[i].Kind == K.RP) d--;
+                    if (d == 0 && t[i].IsOp("=")) { def = new List<Tok>(); i++; continue; }
+                    if (def != null && !t[i].Is("OUTPUT") && !t[i].Is("OUT")) def.Add(t[i]);
+                    i++;
+                }
+                object v;
+                if (named.TryGetValue(p, out v)) scope[p] = v;
+                else if (n < pos.Count) scope[p] = pos[n];
+                else if (def != null) scope[p] = Scalar(def, scope);
+                else throw new SqlError(201, "Procedure or function '" + name + "' expects parameter '" + p + "', which was not supplied.");
+                n++;
+                if (i < t.Count && t[i].Kind == K.Comma) i++;
+            }
+            while (i < t.Count && !t[i].Is("AS")) i++;
+            var body = TSql.Split(t.Skip(i + 1).ToList());
+            try { RunList(body, 0, body.Count, scope, results); }
+            catch (ReturnSignal r) { return r.Value; }
+            return 0;
+        }
+
+        void CreateProc(List<Tok> s)
+        {
+            int i = 2;
+            while (i + 2 < s.Count && s[i + 1].IsOp(".")) i += 2;
+            _db.NonQuery("INSERT OR REPLACE INTO __procs (name, body) VALUES (@n, @b)",
+                new Dictionary<string, object> { { "@n", s[i].Name }, { "@b", TSql.Join(s) } });
+        }
+
+        /// <summary>CREATE TABLE：IDENTITY 列由触发器填 rowid，保留声明的类型</summary>
+        void CreateTable(List<Tok> s)
+        {
+            int lp = s.FindIndex(t => t.Kind == K.LP);
+            int rp = TSql.Match(s, lp);
+            var head = TSql.Rewrite(s.Take(lp).ToList(), null);
+            string table = head[head.Count - 1].Name;
+            var defs = new List<List<Tok>>();
+            string identity = null;
+            foreach (var col in TSql.SplitArgs(s, lp + 1, rp))
+            {
+                var c = new List<Tok>();
+                bool isIdentity = col.Any(t => t.Is("IDENTITY"));
+                if (isIdentity) identity = col[0].Name;
+                for (int i = 0; i < col.Count; i++)
+                {
+                    var t = col[i];
+                    if (t.Is("CLUSTERED") || t.Is("NONCLUSTERED")) continue;
+                    if (t.Is("IDENTITY")) { if (i + 1 < col.Count && col[i + 1].Kind == K.LP) i = TSql.Match(col, i + 1); continue; }
+                    if (isIdentity && t.Is("NOT") && i + 1 < col.Count && col[i + 1].Is("NULL")) { i++; continue; }
+                    if (t.Is("WITH") && i + 1 < col.Count && col[i + 1].Kind == K.LP) { i = TSql.Match(col, i + 1); continue; }
+                    if (t.Is("max") && i > 0 && col[i - 1].Kind == K.LP) { c.Add(new Tok(K.Num, "2147483647")); continue; }
+                    if (t.Is("DEFAULT") && i + 2 < col.Count && col[i + 1].Kind == K.Word && col[i + 2].Kind == K.LP)
+                    {
+                        int e = TSql.Match(col, i + 2);
+                        c.Add(t); c.Add(new Tok(K.LP, "("));
+                        c.AddRange(col.Skip(i + 1).Take(e - i));
+                        c.Add(new Tok(K.RP, ")"));
+                        i = e; continue;
+                    }
+                    c.Add(t);
+                }
+                defs.Add(TSql.Rewrite(c, null));
+            }
+            var sql = TSql.Join(head) + " (" + string.Join(", ", defs.Select(TSql.Join)) + ")";
+            _db.NonQuery(sql);
+            if (identity != null)
+                _db.NonQuery(string.Format("CREATE TRIGGER [{0}__identity] AFTER INSERT ON [{0}] FOR EACH ROW WHEN NEW.[{1}] IS NULL BEGIN UPDATE [{0}] SET [{1}] = NEW.rowid WHERE rowid = NEW.rowid; END", table, identity));
+        }
+
+        static int CurCmd(List<Tok> s)
+        {
+            var f = s[0].Text.ToUpperInvariant();
+            return f == "SELECT" ? 0xC1 : f == "INSERT" ? 0xC3 : f == "DELETE" ? 0xC4 : f == "UPDATE" ? 0xC5 : 0;
+        }
+
+        Result Query(List<Tok> s, Dictionary<string, object> vars)
+        {
+            var rw = TSql.Rewrite(s, n => IsStringVar(vars, n));
+            var hints = TSql.TypeHints(s);
+            var sql = TSql.Join(rw);
+            var ps = new Dictionary<string, object>();
+            foreach (var t in rw)
+            {
+                if (t.Kind != K.Var || ps.ContainsKey(t.Text)) continue;
+                object v;
+                if (!vars.TryGetValue(t.Text, out v)) throw new SqlError(137, "Must declare the scalar variable \"" + t.Text + "\".");
+                ps[t.Text] = v;
+            }
+            var res = new Result { CurCmd = CurCmd(s) };
+            try
+            {
+                using (var c = _db.Command(sql, ps))
+                using (var r = c.ExecuteReader())
+                {
+                    if (r.FieldCount > 0)
+                    {
+                        var cols = new List<Column>();
+                        for (int i = 0; i < r.FieldCount; i++)
+                        {
+                            string name = r.GetName(i), hint;
+                            var col = TSql.TypeOf(r.GetDataTypeName(i));
+                            if (col == null && hints.TryGetValue(name, out hint)) col = TSql.TypeOf(hint);
+                            if (col != null) col.Name = name;
+                            cols.Add(col ?? new Column { Name = name, Type = (ColType)(-1) });
+                        }
+                        var rows = new List<object[]>();
+                        while (r.Read())
+                        {
+                            var row = new object[cols.Count];
+                            for (int i = 0; i < cols.Count; i++)
+                            {
+                                object v;
+                                try { v = r.GetValue(i); }
+                                catch (FormatException) { v = r.GetString(i); }
+                                row[i] = v is DBNull ? null : v;
+                            }
+                            rows.Add(row);
+                        }
+                        for (int i = 0; i < cols.Count; i++)
+                        {
+                            var col = cols[i];
+                            if ((int)col.Type == -1) Infer(col, rows, i);
+                            if (col.Type == ColType.NVarChar && rows.Any(w => w[i] is string && ((string)w[i]).Length > 4000)) col.Max = true;
+                            if (col.Type == ColType.VarBinary && rows.Any(w => w[i] is byte[] && ((byte[])w[i]).Length > 8000)) col.Max = true;
+                        }
+                        res.Cols = cols; res.Rows = rows; res.Count = rows.Count;
+                    }
+                    else res.Count = r.RecordsAffected < 0 ? -1 : r.RecordsAffected;
+                }
+            }
+            catch (Exception e) when (!(e is SqlError))
+            {
+                var m = e.Message;
+                Console.Error.WriteLine("[{0}] {1}\n  T-SQL: {2}\n  SQLite: {3}", _db.Name, m, TSql.Join(s), sql);
+                int num = m.Contains("no such table") ? 208 : m.Contains("no such column") ? 207 : m.Contains("UNIQUE") ? 2627 : m.Contains("NOT NULL") ? 515 : 50000;
+                throw new SqlError(num, m);
+            }
+            return res;
+        }
+
+        static void Infer(Column col, List<object[]> rows, int i)
+        {
+            var v = rows.Select(w => w[i]).FirstOrDefault(x => x != null);
+            col.Type = ColType.NVarChar;
+            if (v is long || v is int || v is short || v is byte)
+                col.Type = rows.All(w => w[i] == null || (Convert.ToInt64(w[i]) >= int.MinValue && Convert.ToInt64(w[i]) <= int.MaxValue)) ? ColType.Int : ColType.BigInt;
+            else if (v is double || v is float) col.Type = ColType.Float;
+            else if (v is decimal) { col.Type = ColType.Decimal; col.Precision = 38; col.Scale = 6; }
+            else if (v is DateTime) col.Type = ColType.DateTime;
+            else if (v is bool) col.Type = ColType.Bit;
+            else if (v is byte[]) col.Type = ColType.VarBinary;
+        }
+    }
+}
