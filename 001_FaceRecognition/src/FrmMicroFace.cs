@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 using Emgu.CV.Structure;
 using FaceRecognition.Common;
-using EvmetorAlipay2Core;
 using System.Net.Security;
 using System.Net.NetworkInformation;
 using System.Management;

@@ -12,13 +12,13 @@ namespace FaceRecognition
     /// <summary>
     /// 微人脸（FacePortal.dll）接口封装
     /// </summary>
-    internal class RSFaceSDK_EX
+    public class RSFaceSDK_EX
     {
         /// <summary>
         /// 平台账号
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-        internal struct admin_s
+        public struct admin_s
         {
             [MarshalAs(UnmanagedType.LPStr)]
             public string phone;

@@ -49,6 +49,7 @@ namespace SqlServerStandIn
             }
         }
 
+        static readonly HashSet<string> Prepared = new HashSet<string>();
         public readonly DbConnection Conn;
         public readonly string Name;
         public int TxDepth;
@@ -57,11 +58,14 @@ namespace SqlServerStandIn
         {
             Name = name;
             Conn = Factory.CreateConnection();
-            Conn.ConnectionString = "Data Source=" + Path.Combine(folder, name + ".db") + ";Version=3;Pooling=False";
+            Conn.ConnectionString = "Data Source=" + Path.Combine(folder, name + ".db") + ";Version=3;Pooling=False;Journal Mode=WAL;Default Timeout=20";
             Conn.Open();
             NonQuery("PRAGMA busy_timeout=20000");
-            NonQuery("PRAGMA journal_mode=WAL");
-            NonQuery("CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
+            lock (Prepared)
+                if (Prepared.Add(Conn.ConnectionString))
+                {
+                    NonQuery("CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
+                }
         }
 
         public int NonQuery(string sql, Dictionary<string, object> ps = null)
@@ -438,6 +442,13 @@ namespace SqlServerStandIn
         static void Infer(Column col, List<object[]> rows, int i)
         {
             var v = rows.Select(w => w[i]).FirstOrDefault(x => x != null);
+            if (rows.Any(w => w[i] is double) && rows.All(w => w[i] == null || w[i] is double || w[i] is long))
+            {
+                // 无声明类型的实数（SUM、ISNULL 等）按 decimal 回答：本库的小数列都是 decimal
+                col.Type = ColType.Decimal; col.Precision = 38;
+                col.Scale = (byte)Math.Min(10, Math.Max(2, rows.Where(w => w[i] is double).Select(w => { var x = ((double)w[i]).ToString("R", System.Globalization.CultureInfo.InvariantCulture); int p = x.IndexOf('.'); return x.Contains("E") ? 10 : p < 0 ? 0 : x.Length - p - 1; }).Max()));
+                return;
+            }
             col.Type = ColType.NVarChar;
             if (v is long || v is int || v is short || v is byte)
                 col.Type = rows.All(w => w[i] == null || (Convert.ToInt64(w[i]) >= int.MinValue && Convert.ToInt64(w[i]) <= int.MaxValue)) ? ColType.Int : ColType.BigInt;

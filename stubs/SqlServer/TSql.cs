@@ -157,6 +157,7 @@ namespace SqlServerStandIn
                 {
                     string u = k.Text.ToUpperInvariant();
                     if (u == "END" && caseDepth > 0) { caseDepth--; cur.Add(k); continue; }
+                    if (caseDepth > 0) { cur.Add(k); continue; }
                     if (u == "VALUES") sawValues = true;
                     if (Starters.Contains(u))
                     {
@@ -221,6 +222,9 @@ namespace SqlServerStandIn
         {
             ty = ty.ToLowerInvariant();
             var r = new List<Tok>();
+            DateTime dt;
+            if (IsDateType(ty) && x.Count == 1 && x[0].Kind == K.Str && DateTime.TryParse(x[0].Text.Trim('\''), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
+                x = new List<Tok> { new Tok(K.Str, "'" + dt.ToString(Tds.DateFormat) + "'") };
             if (IsDateType(ty)) { r.Add(new Tok(K.LP, "(")); r.AddRange(x); r.Add(new Tok(K.RP, ")")); return r; }
             string to = ty == "int" || ty == "bigint" || ty == "bit" || ty == "smallint" || ty == "tinyint" ? "INTEGER"
                 : ty == "decimal" || ty == "numeric" || ty == "money" || ty == "float" || ty == "real" ? "REAL" : "TEXT";
@@ -247,12 +251,42 @@ namespace SqlServerStandIn
                 else if (f == "COUNT") ty = "int";
                 else if (f == "COUNT_BIG") ty = "bigint";
                 else if (f == "SCOPE_IDENTITY") ty = "decimal(38,0)";
+                else if (f == "GETDATE" || f == "SYSDATETIME" || f == "GETUTCDATE" || f == "DATEADD") ty = "datetime";
                 if (ty == null) continue;
                 int k = j + 1;
                 if (k < t.Count && t[k].Is("AS") && k + 1 < t.Count) k++;
                 if (k < t.Count && t[k].IsIdent) h[t[k].Name] = ty;
                 else if (f == "SCOPE_IDENTITY" || f == "COUNT") h[Join(Rewrite(t.Skip(i).Take(j - i + 1).ToList(), null))] = ty;
             }
+            // CASE WHEN … THEN CAST(x AS type) … END [AS] alias
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].Is("CASE")) continue;
+                int d = 0, end = -1;
+                string ty = null;
+                for (int j = i; j < t.Count; j++)
+                {
+                    if (t[j].Is("CASE")) d++;
+                    if (t[j].Is("END") && --d == 0) { end = j; break; }
+                    if (ty == null && d == 1 && t[j].Is("THEN") && j + 2 < t.Count && t[j + 1].Is("CAST") && t[j + 2].Kind == K.LP)
+                    {
+                        int m = Match(t, j + 2);
+                        for (int a = m - 1; a > j + 2; a--) if (t[a].Is("AS")) { ty = Join(t.Skip(a + 1).Take(m - a - 1).ToList()); break; }
+                    }
+                }
+                int k = end + 1;
+                if (ty == null || end < 0 || k >= t.Count) continue;
+                if (t[k].Is("AS") && k + 1 < t.Count) k++;
+                if (t[k].IsIdent) h[t[k].Name] = ty;
+            }
+            // 外层按别名转引用：[Project1].[C1] AS [C2]
+            for (int pass = 0; pass < 4; pass++)
+                for (int i = 0; i + 2 < t.Count; i++)
+                {
+                    string ty;
+                    if (t[i].IsIdent && t[i + 1].Is("AS") && t[i + 2].IsIdent && !h.ContainsKey(t[i + 2].Name) && h.TryGetValue(t[i].Name, out ty))
+                        h[t[i + 2].Name] = ty;
+                }
             return h;
         }
 

@@ -21,9 +21,9 @@ namespace FaceRecognition.Func.DeepGlint
             try
             {
                 var login = new DgLogin();
-                login.UserName = param.FaceSettingData.Acc;
+                login.Account = param.FaceSettingData.Acc;
                 login.Password = param.FaceSettingData.Pwd;
-                string result = HttpClient.SendData(ModelType.DeepGlint, param.FaceSettingData.Url + "auth/login", HttpClient.SerializeObject(login), null, true, 30000, 60000);
+                string result = HttpClient.SendData(ModelType.DeepGlint, param.FaceSettingData.Url + "login", HttpClient.SerializeObject(login), null, true, 30000, 60000);
                 var dataResult = HttpClient.DeserializeObject<DgMainGet<DgSignData>>(result);
                 if (dataResult == null || dataResult.Code != 0 || dataResult.Data == null || string.IsNullOrEmpty(dataResult.Data.authkey))
                 {

@@ -41,7 +41,7 @@ namespace FaceRecognition.Func.ReadSense
                 {
                     // The response is not read. Only a thrown exception (no answer within 15
                     // seconds) stops registration here.
-                    var getDeviceVersionRes = HttpClient.SendData(ModelType.ReadSense, "http://10.1.0.100:11181/getDeviceVersion", null, null, true, 15000, 15000);
+                    var getDeviceVersionRes = HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/getDeviceVersion", null, null, true, 15000, 15000);
                 }
                 catch(Exception ex)
                 {
@@ -114,7 +114,7 @@ namespace FaceRecognition.Func.ReadSense
                 {
                     //-------查询猎户是否已经登陆-------
                     JObject oo = HttpClient.DeserializeObject<JObject>(
-                        HttpClient.SendData(ModelType.ReadSense, "http://10.1.0.100:11181/getOrionState", null, null, true, 30000, 60000)
+                        HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/getOrionState", null, null, true, 30000, 60000)
                     );
 
 
@@ -153,7 +153,7 @@ namespace FaceRecognition.Func.ReadSense
                     LogWriter.WriteLog("app_key:" + ol.app_key + ",proxy_ip:" + ol.proxy_ip + ",proxy_port:" + ol.proxy_port + ",restart:" + ol.restart);
 
                     //请求猎户登陆
-                    var orionLoginRqStr = HttpClient.SendData(ModelType.ReadSense, "http://10.1.0.100:11181/setOrionAccount", HttpClient.SerializeObject(ol), null, true, 30000, 60000);
+                    var orionLoginRqStr = HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/setOrionAccount", HttpClient.SerializeObject(ol), null, true, 30000, 60000);
 
                     LogWriter.WriteLog("【#1.2 登陆猎户响应】...");
                     LogWriter.WriteLog(orionLoginRqStr);

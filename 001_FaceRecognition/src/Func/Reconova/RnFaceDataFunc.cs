@@ -7,7 +7,6 @@ using System.Web.Script.Serialization;
 using FaceRecognition.Common;
 using FaceRecognition.Model;
 using Newtonsoft.Json;
-using FaceRecognition.Model.Dd;
 using FaceRecognition.Model.Reconova;
 
 namespace FaceRecognition.Func.Reconova

@@ -22,7 +22,7 @@ namespace FaceRecognition.Model.DeepGlint
     /// </summary>
     public class DgLogin
     {
-        public string UserName { get; set; }
+        public string Account { get; set; }
         public string Password { get; set; }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.Entity.ModelConfiguration.Conventions;
-using System.Data.Entity.SqlServer;
 using System.Linq;
 using System.Linq.Expressions;
 using EVMETOR.ESHOP5.Entity;
@@ -12,7 +11,6 @@ namespace EVMETOR.ESHOP5.Infrastructure.Repositories
     /// <summary>
     /// ESHOP5 数据仓储：SQL Server 上的 EF6 上下文，连接串取 Web.config 中的 ALBELIX
     /// </summary>
-    [DbConfigurationType(typeof(EshopDbConfiguration))]
     public class EshopRepository : DbContext
     {
         static EshopRepository()
@@ -117,17 +115,6 @@ namespace EVMETOR.ESHOP5.Infrastructure.Repositories
         public int Save()
         {
             return SaveChanges();
-        }
-    }
-
-    /// <summary>
-    /// EF6 使用 SQL Server 提供程序（Web.config 无需 entityFramework 节）
-    /// </summary>
-    public class EshopDbConfiguration : DbConfiguration
-    {
-        public EshopDbConfiguration()
-        {
-            SetProviderServices(SqlProviderServices.ProviderInvariantName, SqlProviderServices.Instance);
         }
     }
 }

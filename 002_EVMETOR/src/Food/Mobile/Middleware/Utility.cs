@@ -7,7 +7,7 @@ using System.Text;
 
 namespace EVMETOR.Food.Mobile.Middleware
 {
-    public class Utility
+    public static class Utility
     {
         public static string Base64Encode(string source)
         {
@@ -50,13 +50,13 @@ namespace EVMETOR.Food.Mobile.Middleware
             return decode;
         }
 
-        public static T ConvertToObject<T>(string json)
+        public static T ConvertToObject<T>(this string json)
         {
             var setting = new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore };
             return JsonConvert.DeserializeObject<T>(json, setting);
 
         }
-        public static string ToJson(object obj)
+        public static string ToJson(this object obj)
         {
             return ToJson(obj, false);
         }

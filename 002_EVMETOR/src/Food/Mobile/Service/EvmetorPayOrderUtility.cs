@@ -213,7 +213,7 @@ o.personnum == null ? 1 : o.personnum);
                                                 }
                                             }
 
-                                            if (!o.operdate.HasValue) o.operdate = dtOperDate;
+                                            if (!d.operdate.HasValue) d.operdate = dtOperDate;
                                             if (string.IsNullOrEmpty(d.special)) d.special = "N";
                                             if (d.itemno == "Dis0005") continue;
                                             d.orderno = outerOrderNo;

@@ -135,6 +135,10 @@ namespace EVMETOR.Food.Mobile.Service
                                             ///是否要计算下单用户（主要是为了删除单个菜品）
                                             if (tdata.OtherUi != null)
                                             {
+                                                if (!_tlistDict[tdata.TableSessionId].ContainsKey(tdata.OtherUi))
+                                                {
+                                                    _tlistDict[tdata.TableSessionId].Change(tdata.OtherUi, new LockDictionary<string> { });
+                                                }
                                                 if (!_tlistDict[tdata.TableSessionId][tdata.OtherUi].ContainsKey(tdata.DishNo))
                                                 {
                                                     _tlistDict[tdata.TableSessionId][tdata.OtherUi].Change(tdata.DishNo, message);

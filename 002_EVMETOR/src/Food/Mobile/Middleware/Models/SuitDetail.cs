@@ -22,6 +22,6 @@ namespace EVMETOR.Food.Mobile.Middleware.Models
         public int Price { get; set; }
 
         [JsonProperty("subItems")]
-        public List<Food.Middleware.Models.Basic.DishSuitItemModel> SubItems { get; set; }
+        public List<DishSuitItemModel> SubItems { get; set; }
     }
 }

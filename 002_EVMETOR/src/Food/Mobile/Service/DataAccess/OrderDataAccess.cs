@@ -1,11 +1,7 @@
 using EVMETOR.Core;
-using EVMETOR.Core.Configuration;
 using EVMETOR.Core.Data;
 using EVMETOR.Core.Data.Flying;
 using EVMETOR.ESHOP5.Common;
-using EVMETOR.ESHOP5.Entity;
-using EVMETOR.ESHOP5.Entity.Entities;
-using EVMETOR.ESHOP5.Entity.Repositories;
 using EVMETOR.Food.Middleware.Models;
 using EVMETOR.Food.Middleware.Models.Pos;
 using EVMETOR.Food.Mobile.Middleware;
@@ -1007,9 +1003,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                     Logger.Error("BehaviorJSON转化失败：" + item.behaviors);
                                 }
                             }
-                            if (mm.operdate == null)
+                            if (item.operdate == null)
                             {
-                                mm.operdate = DateTime.Now;
+                                item.operdate = DateTime.Now;
                             }
                             if (string.IsNullOrEmpty(item.special))
                             {

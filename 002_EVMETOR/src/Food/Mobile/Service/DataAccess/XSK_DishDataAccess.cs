@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EVMETOR.Food.Mobile.Middleware.Models;
-using EVMETOR.Core.Extensions;
-using EVMETOR.ESHOP5.Infrastructure;
-using EVMETOR.ESHOP5.Infrastructure.Entities;
+using EVMETOR.Core;
 using EVMETOR.Core.Data.Flying;
 using System.Data;
 using EVMETOR.Food.Mobile.Middleware;
-using EVMETOR.ALBELIX.Application.Core;
-using EVMETOR.ESHOP5.Application.Core;
 using EVMETOR.Food.Mobile.Middleware.Entities;
-using EVMETOR.Core.Logger;
 
 namespace EVMETOR.Food.Mobile.Service.DataAccess
 {

@@ -1,6 +1,5 @@
 using EVMETOR.Food.Mobile.Middleware.Models;
 using EVMETOR.Food.Mobile.Service.DataAccess;
-using EVMETOR.Food.Mobile.Service.DataMapping;
 using EVMETOR.ESHOP5.Common;
 using System.Web.Http;
 using System.Configuration;

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web;
 using EVMETOR.ESHOP5.Common;
-using EVMETOR.Food.Mobile.Service.DataMapping;
 
 namespace EVMETOR.Food.Mobile.Service.Controller
 {

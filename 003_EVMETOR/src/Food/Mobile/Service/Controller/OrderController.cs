@@ -1,12 +1,10 @@
 using Newtonsoft.Json;
 using EVMETOR.ESHOP5.Common;
-using EVMETOR.Food.Middleware.Interface.Pos;
 using EVMETOR.Food.Middleware.Models.Pos;
 using EVMETOR.Food.Mobile.Middleware;
 using EVMETOR.Food.Mobile.Middleware.Entities;
 using EVMETOR.Food.Mobile.Middleware.Models;
 using EVMETOR.Food.Mobile.Service.DataAccess;
-using EVMETOR.Food.Mobile.Service.Model;
 using EvmetorPayCore;
 using System;
 using System.Linq;
@@ -292,7 +290,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             evmetorPayInfo.evmetor_oper_id = "0000";
             evmetorPayInfo.evmetor_oper_name = "扫码支付";
 
-            var urls = context.NavigatorUrl.ToLower().Split(new string[] { "order/callsisspay/" }, StringSplitOptions.RemoveEmptyEntries);
+            var urls = context.NavigatorUrl.ToLower().Split(new string[] { "order/callevmetorpay/" }, StringSplitOptions.RemoveEmptyEntries);
             evmetorPayInfo.notify_url = urls[0] + $"order/PayCallback?evmetor_mno={context.MerchantNo}&evmetor_sno={context.ShopNo}&evmetor_tno={context.TableNo}&evmetor_uuid={context.UUID}";
 
             var pm = new PayMain();
