@@ -139,7 +139,6 @@ namespace SqlServerStandIn
 
         void Login(byte[] m)
         {
-            var r = new TdsReader(m);
             int packetSize = BitConverter.ToInt32(m, 8);
             Func<int, string> str = at =>
             {
