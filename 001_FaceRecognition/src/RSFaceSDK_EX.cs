@@ -46,7 +46,7 @@ namespace FaceRecognition
             /// <summary>
             /// 在会员群组中识别人脸（已登录）
             /// </summary>
-            /// <returns>0成功（person_uuid为空表示未注册的新面孔），-2注册设备出错，-3识别出错，-100群组中暂无人脸；result为接口返回码</returns>
+            /// <returns>0成功（person_uuid为空表示未注册的新面孔），-2注册设备出错，-3识别出错，-100暂无图库（未设置会员群组）；result为接口返回码</returns>
             internal int PortalRecognition(IntPtr rsHandle, Mat mat, FaceSettingData setting, string capture_at, ref string person_uuid, ref int result)
             {
                 LogWriter.WriteLog("识别抓拍，capture_at:" + capture_at);
@@ -100,7 +100,8 @@ namespace FaceRecognition
                     byte[] data = ToBgr(mat);
                     StringBuilder uuid = new StringBuilder(64);
                     errorCode = rsFacePortalRecognition(handle, data, data.Length, setting.VipGroupId, uuid, uuid.Capacity);
-                    if (errorCode < 0)
+                    //出错或暂无图库（1）都不能注册
+                    if (errorCode < 0 || errorCode == 1)
                     {
                         return -3;
                     }

@@ -106,11 +106,6 @@ namespace Emgu.CV
             }
         }
 
-        internal Bitmap Image
-        {
-            get { return _image; }
-        }
-
         public void Dispose()
         {
             lock (this)

@@ -64,20 +64,18 @@ API int rsFacePortalRegisterDevice(void *handle, const char *device_id)
     return 0;
 }
 
-/* 0 found (uuid written), 1 the group has no faces yet, 2 not found, -1 not signed in or no device, -2 no picture */
+/* 0 found (uuid written), 1 no gallery (no group named), 2 not found, -1 not signed in or no device, -2 no picture */
 API int rsFacePortalRecognition(void *handle, const unsigned char *data, int len, const char *group, char *uuid, int uuid_size)
 {
     if (handle == NULL || !((session_t *)handle)->device[0]) return -1;
     if (data == NULL || len <= 0) return -2;
     if (uuid_size > 0) uuid[0] = 0;
+    if (group == NULL || !group[0]) return 1;
     unsigned long long h = fnv1a(data, len);
-    int in_group = 0;
     for (int i = 0; i < face_count; i++) {
-        if (strcmp(faces[i].group, group ? group : "") != 0) continue;
-        in_group = 1;
-        if (faces[i].hash == h) { copy_str(uuid, faces[i].uuid, uuid_size); return 0; }
+        if (strcmp(faces[i].group, group) == 0 && faces[i].hash == h) { copy_str(uuid, faces[i].uuid, uuid_size); return 0; }
     }
-    return in_group ? 2 : 1;
+    return 2;
 }
 
 /* 0 created (uuid written), -1 not signed in, -2 no picture, -3 gallery full */

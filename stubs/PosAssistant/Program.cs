@@ -9,6 +9,8 @@ namespace PosAssistant
 {
     class Program
     {
+        static readonly string[] ACTIONS = { "CheckShop", "OrderConfirm", "OrderFinish", "CallPay" };
+
         static int Main(string[] args)
         {
             int port = 0;
@@ -43,8 +45,11 @@ namespace PosAssistant
                 }
                 Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} {2} {3}", DateTime.Now, request.HttpMethod, request.RawUrl, body);
 
-                var answer = Encoding.UTF8.GetBytes("true");
-                context.Response.StatusCode = 200;
+                // 四个接口 GET /{接口}?参数：门店在线检查、下单通知、结账通知、呼叫买单；其余路径 404
+                var action = request.Url.AbsolutePath.Trim('/');
+                var known = Array.IndexOf(ACTIONS, action) >= 0;
+                var answer = Encoding.UTF8.GetBytes(known ? "{\"Success\":true}" : "{\"Success\":false,\"Message\":\"未知接口\"}");
+                context.Response.StatusCode = known ? 200 : 404;
                 context.Response.ContentType = "application/json; charset=utf-8";
                 context.Response.ContentLength64 = answer.Length;
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
