@@ -27,7 +27,7 @@ export MONO_IOMAP=all
 needs_build() {
     local out=$1; shift
     [ ! -f "$out" ] && return 0
-    [ -n "$(find "$@" \( -name bin -o -name obj \) -prune -o \( -name '*.cs' -o -name '*.csproj' -o -name '*.sql' \) -newer "$out" -print -quit)" ]
+    [ -n "$(find "$@" \( -name bin -o -name obj \) -prune -o \( -name '*.cs' -o -name '*.csproj' \) -newer "$out" -print -quit)" ]
 }
 if needs_build "$WEB_DLL" 002_EVMETOR 003_EVMETOR || needs_build "$SQL_EXE" stubs/SqlServer || needs_build "$POS_EXE" stubs/PosAssistant; then
     echo "Building EVMETOR.sln ..."

@@ -30,6 +30,10 @@ namespace EVMETOR.Web.Tests
         public const string MST = "MST0001", XSK = "XSK0001", STOPPED = "MST0009";
         public static readonly string SqlPort = Environment.GetEnvironmentVariable("EVMETOR_SQL_PORT") ?? "1433";
         public static readonly string SettingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "issmst6", "EvmeTor.Food.bin");
+        /// <summary>
+        /// 本次运行的后缀：门店、桌台、菜品编号各测试自取且不与上次运行的行冲突
+        /// </summary>
+        public static readonly string U = (DateTime.Now.Ticks / TimeSpan.TicksPerSecond % 1000000).ToString("000000");
         public static readonly ConcurrentQueue<string> PosCalls = new ConcurrentQueue<string>();
         public static readonly int PosPort;
         public static readonly HttpClient Client;
@@ -38,13 +42,16 @@ namespace EVMETOR.Web.Tests
 
         static FoodApp()
         {
-            // xunit -noappdomain：配置取自运行器的 exe.config，改指本测试程序集的配置（Mono 的配置缓存）
+            // xunit -noappdomain：配置取自运行器的 exe.config；System.Web 初始化时又换上读应用根 web.config 的配置系统。
+            // 先让 System.Web 初始化，再改指本测试程序集的配置（Mono 的 AppDomainSetup 与配置系统）
+            System.Web.HttpUtility.UrlEncode("a b");
             if (System.Configuration.ConfigurationManager.AppSettings["addressPort"] == null)
             {
                 var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
                 setup.ConfigurationFile = typeof(FoodApp).Assembly.Location + ".config";
-                var system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(system, null);
+                var manager = typeof(System.Configuration.ConfigurationManager);
+                manager.GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)
+                    .SetValue(null, Activator.CreateInstance(manager.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
             }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -77,6 +84,11 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
             Client = new HttpClient(new HttpServer(config)) { BaseAddress = new Uri("http://127.0.0.1:18090/") };
             // Application_Start 的支付轮询：先载入未支付订单
             EvmetorPayOrderUtility.InitCache();
+        }
+
+        public static string Id(string name)
+        {
+            return name + U;
         }
 
         public static string Merchants(bool base64, params string[] extraKeys)
