@@ -431,10 +431,11 @@ namespace FaceRecognition
                         capture_at = null;
                         this.MatImage = null;
                     }
-                    this.framResize = new Mat();
+                    Mat resized = new Mat();
                     // framResize matches the picture box size, and DoubleRec sends this same frame
                     // to the second screen.
-                    CvInvoke.Resize(inputImageRGB, this.framResize, new System.Drawing.Size(pic_face.Width, pic_face.Height), 0, 0, Inter.Linear);
+                    CvInvoke.Resize(inputImageRGB, resized, new System.Drawing.Size(pic_face.Width, pic_face.Height), 0, 0, Inter.Linear);
+                    this.framResize = resized;
 
                     System.Drawing.Bitmap bit = null;
                     // While a request is pending the preview shows a notice over the frame.

@@ -279,7 +279,7 @@ namespace FaceServers
         }
 
         /// <summary>
-        /// 抓拍上报：图片放在请求体里（存进图片目录），或 picture= 指定目录里已有的图片
+        /// 抓拍上报：图片放在请求体里（存进图片目录），或 picture= 指定目录里已有的图片；at= 为相机的抓拍时间（UNIX），缺省为现在
         /// </summary>
         static Capture AddCapture(Req req)
         {
@@ -304,7 +304,7 @@ namespace FaceServers
                 ShopId = q["shop_id"] ?? "",
                 DeviceId = q["device_id"] ?? "",
                 FaceScore = double.Parse(q["face_score"] ?? "1", System.Globalization.CultureInfo.InvariantCulture),
-                At = DateTime.Now,
+                At = FromUnix(q["at"], DateTime.Now),
             };
             lock (Lock)
             {

@@ -3,6 +3,7 @@
 // answers and records the POS assistant calls (HttpClientHelper) the jobs make.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Net;
@@ -124,8 +125,10 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
                 if (!File.Exists(SettingsFile) || File.ReadAllText(SettingsFile) != content)
                 {
                     File.WriteAllText(SettingsFile, content);
+                    // 一次写入可触发多次重读，稍候再用
+                    Thread.Sleep(300);
                 }
-                WaitFor(() => DatabaseInfoMgr.Manager.GetAll().Exists(d => d.Key == STOPPED && d.RemotePort == PosPort.ToString()));
+                WaitFor(() => DatabaseInfoMgr.Manager.GetAll().Count == 3 && DatabaseInfoMgr.Manager.GetAll().Exists(d => d.Key == STOPPED && d.RemotePort == PosPort.ToString()));
             }
         }
 
@@ -155,10 +158,11 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
         }
 
         /// <summary>
-        /// 以参数执行 SQL，args 依次为 @p0, @p1 ...；返回第一行第一列
+        /// 以参数执行 SQL（args 依次为 @p0, @p1 ...），返回各行
         /// </summary>
-        public static object Sql(string db, string sql, params object[] args)
+        public static List<object[]> Rows(string db, string sql, params object[] args)
         {
+            var rows = new List<object[]>();
             using (var c = new SqlConnection(ConnStr(db)))
             {
                 c.Open();
@@ -167,8 +171,26 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
                 {
                     cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
                 }
-                return cmd.ExecuteScalar();
+                using (var r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        var row = new object[r.FieldCount];
+                        r.GetValues(row);
+                        rows.Add(row);
+                    }
+                }
             }
+            return rows;
+        }
+
+        /// <summary>
+        /// 执行 SQL，返回第一行第一列（无行时 null）
+        /// </summary>
+        public static object Sql(string db, string sql, params object[] args)
+        {
+            var rows = Rows(db, sql, args);
+            return rows.Count == 0 ? null : rows[0][0];
         }
 
         public static string Query(string mno, string sno, string tno = null, string uuid = null)
@@ -197,13 +219,13 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
         /// <summary>
         /// 一道菜：类别、系列、菜品、门店价格与下发范围（MST 表）
         /// </summary>
-        public static void MstDish(string shop, string dish, string name, decimal price, string spec = "", string half = "N", string suit = "N")
+        public static void MstDish(string shop, string dish, string name, decimal price, string spec = "")
         {
             Sql("EVMETOR_MST", @"INSERT INTO BD_DishType SELECT 'T1', N'热菜' WHERE NOT EXISTS (SELECT 1 FROM BD_DishType WHERE ch_typeno='T1');
 INSERT INTO BD_DishSeries SELECT 'E1', N'中餐' WHERE NOT EXISTS (SELECT 1 FROM BD_DishSeries WHERE ch_seriesno='E1');
-INSERT INTO BD_Dish SELECT @p1, @p2, @p5, @p6, 'T1', 'E1', 'N', 'N', 'N' WHERE NOT EXISTS (SELECT 1 FROM BD_Dish WHERE ch_dishno=@p1);
+INSERT INTO BD_Dish SELECT @p1, @p2, 'N', 'N', 'T1', 'E1', 'N', 'N', 'N' WHERE NOT EXISTS (SELECT 1 FROM BD_Dish WHERE ch_dishno=@p1);
 INSERT INTO BD_DishPrice VALUES (@p0, @p1, @p3, @p4);
-INSERT INTO OM_DishDownloadScope VALUES (@p0, @p1, @p3);", shop, dish, name, spec, price, half, suit);
+INSERT INTO OM_DishDownloadScope VALUES (@p0, @p1, @p3);", shop, dish, name, spec, price);
         }
 
         /// <summary>
@@ -232,7 +254,7 @@ INSERT INTO OM_DishDownloadScope VALUES (@p0, @p1, @p3);", shop, dish, name, spe
     {
         public string billno;
         public string memo = "少辣";
-        public System.Collections.Generic.List<FoodLine> Details = new System.Collections.Generic.List<FoodLine>();
+        public List<FoodLine> Details = new List<FoodLine>();
     }
 
     public class FoodLine

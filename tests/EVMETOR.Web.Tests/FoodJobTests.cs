@@ -12,6 +12,9 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using static EVMETOR.Web.Tests.FoodApp;
 
+// 请求与 WebSocket 均同步等待结果，测试保持顺序执行
+#pragma warning disable xUnit1031
+
 namespace EVMETOR.Web.Tests
 {
     [Collection("Food")]
@@ -22,9 +25,9 @@ namespace EVMETOR.Web.Tests
             EnsureMerchants();
         }
 
-        static void Shop(string shop, string name, string mode = "1")
+        static void Shop(string shop, string name)
         {
-            Sql("EVMETOR_MST", "INSERT INTO BD_Shop VALUES (@p0, @p1, @p2)", shop, name, mode);
+            Sql("EVMETOR_MST", "INSERT INTO BD_Shop VALUES (@p0, @p1, '1')", shop, name);
         }
 
         [Fact]
@@ -33,6 +36,7 @@ namespace EVMETOR.Web.Tests
             var shop = Id("S101");
             Shop(shop, "一号店");
             Assert.Equal("0", (string)Call("Shop/ShopCheck" + Query(MST, shop), new { })["Data"]);
+            Assert.Equal("1", (string)Call("Shop/ShopCheck" + Query(MST, Id("S199")), new { })["Data"]);
         }
 
         [Fact]
@@ -195,15 +199,15 @@ VALUES (@p0, @p1, @p2, @p3, @p3, '', 1, @p4, @p5, 3, 'N', '0')", shop, table, bi
         }
 
         /// <summary>
-        /// 开通易付Pay的门店上缓存一单并发起支付，返回 (订单号, 交易号)
+        /// 开通易付Pay的门店上缓存一单（账单号 B+桌台）并发起支付，返回 (订单号, 交易号)
         /// </summary>
-        public static Tuple<string, string> StartPay(string shop, string table)
+        public static Tuple<string, string> StartPay(string shop, string table, string afterPay)
         {
             Shop(shop, "支付店");
             MstParam(shop, "EvmetorPayMerchantCode", "PAY" + shop);
             var q = Query(MST, shop, table, "u" + table);
-            var orderNo = (string)Call("Order/CachePayOrder" + q, Order(null, "A" + shop, 2, 6m, "N"))["Data"];
-            var qr = (string)Call("Order/CallEvmetorPay/" + orderNo + "/0" + q)["Data"];
+            var orderNo = (string)Call("Order/CachePayOrder" + q, Order("B" + table, "A" + shop, 1, 12m, "N"))["Data"];
+            var qr = (string)Call("Order/CallEvmetorPay/" + orderNo + "/" + afterPay + q)["Data"];
             Assert.Contains("amount=12", qr);
             var tradeNo = qr.Split('?', '&').First(p => p.StartsWith("out_trade_no=")).Substring(13);
             return Tuple.Create(orderNo, tradeNo);
@@ -213,7 +217,7 @@ VALUES (@p0, @p1, @p2, @p3, @p3, '', 1, @p4, @p5, 3, 'N', '0')", shop, table, bi
         public void F14_PollerCompletesAPaidOrder()
         {
             string shop = Id("S114"), table = Id("T114");
-            var pay = StartPay(shop, table);
+            var pay = StartPay(shop, table, "0");
             EvmetorPayOrderUtility.InitCache();
             PayMain.MarkPaid(pay.Item2, "WX");
             EvmetorPayOrderUtility.DoOrderCheck();

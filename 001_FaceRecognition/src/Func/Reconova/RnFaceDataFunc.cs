@@ -124,7 +124,7 @@ namespace FaceRecognition.Func.Reconova
                     {
                         faceData = new FaceData();
                         faceData.FaceID = resultInfo.data[i - 1].msgid;
-                        faceData.PicUrl = "http://dj.reconova.cn" + resultInfo.data[i - 1].faceFrame;
+                        faceData.PicUrl = param.FaceSettingData.Url.TrimEnd('/') + resultInfo.data[i - 1].faceFrame;
                         try
                         {
                             // A failed download is ignored, so the entry is still returned, with
