@@ -37,13 +37,7 @@ namespace EVMETOR.Web.Tests
 
         static AlbelixTest()
         {
-            // xunit -noappdomain 时配置取自运行器的 exe.config，且 System.Web 一经使用便把配置系统换成宿主于 IIS 的那一套：
-            // 先让 System.Web 完成初始化，再把 Mono 的客户端配置系统指回本测试程序集的配置
-            new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
-            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
-            setup.ConfigurationFile = typeof(AlbelixTest).Assembly.Location + ".config";
-            var clientSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(clientSystem, true));
+            WebConfigSetup.Ensure();
 
             var config = new HttpConfiguration();
             EVMETOR.WebApiConfig.Register(config);

@@ -43,17 +43,7 @@ namespace EVMETOR.Web.Tests
 
         static FoodApp()
         {
-            // xunit -noappdomain：配置取自运行器的 exe.config；System.Web 初始化时又换上读应用根 web.config 的配置系统。
-            // 先让 System.Web 初始化，再改指本测试程序集的配置（Mono 的 AppDomainSetup 与配置系统）
-            System.Web.HttpUtility.UrlEncode("a b");
-            if (System.Configuration.ConfigurationManager.AppSettings["addressPort"] == null)
-            {
-                var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
-                setup.ConfigurationFile = typeof(FoodApp).Assembly.Location + ".config";
-                var manager = typeof(System.Configuration.ConfigurationManager);
-                manager.GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)
-                    .SetValue(null, Activator.CreateInstance(manager.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-            }
+            WebConfigSetup.Ensure();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             PosPort = ((IPEndPoint)probe.LocalEndpoint).Port;
