@@ -58,30 +58,18 @@ namespace Emgu.CV
             {
                 throw new ArgumentException("图像为空");
             }
-            float scale = 1f / (1 << shift);
             Color c = Color.FromArgb(Clamp(color.V2), Clamp(color.V1), Clamp(color.V0));
             img.Draw(g =>
             {
-                RectangleF r = new RectangleF(rect.X * scale, rect.Y * scale, rect.Width * scale, rect.Height * scale);
-                if (thickness < 0)
+                using (Pen p = new Pen(c, thickness))
                 {
-                    using (Brush b = new SolidBrush(c))
-                    {
-                        g.FillRectangle(b, r);
-                    }
-                }
-                else
-                {
-                    using (Pen p = new Pen(c, thickness))
-                    {
-                        g.DrawRectangle(p, r.X, r.Y, r.Width, r.Height);
-                    }
+                    g.DrawRectangle(p, rect);
                 }
             });
         }
 
         /// <summary>
-        /// 缩放图像；dsize为空时按fx、fy比例缩放
+        /// 缩放图像到dsize
         /// </summary>
         public static void Resize(Mat src, Mat dst, Size dsize, double fx = 0, double fy = 0, Inter interpolation = Inter.Linear)
         {
@@ -89,19 +77,14 @@ namespace Emgu.CV
             {
                 throw new ArgumentException("源图像为空");
             }
-            Size size = dsize;
-            if (size.Width <= 0 || size.Height <= 0)
-            {
-                size = new Size((int)Math.Round(src.Width * fx), (int)Math.Round(src.Height * fy));
-            }
             using (Bitmap source = src.Bitmap)
-            using (Bitmap bmp = new Bitmap(size.Width, size.Height))
+            using (Bitmap bmp = new Bitmap(dsize.Width, dsize.Height))
             {
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.InterpolationMode = InterpolationMode.Bilinear;
                     g.PixelOffsetMode = PixelOffsetMode.Half;
-                    g.DrawImage(source, new Rectangle(0, 0, size.Width, size.Height));
+                    g.DrawImage(source, new Rectangle(0, 0, dsize.Width, dsize.Height));
                 }
                 dst.SetImage(bmp);
             }

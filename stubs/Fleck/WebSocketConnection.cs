@@ -186,7 +186,7 @@ namespace Fleck
                         {
                             var all = message.ToArray();
                             message.SetLength(0);
-                            // 只处理文本帧
+                            // only text messages are handed on
                             if (all[0] == 0x1)
                             {
                                 var text = Encoding.UTF8.GetString(all, 1, all.Length - 1);
@@ -195,10 +195,7 @@ namespace Fleck
                         }
                         break;
                     case 0x8:
-                        lock (_writeLock)
-                        {
-                            WriteFrameUnlocked(0x8, payload.Length >= 2 ? new[] { payload[0], payload[1] } : new byte[0]);
-                        }
+                        WriteFrame(0x8, payload.Length >= 2 ? new[] { payload[0], payload[1] } : new byte[0]);
                         return;
                     case 0x9:
                         WriteFrame(0xA, payload);
@@ -229,14 +226,6 @@ namespace Fleck
 
         private void WriteFrame(int opcode, byte[] payload)
         {
-            lock (_writeLock)
-            {
-                WriteFrameUnlocked(opcode, payload);
-            }
-        }
-
-        private void WriteFrameUnlocked(int opcode, byte[] payload)
-        {
             var frame = new MemoryStream();
             frame.WriteByte((byte)(0x80 | opcode));
             if (payload.Length < 126)
@@ -260,7 +249,10 @@ namespace Fleck
             }
             frame.Write(payload, 0, payload.Length);
             var data = frame.ToArray();
-            _stream.Write(data, 0, data.Length);
+            lock (_writeLock)
+            {
+                _stream.Write(data, 0, data.Length);
+            }
         }
 
         private void Invoke(Action action)

@@ -16,21 +16,12 @@ namespace Fleck
         public WebSocketServer(string location)
         {
             _location = new Uri(location);
-            if (_location.Scheme != "ws")
-            {
-                throw new ArgumentException("Only ws:// locations are served: " + location);
-            }
         }
 
         public void Start(Action<IWebSocketConnection> config)
         {
             _config = config;
-            IPAddress address;
-            if (!IPAddress.TryParse(_location.Host, out address))
-            {
-                address = Dns.GetHostAddresses(_location.Host)[0];
-            }
-            _listener = new TcpListener(address, _location.Port);
+            _listener = new TcpListener(IPAddress.Parse(_location.Host), _location.Port);
             _listener.Start();
             var thread = new Thread(AcceptLoop) { IsBackground = true, Name = "WebSocketServer " + _location.Port };
             thread.Start();

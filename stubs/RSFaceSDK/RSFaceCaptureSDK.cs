@@ -27,7 +27,7 @@ namespace RSFaceSDK
         /// <summary>
         /// 摄像头画面来源：环境变量RSFACE_CAMERA_PICTURE指定的图片，未指定时为程序目录下的camera.jpg
         /// </summary>
-        public static string PicturePath()
+        private static string PicturePath()
         {
             string path = Environment.GetEnvironmentVariable("RSFACE_CAMERA_PICTURE");
             if (string.IsNullOrEmpty(path))

@@ -15,12 +15,6 @@ namespace SqlServerStandIn
         public SqlError(int number, string msg) : base(msg) { Number = number; }
     }
 
-    class ReturnSignal : Exception
-    {
-        public int Value;
-        public ReturnSignal(int v) { Value = v; }
-    }
-
     /// <summary>一条语句的结果：结果集、影响行数或事务变化</summary>
     class Result
     {
@@ -121,62 +115,12 @@ namespace SqlServerStandIn
         public List<Result> Run(string sql, Dictionary<string, object> vars)
         {
             var results = new List<Result>();
-            var stmts = TSql.Split(TSql.Lex(sql));
-            try { RunList(stmts, 0, stmts.Count, Scope(vars), results); }
-            catch (ReturnSignal) { }
+            var scope = Scope(vars);
+            foreach (var s in TSql.Split(TSql.Lex(sql))) Exec(s, scope, results);
             return results;
         }
 
         static bool IsMarker(List<Tok> s, string w) { return s.Count == 1 && s[0].Is(w); }
-
-        /// <summary>IF / BEGIN…END 的一个单元的结束位置</summary>
-        int UnitEnd(List<List<Tok>> st, int i)
-        {
-            if (i >= st.Count) return i;
-            if (IsMarker(st[i], "BEGIN"))
-            {
-                int d = 0;
-                for (int j = i; j < st.Count; j++)
-                {
-                    if (IsMarker(st[j], "BEGIN")) d++;
-                    if (IsMarker(st[j], "END") && --d == 0) return j + 1;
-                }
-                return st.Count;
-            }
-            if (st[i][0].Is("IF"))
-            {
-                int e = UnitEnd(st, i + 1);
-                if (e < st.Count && IsMarker(st[e], "ELSE")) e = UnitEnd(st, e + 1);
-                return e;
-            }
-            return i + 1;
-        }
-
-        void RunList(List<List<Tok>> st, int from, int to, Dictionary<string, object> vars, List<Result> results)
-        {
-            for (int i = from; i < to; i++)
-            {
-                var s = st[i];
-                if (s[0].Is("IF"))
-                {
-                    var cond = new List<Tok>(TSql.Lex("CASE WHEN"));
-                    cond.AddRange(s.Skip(1));
-                    cond.AddRange(TSql.Lex("THEN 1 ELSE 0 END"));
-                    bool yes = Convert.ToInt64(Scalar(cond, vars) ?? 0L) == 1;
-                    int e = UnitEnd(st, i + 1);
-                    if (yes) RunList(st, i + 1, e, vars, results);
-                    if (e < to && IsMarker(st[e], "ELSE"))
-                    {
-                        int e2 = UnitEnd(st, e + 1);
-                        if (!yes) RunList(st, e + 1, e2, vars, results);
-                        e = e2;
-                    }
-                    i = e - 1;
-                    continue;
-                }
-                Exec(s, vars, results);
-            }
-        }
 
         static bool IsStringVar(Dictionary<string, object> vars, string name)
         {
@@ -196,70 +140,23 @@ namespace SqlServerStandIn
         {
             var f = s[0];
             if (IsMarker(s, "BEGIN") || IsMarker(s, "END") || f.Is("PRINT") || f.Is("USE") || f.Is("GO")) return;
-            if (f.Is("DECLARE")) { Declare(s, vars); return; }
-            if (f.Is("SET"))
-            {
-                if (s.Count > 2 && s[1].Kind == K.Var && s[2].IsOp("="))
-                    vars[s[1].Text] = Scalar(s.Skip(3).ToList(), vars);
-                return; // SET NOCOUNT ON 之类的会话选项
-            }
+            if (f.Is("SET")) return; // SET NOCOUNT ON 之类的会话选项
             if (f.Is("BEGIN") && s.Count > 1) { results.Add(Tx(8)); return; }
             if (f.Is("COMMIT")) { results.Add(Tx(9)); return; }
             if (f.Is("ROLLBACK")) { results.Add(Tx(10)); return; }
-            if (f.Is("RETURN")) throw new ReturnSignal(s.Count > 1 ? Convert.ToInt32(Scalar(s.Skip(1).ToList(), vars)) : 0);
             if (f.Is("EXEC") || f.Is("EXECUTE")) { ExecCall(s, vars, results); return; }
             if (f.Is("CREATE") && s.Count > 2 && (s[1].Is("PROC") || s[1].Is("PROCEDURE"))) { CreateProc(s); results.Add(new Result { Count = -1 }); return; }
             if (f.Is("CREATE") && s.Count > 2 && s[1].Is("TABLE")) { CreateTable(s); results.Add(new Result { Count = -1 }); return; }
-            if (f.Is("SELECT") && s.Count > 2 && s[1].Kind == K.Var && s[2].IsOp("=")) { SelectAssign(s, vars); return; }
             if (f.Is("CREATE")) s = s.Where(t => !t.Is("CLUSTERED") && !t.Is("NONCLUSTERED")).ToList();
             results.Add(Query(s, vars));
         }
 
-        Result Tx(int env)
+        public Result Tx(int env)
         {
             if (env == 8) { if (_db.TxDepth++ == 0) _db.NonQuery("BEGIN"); }
             else if (env == 9) { if (_db.TxDepth > 0 && --_db.TxDepth == 0) _db.NonQuery("COMMIT"); }
             else { if (_db.TxDepth > 0) _db.NonQuery("ROLLBACK"); _db.TxDepth = 0; }
             return new Result { Env = env };
-        }
-
-        public Result TxRequest(int env) { return Tx(env); }
-
-        void Declare(List<Tok> s, Dictionary<string, object> vars)
-        {
-            foreach (var d in TSql.SplitArgs(s, 1, s.Count))
-            {
-                if (d.Count == 0 || d[0].Kind != K.Var) continue;
-                int eq = d.FindIndex(t => t.IsOp("="));
-                if (d.Count > 1 && d[1].Is("TABLE")) throw new SqlError(50000, "table variables are not supported");
-                vars[d[0].Text] = eq > 0 ? Scalar(d.Skip(eq + 1).ToList(), vars) : null;
-            }
-        }
-
-        void SelectAssign(List<Tok> s, Dictionary<string, object> vars)
-        {
-            int d = 0, end = s.Count;
-            for (int i = 1; i < s.Count; i++)
-            {
-                if (s[i].Kind == K.LP) d++;
-                if (s[i].Kind == K.RP) d--;
-                if (d == 0 && s[i].Is("FROM")) { end = i; break; }
-            }
-            var names = new List<string>();
-            var q = new List<Tok> { s[0] };
-            foreach (var item in TSql.SplitArgs(s, 1, end))
-            {
-                if (names.Count > 0) q.Add(new Tok(K.Comma, ","));
-                names.Add(item[0].Text);
-                q.AddRange(item.Skip(2));
-            }
-            q.AddRange(s.Skip(end));
-            var r = Query(q, vars);
-            if (r.Rows != null && r.Rows.Count > 0)
-            {
-                var last = r.Rows[r.Rows.Count - 1];
-                for (int i = 0; i < names.Count; i++) vars[names[i]] = last[i];
-            }
         }
 
         void ExecCall(List<Tok> s, Dictionary<string, object> vars, List<Result> results)
@@ -279,7 +176,7 @@ namespace SqlServerStandIn
             CallProc(name, named, pos, results);
         }
 
-        public int CallProc(string name, Dictionary<string, object> named, List<object> pos, List<Result> results)
+        public void CallProc(string name, Dictionary<string, object> named, List<object> pos, List<Result> results)
         {
             string text;
             using (var c = _db.Command("SELECT body FROM __procs WHERE name = @n", new Dictionary<string, object> { { "@n", name } }))
@@ -314,10 +211,7 @@ namespace SqlServerStandIn
                 if (i < t.Count && t[i].Kind == K.Comma) i++;
             }
             while (i < t.Count && !t[i].Is("AS")) i++;
-            var body = TSql.Split(t.Skip(i + 1).ToList());
-            try { RunList(body, 0, body.Count, scope, results); }
-            catch (ReturnSignal r) { return r.Value; }
-            return 0;
+            foreach (var st in TSql.Split(t.Skip(i + 1).ToList())) Exec(st, scope, results);
         }
 
         void CreateProc(List<Tok> s)

@@ -90,7 +90,7 @@ namespace SqlServerStandIn
                 {
                     byte type;
                     var msg = _ts.ReadMessage(out type);
-                    if (_ts.ResetConnection && _db != null && _db.TxDepth > 0) _ex.TxRequest(10);
+                    if (_ts.ResetConnection && _db != null && _db.TxDepth > 0) _ex.Tx(10);
                     switch (type)
                     {
                         case 0x12: PreLogin(); break;
@@ -244,7 +244,6 @@ namespace SqlServerStandIn
                 var results = new List<Result>();
                 try
                 {
-                    int status = 0;
                     if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                     {
                         var vars = ps.Skip(2).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
@@ -254,10 +253,10 @@ namespace SqlServerStandIn
                     {
                         var named = ps.Where(p => p.Key.Length > 0).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
                         var pos = ps.Where(p => p.Key.Length == 0).Select(p => p.Value).ToList();
-                        status = _ex.CallProc(proc, named, pos, results);
+                        _ex.CallProc(proc, named, pos, results);
                     }
                     WriteResults(w, results, 0xFF);
-                    w.ReturnStatus(status);
+                    w.ReturnStatus(0);
                     w.Done(0xFE, r.Eof ? 0 : 1, 0, 0);
                 }
                 catch (Exception e)
@@ -279,14 +278,10 @@ namespace SqlServerStandIn
             try
             {
                 var results = new List<Result>();
-                if (type == 5) results.Add(_ex.TxRequest(8));
-                else if (type == 7) results.Add(_ex.TxRequest(9));
-                else if (type == 8) results.Add(_ex.TxRequest(10));
-                foreach (var x in results)
-                {
-                    if (x.Env == 8) { _txId++; w.EnvChangeBytes(8, TxDescriptor(_txId), new byte[0]); }
-                    else w.EnvChangeBytes(x.Env, new byte[0], TxDescriptor(_txId));
-                }
+                if (type == 5) results.Add(_ex.Tx(8));
+                else if (type == 7) results.Add(_ex.Tx(9));
+                else if (type == 8) results.Add(_ex.Tx(10));
+                WriteResults(w, results, 0xFD);
                 w.Done(0xFD, 0, 0, 0);
             }
             catch (Exception e) { Fail(w, e, 0xFD); }

@@ -196,19 +196,18 @@ namespace SqlServerStandIn
 
         static List<Tok> L(string s) { return Lex(s); }
 
-        static string DateUnit(string part, out double factor)
+        static string DateUnit(string part)
         {
-            factor = 1;
             switch (part.ToLowerInvariant())
             {
-                case "year": case "yy": case "yyyy": factor = 1.0 / 365; return "years";
-                case "month": case "mm": case "m": factor = 1.0 / 30; return "months";
-                case "week": case "wk": case "ww": factor = 1.0 / 7; return "weeks";
+                case "year": case "yy": case "yyyy": return "years";
+                case "month": case "mm": case "m": return "months";
+                case "week": case "wk": case "ww": return "weeks";
                 case "day": case "dd": case "d": case "dayofyear": case "dy": case "y": return "days";
-                case "hour": case "hh": factor = 24; return "hours";
-                case "minute": case "mi": case "n": factor = 1440; return "minutes";
-                case "second": case "ss": case "s": factor = 86400; return "seconds";
-                default: factor = 86400000; return "millis";
+                case "hour": case "hh": return "hours";
+                case "minute": case "mi": case "n": return "minutes";
+                case "second": case "ss": case "s": return "seconds";
+                default: return "millis";
             }
         }
 
@@ -249,9 +248,8 @@ namespace SqlServerStandIn
                 }
                 else if (f == "CONVERT" && i + 2 < t.Count) { int c = i + 2; var sb = new List<Tok>(); while (c < j && t[c].Kind != K.Comma) sb.Add(t[c++]); ty = Join(sb); }
                 else if (f == "COUNT") ty = "int";
-                else if (f == "COUNT_BIG") ty = "bigint";
                 else if (f == "SCOPE_IDENTITY") ty = "decimal(38,0)";
-                else if (f == "GETDATE" || f == "SYSDATETIME" || f == "GETUTCDATE" || f == "DATEADD") ty = "datetime";
+                else if (f == "GETDATE" || f == "SYSDATETIME" || f == "DATEADD") ty = "datetime";
                 if (ty == null) continue;
                 int k = j + 1;
                 if (k < t.Count && t[k].Is("AS") && k + 1 < t.Count) k++;
@@ -362,11 +360,9 @@ namespace SqlServerStandIn
                 var k = t[i];
                 var nx = i + 1 < t.Count ? t[i + 1] : null;
                 if ((k.Is("dbo") || (k.Kind == K.Quoted && k.Name.Equals("dbo", StringComparison.OrdinalIgnoreCase))) && nx != null && nx.IsOp(".")) { i++; continue; }
-                if (k.Is("WITH") && nx != null && nx.Kind == K.LP && i + 2 < t.Count && t[i + 2].Is("NOLOCK")) { i = Match(t, i + 1); continue; }
-                if (k.Kind == K.LP && nx != null && nx.Is("NOLOCK")) { i = Match(t, i); continue; }
                 if (k.Is("INSERT") && nx != null && !nx.Is("INTO")) { o.Add(k); o.Add(new Tok(K.Word, "INTO")); continue; }
                 if (k.Is("DELETE") && nx != null && !nx.Is("FROM")) { o.Add(k); o.Add(new Tok(K.Word, "FROM")); continue; }
-                if (k.Kind == K.Word && (k.Is("sysobjects") || k.Is("sys.objects")))
+                if (k.Kind == K.Word && k.Is("sysobjects"))
                 {
                     o.AddRange(L("(SELECT name AS id, name, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'IT' END AS xtype FROM sqlite_master UNION ALL SELECT name, name, 'P' FROM __procs)"));
                     continue;
@@ -376,14 +372,7 @@ namespace SqlServerStandIn
                     o.AddRange(L("(SELECT m.name AS id, p.name AS name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')"));
                     continue;
                 }
-                if (k.Kind == K.Var)
-                {
-                    var u = k.Text.ToUpperInvariant();
-                    if (u == "@@IDENTITY") { o.AddRange(L("last_insert_rowid()")); continue; }
-                    if (u == "@@ROWCOUNT") { o.AddRange(L("changes()")); continue; }
-                    if (u == "@@VERSION") { o.AddRange(L("'Microsoft SQL Server stand-in 11.0'")); continue; }
-                }
-                if (k.Is("CURRENT_TIMESTAMP")) { o.AddRange(L("strftime('%Y-%m-%d %H:%M:%f','now','localtime')")); continue; }
+                if (k.Kind == K.Var && k.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) { o.AddRange(L("changes()")); continue; }
                 if (k.Kind == K.Op && k.Text == "+")
                 {
                     var prev = o.Count > 0 ? o[o.Count - 1] : null;
@@ -400,20 +389,13 @@ namespace SqlServerStandIn
                     switch (f)
                     {
                         case "GETDATE": case "SYSDATETIME": rep = L("strftime('%Y-%m-%d %H:%M:%f','now','localtime')"); break;
-                        case "GETUTCDATE": rep = L("strftime('%Y-%m-%d %H:%M:%f','now')"); break;
                         case "ISNULL": rep = Call("ifnull", args); break;
                         case "LEN": rep = Call("length", args); break;
                         case "SUBSTRING": rep = Call("substr", args); break;
-                        case "COUNT_BIG": rep = Call("count", args); break;
                         case "CHARINDEX": rep = Call("instr", new List<List<Tok>> { args[1], args[0] }); break;
                         case "LEFT": rep = Call("substr", new List<List<Tok>> { args[0], L("1"), args[1] }); break;
-                        case "RIGHT": { var neg = L("-("); neg.AddRange(args[1]); neg.Add(new Tok(K.RP, ")")); rep = Call("substr", new List<List<Tok>> { args[0], neg }); break; }
                         case "SCOPE_IDENTITY": rep = L("last_insert_rowid()"); break;
-                        case "NEWID": rep = L("lower(hex(randomblob(16)))"); break;
                         case "SERVERPROPERTY": rep = L("3"); break;
-                        case "YEAR": case "MONTH": case "DAY":
-                            rep = L("CAST(strftime('" + (f == "YEAR" ? "%Y" : f == "MONTH" ? "%m" : "%d") + "',");
-                            rep.AddRange(args[0]); rep.AddRange(L(") AS INTEGER)")); break;
                         case "OBJECT_ID":
                             {
                                 var name = args[0].Count == 1 && args[0][0].Kind == K.Str ? args[0][0].Text.Trim('\'').Replace("[", "").Replace("]", "") : null;
@@ -424,24 +406,12 @@ namespace SqlServerStandIn
                             }
                         case "DATEADD":
                             {
-                                double fct;
-                                var unit = DateUnit(args[0][0].Name, out fct);
+                                var unit = DateUnit(args[0][0].Name);
                                 rep = L("strftime('%Y-%m-%d %H:%M:%f',");
                                 rep.AddRange(args[2]);
                                 rep.AddRange(L(",("));
                                 rep.AddRange(args[1]);
                                 rep.AddRange(unit == "weeks" ? L(")*7 || ' days')") : L(") || ' " + unit + "')"));
-                                break;
-                            }
-                        case "DATEDIFF":
-                            {
-                                double fct;
-                                DateUnit(args[0][0].Name, out fct);
-                                bool day = fct == 1;
-                                rep = L("CAST(((julianday(" + (day ? "date(" : "("));
-                                rep.AddRange(args[2]);
-                                rep.AddRange(L(")) - julianday(" + (day ? "date(" : "("))); rep.AddRange(args[1]);
-                                rep.AddRange(L("))) * " + fct.ToString(System.Globalization.CultureInfo.InvariantCulture) + ") AS INTEGER)"));
                                 break;
                             }
                         case "CAST":
@@ -479,7 +449,7 @@ namespace SqlServerStandIn
             return o;
         }
 
-        static readonly HashSet<string> Special = new HashSet<string>("GETDATE SYSDATETIME GETUTCDATE ISNULL LEN SUBSTRING COUNT_BIG CHARINDEX LEFT RIGHT SCOPE_IDENTITY NEWID SERVERPROPERTY YEAR MONTH DAY OBJECT_ID DATEADD DATEDIFF CAST CONVERT".Split(' '));
+        static readonly HashSet<string> Special = new HashSet<string>("GETDATE SYSDATETIME ISNULL LEN SUBSTRING CHARINDEX LEFT SCOPE_IDENTITY SERVERPROPERTY OBJECT_ID DATEADD CAST CONVERT".Split(' '));
 
         static List<Tok> Call(string name, List<List<Tok>> args)
         {

@@ -77,7 +77,6 @@ namespace SqlServerStandIn
         public byte U8() { return B[Pos++]; }
         public ushort U16() { var v = BitConverter.ToUInt16(B, Pos); Pos += 2; return v; }
         public int I32() { var v = BitConverter.ToInt32(B, Pos); Pos += 4; return v; }
-        public uint U32() { var v = BitConverter.ToUInt32(B, Pos); Pos += 4; return v; }
         public ulong U64() { var v = BitConverter.ToUInt64(B, Pos); Pos += 8; return v; }
         public byte[] Bytes(int n) { var r = new byte[n]; Buffer.BlockCopy(B, Pos, r, 0, n); Pos += n; return r; }
         public string UStr(int chars) { var s = Encoding.Unicode.GetString(B, Pos, chars * 2); Pos += chars * 2; return s; }
@@ -117,18 +116,7 @@ namespace SqlServerStandIn
             byte t = U8();
             switch (t)
             {
-                case 0x30: return (long)U8();
-                case 0x34: { var v = BitConverter.ToInt16(B, Pos); Pos += 2; return (long)v; }
-                case 0x38: return (long)I32();
-                case 0x7F: { var v = BitConverter.ToInt64(B, Pos); Pos += 8; return v; }
-                case 0x32: return (long)U8();
-                case 0x3B: { var v = BitConverter.ToSingle(B, Pos); Pos += 4; return (double)v; }
-                case 0x3E: { var v = BitConverter.ToDouble(B, Pos); Pos += 8; return v; }
-                case 0x3D: return Tds.DecodeDateTime(Bytes(8));
-                case 0x3A: return Tds.DecodeDateTime(Bytes(4));
-                case 0x3C: return Tds.DecodeMoney(Bytes(8));
-                case 0x7A: return Tds.DecodeMoney(Bytes(4));
-                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24:
+                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
                     {
                         U8();
                         int n = U8();
@@ -139,7 +127,6 @@ namespace SqlServerStandIn
                             case 0x26: return n == 1 ? b[0] : n == 2 ? BitConverter.ToInt16(b, 0) : n == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
                             case 0x68: return (long)b[0];
                             case 0x6D: return n == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                            case 0x6E: return Tds.DecodeMoney(b);
                             case 0x6F: return Tds.DecodeDateTime(b);
                             default: return new Guid(b).ToString();
                         }
@@ -192,22 +179,6 @@ namespace SqlServerStandIn
                         if (max == 0xFFFF) return Plp();
                         int n = U16();
                         return n == 0xFFFF ? null : Bytes(n);
-                    }
-                case 0x23: case 0x63: case 0x22:
-                    {
-                        I32();
-                        byte[] col = t == 0x22 ? null : Bytes(5);
-                        int n = I32();
-                        if (n == -1) return null;
-                        var b = Bytes(n);
-                        if (t == 0x22) return b;
-                        return t == 0x63 ? Encoding.Unicode.GetString(b) : CollationEncoding(col).GetString(b);
-                    }
-                case 0xF1:
-                    {
-                        if (U8() != 0) throw new NotSupportedException("xml schema");
-                        var b = Plp();
-                        return b == null ? null : Encoding.Unicode.GetString(b);
                     }
             }
             throw new NotSupportedException("TDS type 0x" + t.ToString("X2"));
@@ -390,12 +361,6 @@ namespace SqlServerStandIn
             BitConverter.GetBytes(days).CopyTo(r, 0);
             BitConverter.GetBytes(t).CopyTo(r, 4);
             return r;
-        }
-
-        public static decimal DecodeMoney(byte[] b)
-        {
-            long v = b.Length == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4);
-            return v / 10000m;
         }
 
         /// <summary>sign + 16 字节小端的 scale 后整数</summary>

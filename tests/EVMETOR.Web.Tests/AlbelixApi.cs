@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -86,34 +85,16 @@ namespace EVMETOR.Web.Tests
             return result["Data"];
         }
 
-        static SqlCommand Command(SqlConnection conn, string sql, object[] args)
-        {
-            var cmd = new SqlCommand(sql, conn);
-            for (int i = 0; i < args.Length; i++)
-            {
-                cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
-            }
-            return cmd;
-        }
-
         /// <summary>执行带参数 @p0、@p1… 的 SQL</summary>
         protected static void Exec(string sql, params object[] args)
         {
-            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["ALBELIX"].ConnectionString))
-            {
-                conn.Open();
-                Command(conn, sql, args).ExecuteNonQuery();
-            }
+            TestDb.Rows(ConfigurationManager.ConnectionStrings["ALBELIX"].ConnectionString, sql, args);
         }
 
         protected static object Scalar(string sql, params object[] args)
         {
-            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["ALBELIX"].ConnectionString))
-            {
-                conn.Open();
-                var value = Command(conn, sql, args).ExecuteScalar();
-                return value == DBNull.Value ? null : value;
-            }
+            var rows = TestDb.Rows(ConfigurationManager.ConnectionStrings["ALBELIX"].ConnectionString, sql, args);
+            return rows.Count == 0 || rows[0][0] == DBNull.Value ? null : rows[0][0];
         }
 
         protected static void Item(string itemNo, string name, decimal price, string clsNo = null, string combineSta = null)

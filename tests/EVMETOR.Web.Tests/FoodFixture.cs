@@ -152,26 +152,7 @@ INSERT INTO cybr_sys_parameter SELECT 'DataBase_Version', '1.0.0' WHERE NOT EXIS
         /// </summary>
         public static List<object[]> Rows(string db, string sql, params object[] args)
         {
-            var rows = new List<object[]>();
-            using (var c = new SqlConnection(ConnStr(db)))
-            {
-                c.Open();
-                var cmd = new SqlCommand(sql, c);
-                for (int i = 0; i < args.Length; i++)
-                {
-                    cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
-                }
-                using (var r = cmd.ExecuteReader())
-                {
-                    while (r.Read())
-                    {
-                        var row = new object[r.FieldCount];
-                        r.GetValues(row);
-                        rows.Add(row);
-                    }
-                }
-            }
-            return rows;
+            return TestDb.Rows(ConnStr(db), sql, args);
         }
 
         /// <summary>
@@ -251,5 +232,35 @@ INSERT INTO OM_DishDownloadScope VALUES (@p0, @p1, @p3);", shop, dish, name, spe
     {
         public string itemno, item_name, item_spec = "", half;
         public decimal ordernum, saleprice;
+    }
+
+    /// <summary>
+    /// 以参数执行 SQL（args 依次为 @p0, @p1 ...），返回各行：Food 与 ALBELIX 的测试共用
+    /// </summary>
+    static class TestDb
+    {
+        public static List<object[]> Rows(string connStr, string sql, object[] args)
+        {
+            var rows = new List<object[]>();
+            using (var c = new SqlConnection(connStr))
+            {
+                c.Open();
+                var cmd = new SqlCommand(sql, c);
+                for (int i = 0; i < args.Length; i++)
+                {
+                    cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
+                }
+                using (var r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        var row = new object[r.FieldCount];
+                        r.GetValues(row);
+                        rows.Add(row);
+                    }
+                }
+            }
+            return rows;
+        }
     }
 }

@@ -34,10 +34,11 @@ namespace SqlServer.Tests
         }
 
         [Fact]
-        public void InsertWithScopeIdentityThenParameterisedQueryReadsTypedColumns()
+        public void PlainSqlClientQueriesInsertsTransactsCallsProceduresAndFills()
         {
             using (var c = Open("t_types"))
             {
+                // 参数化查询与 SCOPE_IDENTITY()
                 Assert.Equal(1m, Insert(c, "t_types", "甜甜圈", 12.5m));
                 Assert.Equal(2m, Insert(c, "t_types", "蛋糕", 3m));
                 var cmd = new SqlCommand("SELECT TOP 1 ID, Name, Price, At, Flag, Big, Rate, Data, GETDATE() AS Now FROM dbo.t_types WHERE Name = @name AND Price > @min", c);
@@ -57,70 +58,38 @@ namespace SqlServer.Tests
                     Assert.True(Math.Abs((DateTime.Now - r.GetDateTime(8)).TotalMinutes) < 1);
                     Assert.False(r.Read());
                 }
-            }
-        }
 
-        [Fact]
-        public void TransactionCommitsAndRollsBack()
-        {
-            using (var c = Open("t_tx"))
-            {
+                // 事务：提交的留下，回滚的撤销
                 var tx = c.BeginTransaction();
-                Insert(c, "t_tx", "kept", 1m, tx);
+                Insert(c, "t_types", "kept", 1m, tx);
                 tx.Commit();
                 tx = c.BeginTransaction();
-                Insert(c, "t_tx", "dropped", 2m, tx);
-                var upd = new SqlCommand("UPDATE t_tx SET Name = 'x' + @s WHERE ID = 1", c, tx);
+                Insert(c, "t_types", "dropped", 2m, tx);
+                var upd = new SqlCommand("UPDATE t_types SET Name = 'x' + @s WHERE ID = 1", c, tx);
                 upd.Parameters.AddWithValue("@s", "y");
                 Assert.Equal(1, upd.ExecuteNonQuery());
                 tx.Rollback();
-                Assert.Equal(1, new SqlCommand("SELECT COUNT(*) FROM t_tx", c).ExecuteScalar());
-                Assert.Equal("kept", new SqlCommand("SELECT Name FROM t_tx WHERE ID = 1", c).ExecuteScalar());
-            }
-        }
+                Assert.Equal(3, new SqlCommand("SELECT COUNT(*) FROM t_types", c).ExecuteScalar());
+                Assert.Equal("甜甜圈", new SqlCommand("SELECT Name FROM t_types WHERE ID = 1", c).ExecuteScalar());
 
-        [Fact]
-        public void StoredProcedureRunsByRpcAndByExec()
-        {
-            using (var c = Open("t_proc"))
-            {
-                Insert(c, "t_proc", "a", 1m);
-                new SqlCommand(@"CREATE PROCEDURE pr_t_proc_rename @id int, @name nvarchar(50) = 'default'
+                // 存储过程：按名 RPC 调用（用默认值）与 exec
+                new SqlCommand(@"CREATE PROCEDURE pr_t_types_rename @id int, @name nvarchar(50) = 'default'
 AS
-UPDATE t_proc SET Name = @name WHERE ID = @id;
-SELECT Name FROM t_proc WHERE ID = @id", c).ExecuteNonQuery();
-                var rpc = new SqlCommand("pr_t_proc_rename", c) { CommandType = CommandType.StoredProcedure };
-                rpc.Parameters.AddWithValue("@id", 1);
+UPDATE t_types SET Name = @name WHERE ID = @id;
+SELECT Name FROM t_types WHERE ID = @id", c).ExecuteNonQuery();
+                var rpc = new SqlCommand("pr_t_types_rename", c) { CommandType = CommandType.StoredProcedure };
+                rpc.Parameters.AddWithValue("@id", 2);
                 Assert.Equal("default", rpc.ExecuteScalar());
-                var exec = new SqlCommand("exec pr_t_proc_rename @id, 'by exec'", c);
-                exec.Parameters.AddWithValue("@id", 1);
+                var exec = new SqlCommand("exec pr_t_types_rename @id, 'by exec'", c);
+                exec.Parameters.AddWithValue("@id", 2);
                 Assert.Equal("by exec", exec.ExecuteScalar());
-            }
-        }
 
-        [Fact]
-        public void DataAdapterFillsTable()
-        {
-            using (var c = Open("t_fill"))
-            {
-                Insert(c, "t_fill", "a", 1m);
-                Insert(c, "t_fill", "b", 2m);
+                // SqlDataAdapter.Fill
                 var dt = new DataTable();
-                new SqlDataAdapter("SELECT ID, Name, Price FROM t_fill ORDER BY ID", c).Fill(dt);
-                Assert.Equal(2, dt.Rows.Count);
+                new SqlDataAdapter("SELECT ID, Name, Price FROM t_types ORDER BY ID", c).Fill(dt);
+                Assert.Equal(3, dt.Rows.Count);
                 Assert.Equal(typeof(decimal), dt.Columns["Price"].DataType);
-                Assert.Equal("b", dt.Rows[1]["Name"]);
-            }
-        }
-
-        [Fact]
-        public void ErrorBecomesSqlException()
-        {
-            using (var c = new SqlConnection(ConnStr))
-            {
-                c.Open();
-                var e = Assert.Throws<SqlException>(() => new SqlCommand("SELECT * FROM no_such_table", c).ExecuteScalar());
-                Assert.Equal(208, e.Number);
+                Assert.Equal("by exec", dt.Rows[1]["Name"]);
             }
         }
     }

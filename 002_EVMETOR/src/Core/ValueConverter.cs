@@ -9,13 +9,12 @@ namespace EVMETOR.Core
     internal static class ValueConverter
     {
         /// <summary>
-        /// 简单类型：基元、字符串、decimal、日期、枚举、byte[] 及其可空类型
+        /// 简单类型：基元、字符串、decimal、日期、byte[] 及其可空类型
         /// </summary>
         public static bool IsSimpleType(Type type)
         {
             var t = Nullable.GetUnderlyingType(type) ?? type;
-            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime)
-                || t == typeof(DateTimeOffset) || t == typeof(TimeSpan) || t == typeof(Guid) || t == typeof(byte[]);
+            return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(byte[]);
         }
 
         /// <summary>
@@ -36,34 +35,9 @@ namespace EVMETOR.Core
             {
                 return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
-            if (t.IsEnum)
+            if (t == typeof(bool) && value is string)
             {
-                if (value is string)
-                {
-                    return Enum.Parse(t, (string)value, true);
-                }
-                return Enum.ToObject(t, value);
-            }
-            var s = value as string;
-            if (s != null)
-            {
-                if (t == typeof(DateTime))
-                {
-                    return DateTime.Parse(s, CultureInfo.InvariantCulture);
-                }
-                if (t == typeof(bool))
-                {
-                    s = s.Trim();
-                    return s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) || s.Equals("Y", StringComparison.OrdinalIgnoreCase);
-                }
-                if (t == typeof(Guid))
-                {
-                    return Guid.Parse(s);
-                }
-                if (t == typeof(TimeSpan))
-                {
-                    return TimeSpan.Parse(s, CultureInfo.InvariantCulture);
-                }
+                return ((string)value).IsTrue();
             }
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }

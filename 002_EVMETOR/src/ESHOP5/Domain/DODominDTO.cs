@@ -49,12 +49,6 @@ namespace EVMETOR.ESHOP5.Domain
 
         public string item_no { get; set; }
 
-        public string item_name { get; set; }
-
-        public string unit_no { get; set; }
-
-        public string item_size { get; set; }
-
         public decimal large_qty { get; set; }
 
         public decimal real_qty { get; set; }

@@ -45,7 +45,7 @@ namespace EVMETOR.Core.Data.Flying
             cmd.CommandText = cmdText;
             cmd.CommandType = cmdType;
             cmd.CommandTimeout = CommandTimeout;
-            if (_transaction != null && conn == _transConnection)
+            if (_transaction != null)
             {
                 cmd.Transaction = _transaction;
             }

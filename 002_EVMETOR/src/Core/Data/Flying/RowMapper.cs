@@ -1,4 +1,3 @@
-using EVMETOR.Core.Data.Mapping;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -7,7 +6,7 @@ using System.Reflection;
 namespace EVMETOR.Core.Data.Flying
 {
     /// <summary>
-    /// 把读取器的行转成对象：列名与属性名或 [Column] 名相同（不区分大小写）即填充
+    /// 把读取器的行转成对象：列名与属性名相同（不区分大小写）即填充
     /// </summary>
     internal static class RowMapper
     {
@@ -48,24 +47,15 @@ namespace EVMETOR.Core.Data.Flying
 
         private static PropertyInfo FindProperty(Type type, string name)
         {
-            PropertyInfo byColumn = null;
             foreach (var p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                if (!p.CanWrite || p.GetIndexParameters().Length > 0 || !ValueConverter.IsSimpleType(p.PropertyType))
-                {
-                    continue;
-                }
-                if (string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
+                if (p.CanWrite && p.GetIndexParameters().Length == 0 && ValueConverter.IsSimpleType(p.PropertyType)
+                    && string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     return p;
                 }
-                var column = p.GetCustomAttribute<ColumnAttribute>(true);
-                if (byColumn == null && column != null && string.Equals(column.Name, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    byColumn = p;
-                }
             }
-            return byColumn;
+            return null;
         }
     }
 }

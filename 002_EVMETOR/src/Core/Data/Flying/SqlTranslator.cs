@@ -8,8 +8,8 @@ namespace EVMETOR.Core.Data.Flying
 {
     /// <summary>
     /// 把查询条件、排序的表达式转成带参数的 T-SQL 片段。
-    /// 实体属性 -> [列]；比较、&amp;&amp;、||、!；可空的 .Value；
-    /// 列上的 AddSeconds/AddMinutes/AddHours/AddDays -> DATEADD；DateTime.Now -> GETDATE()；
+    /// 实体属性 -> [列]；比较、&amp;&amp;；可空的 .Value；
+    /// 列上的 AddMinutes/AddHours -> DATEADD；DateTime.Now -> GETDATE()；
     /// 其余不含实体参数的部分（常量、捕获的变量、运算）先求值，作为参数传入（null 转成 IS NULL）
     /// </summary>
     internal class SqlTranslator
@@ -40,12 +40,8 @@ namespace EVMETOR.Core.Data.Flying
                 case ExpressionType.ConvertChecked:
                 case ExpressionType.Quote:
                     return Translate(((UnaryExpression)e).Operand);
-                case ExpressionType.Not:
-                    return "(NOT " + Translate(((UnaryExpression)e).Operand) + ")";
                 case ExpressionType.AndAlso:
                     return Binary((BinaryExpression)e, "AND");
-                case ExpressionType.OrElse:
-                    return Binary((BinaryExpression)e, "OR");
                 case ExpressionType.Equal:
                     return Compare((BinaryExpression)e, "=", "IS NULL");
                 case ExpressionType.NotEqual:
@@ -114,10 +110,8 @@ namespace EVMETOR.Core.Data.Flying
                 string part = null;
                 switch (c.Method.Name)
                 {
-                    case "AddSeconds": part = "second"; break;
                     case "AddMinutes": part = "minute"; break;
                     case "AddHours": part = "hour"; break;
-                    case "AddDays": part = "day"; break;
                 }
                 if (part != null)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EVMETOR.ESHOP5.AutoMapper;
 using EVMETOR.ESHOP5.Common;
 using EVMETOR.ESHOP5.Domain.Common.Implement;
 using EVMETOR.ESHOP5.Entity;
@@ -38,18 +39,9 @@ namespace EVMETOR.ESHOP5.Domain.Mft.Implement
                     });
                     foreach (var d in details)
                     {
-                        db.Add(new t_im_sheet_detail
-                        {
-                            sheet_no = master.sheet_no,
-                            flow_id = d.flow_id,
-                            item_no = d.item_no,
-                            real_qty = d.real_qty,
-                            large_qty = d.large_qty,
-                            price = d.price,
-                            sub_amt = d.sub_amt,
-                            tax = d.tax,
-                            memo = d.memo
-                        });
+                        var row = AutoMapperHelper.MapTo<t_im_sheet_detail>(d);
+                        row.sheet_no = master.sheet_no;
+                        db.Add(row);
                     }
                     db.Save();
                 }
@@ -116,18 +108,9 @@ namespace EVMETOR.ESHOP5.Domain.Mft.Implement
                     });
                     foreach (var d in doDetails)
                     {
-                        db.Add(new t_im_sheet_detail
-                        {
-                            sheet_no = sheetNo,
-                            flow_id = d.flow_id,
-                            item_no = d.item_no,
-                            real_qty = d.real_qty,
-                            large_qty = d.large_qty,
-                            price = d.price,
-                            sub_amt = d.sub_amt,
-                            tax = d.tax,
-                            memo = d.memo
-                        });
+                        var row = AutoMapperHelper.MapTo<t_im_sheet_detail>(d);
+                        row.sheet_no = sheetNo;
+                        db.Add(row);
                     }
                     db.Save();
                 }
