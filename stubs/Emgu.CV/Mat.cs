@@ -67,7 +67,7 @@ namespace Emgu.CV
                 }
                 lock (this)
                 {
-                    return _image.Clone(new Rectangle(0, 0, _image.Width, _image.Height), PixelFormat.Format24bppRgb);
+                    return new Bitmap(_image);
                 }
             }
         }

@@ -220,7 +220,7 @@ namespace FaceServers
                     Msg = "成功",
                     Data = new
                     {
-                        CaptureFaces = list.OrderBy(c => c.At).Select(c => new { PersonID = PersonOf("deepglint", c), ImageUrl = req.PictureUrl(c.Picture), Age = c.Age, Gender = c.Gender, CaptureTime = Program.ToUnix(c.At) * 1000 }),
+                        CaptureFaces = list.OrderByDescending(c => c.At).Select(c => new { PersonID = PersonOf("deepglint", c), ImageUrl = req.PictureUrl(c.Picture), Age = c.Age, Gender = c.Gender, CaptureTime = Program.ToUnix(c.At) * 1000 }),
                     },
                 });
             }

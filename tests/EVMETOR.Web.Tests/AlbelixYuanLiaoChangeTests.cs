@@ -47,7 +47,12 @@ namespace EVMETOR.Web.Tests
 
             string sheetNo = Save(oldRaw, newRaw);
             Assert.StartsWith("RL" + branch, sheetNo);
-            var listed = PostOk("YuanLiaoChange/GetBomReplaceMasterInfo", new { sheet_no = sheetNo, pagesize = 100000, pageindex = 1 })["list"].Single();
+            // 后存的单号更大，倒序时排在前面：按单号筛选后第 1 页仍是这张单
+            string second = Save(newRaw, oldRaw);
+            Assert.NotEqual(sheetNo, second);
+            var page = PostOk("YuanLiaoChange/GetBomReplaceMasterInfo", new { sheet_no = sheetNo, pagesize = 1, pageindex = 1 });
+            Assert.Equal(1, (int)page["AllCount"]);
+            var listed = page["list"].Single();
             Assert.Equal("0", (string)listed["approve_flag"]);
             Assert.Equal(OperId, (string)listed["oper_id"]);
 
@@ -68,8 +73,6 @@ namespace EVMETOR.Web.Tests
             Assert.Equal(1m, Scalar("SELECT price FROM t_bd_item_info WHERE item_no = @p0", product));
             Assert.Equal(1m, Scalar("SELECT price FROM t_pc_branch_price WHERE branch_no = @p0 AND item_no = @p1", branch, product));
 
-            string second = Save(newRaw, oldRaw);
-            Assert.NotEqual(sheetNo, second);
             PostOk("YuanLiaoChange/DeleteSheet", new { sheet_no = second });
             Assert.Null(Scalar("SELECT sheet_no FROM t_bd_item_replace_master WHERE sheet_no = @p0", second));
             Assert.Null(Scalar("SELECT sheet_no FROM t_bd_item_replace_detail WHERE sheet_no = @p0", second));

@@ -189,12 +189,15 @@ namespace FaceRecognition.Tests
         [Fact]
         public void R7_DeepGlint_RegistersAndListsFaces()
         {
-            // 深智按时间取最早的6张：先让别的抓拍落在时间窗外
-            System.Threading.Thread.Sleep(3000);
+            // 时间窗里有7张抓拍，最近的一张（要登记的会员）在列出的6张里
             string device = Stands.NewId();
+            for (int i = 0; i < 6; i++)
+            {
+                Stands.Capture("8093", device, device, "guest-" + i + device);
+            }
             var seenBefore = Stands.Capture("8093", device, device, "guest-" + device);
             var set = Stands.Cloud(Stands.DeepGlint, "", device);
-            set.TimeSpace = 2;
+            set.TimeSpace = 10;
             var member = FaceMarager.Dg_Register(new VipAndSetData() { FaceSettingData = set, VipData = new VipData() { VipName = "孙七", PicUrl = Stands.PictureUrl("8093", seenBefore) } });
             Assert.Equal(FuncResultStatus.Success, member.Status);
             // 查询截止到当前整秒

@@ -26,35 +26,32 @@ namespace EVMETOR.ALBELIX.Application.Bas
 			{
 				var dashlist = new List<Expression<Func<t_bd_item_replace_master, bool>>>();
 				var count = 0;
-				// The repository query is paged and counted before the filters below are applied,
-				// so AllCount and the page do not reflect the sheet number or date filters.
-				var info = Repository.Query<t_bd_item_replace_master, string>(dashlist, m => m.sheet_no, false, pageindex, pagesize, out count);
-	
 				if(!string.IsNullOrEmpty(sheet_no))
 				{
-					info = info.Where(a => a.sheet_no.Contains(sheet_no));
+					dashlist.Add(a => a.sheet_no.Contains(sheet_no));
 				}
 				if(!string.IsNullOrEmpty(beginDate))
 				{
 					var begindate = Convert.ToDateTime(beginDate);
-					info = info.Where(a => a.oper_date >= begindate);
+					dashlist.Add(a => a.oper_date >= begindate);
 				}
 				if(!string.IsNullOrEmpty(endDate))
 				{
 					var enddate = Convert.ToDateTime(endDate);
-					info = info.Where(a => a.oper_date <= enddate);
+					dashlist.Add(a => a.oper_date <= enddate);
 				}
 				if(!string.IsNullOrEmpty(beginDate_sh))
 				{
 					var begindate = Convert.ToDateTime(beginDate_sh);
-					info = info.Where(a => a.work_date >= begindate);
+					dashlist.Add(a => a.work_date >= begindate);
 				}
 				if(!string.IsNullOrEmpty(endDate_sh))
 				{
 					
 					var enddate = Convert.ToDateTime(endDate_sh);
-					info =info.Where(a => a.work_date <= enddate);
+					dashlist.Add(a => a.work_date <= enddate);
 				}
+				var info = Repository.Query<t_bd_item_replace_master, string>(dashlist, m => m.sheet_no, false, pageindex, pagesize, out count);
                 // Sorting again after paging only orders the rows already fetched for this page.
                 info = info.OrderByDescending(m => m.sheet_no);
 				var list = info.ToList();
