@@ -35,7 +35,10 @@ namespace EVMETOR.Food.Mobile.Service
             var nport = 18090;
             string addressPort;
             addressPort = ConfigurationManager.AppSettings["addressPort"];
-            int.TryParse(addressPort, out nport);
+            if (!int.TryParse(addressPort, out nport))
+            {
+                nport = 18090;
+            }
             nport++;
             var stUrl = "ws://0.0.0.0:" + nport;
             var port = new WebSocketServer(stUrl);
@@ -48,7 +51,10 @@ namespace EVMETOR.Food.Mobile.Service
                     socket.OnOpen = () =>
                     {
                         ///建立的链接添加到集合里
-                        _allSockets.Add(socket);
+                        lock (_allSockets)
+                        {
+                            _allSockets.Add(socket);
+                        }
                     };
                     /// <summary>
                     /// 关闭链接
@@ -56,7 +62,10 @@ namespace EVMETOR.Food.Mobile.Service
                     socket.OnClose = () =>
                     {
                         //关闭掉本次链接
-                        _allSockets.Remove(socket);
+                        lock (_allSockets)
+                        {
+                            _allSockets.Remove(socket);
+                        }
                     };
                     ///消息内容
                     /// {
@@ -121,11 +130,14 @@ namespace EVMETOR.Food.Mobile.Service
                                                 {
                                                     if (item.Key != tdata.UserIdentity)
                                                     {
-                                                        if (_allSockets.Contains(item.Value))
+                                                        lock (_allSockets)
                                                         {
-                                                            if (item.Value.IsAvailable)
+                                                            if (_allSockets.Contains(item.Value))
                                                             {
-                                                                item.Value.Send("AlreadySubmitOrder");
+                                                                if (item.Value.IsAvailable)
+                                                                {
+                                                                    item.Value.Send("AlreadySubmitOrder");
+                                                                }
                                                             }
                                                         }
                                                     }
@@ -165,11 +177,14 @@ namespace EVMETOR.Food.Mobile.Service
                                         {
                                             if (item.Key != tdata.UserIdentity)
                                             {
-                                                if (_allSockets.Contains(item.Value))
+                                                lock (_allSockets)
                                                 {
-                                                    if (item.Value.IsAvailable)
+                                                    if (_allSockets.Contains(item.Value))
                                                     {
-                                                        item.Value.Send(Utility.ToJson(_tlistDict[tdata.TableSessionId]));
+                                                        if (item.Value.IsAvailable)
+                                                        {
+                                                            item.Value.Send(Utility.ToJson(_tlistDict[tdata.TableSessionId]));
+                                                        }
                                                     }
                                                 }
                                             }

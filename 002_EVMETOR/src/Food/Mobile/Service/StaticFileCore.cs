@@ -20,6 +20,8 @@ namespace EVMETOR.Food.Mobile.Service
 
         private Dictionary<string, string> mimedict;
 
+        private static object LOCK_ITEM = new object();
+
         private StaticFileCore()
         {
         }
@@ -64,7 +66,7 @@ namespace EVMETOR.Food.Mobile.Service
                     var ext = GetMime(path);
 
 
-                    if (ext.StartsWith("text"))
+                    if (ext.StartsWith("text") && MIMEDict.ContainsValue(ext))
                     {
                         response.Content = new StringContent(System.IO.File.ReadAllText(path), Encoding.UTF8);
                     }
@@ -75,10 +77,10 @@ namespace EVMETOR.Food.Mobile.Service
                     }
                     else
                     {
-                        response.Content = new StringContent(System.IO.File.ReadAllText(path), Encoding.UTF8);
+                        response.Content = new StreamContent(System.IO.File.OpenRead(path));
                     }
 
-                    response.Content.Headers.ContentType = new MediaTypeHeaderValue(ext);
+                    response.Content.Headers.ContentType = new MediaTypeHeaderValue(ext) { CharSet = response.Content.Headers.ContentType?.CharSet };
                     if (!notCache)
                     {
                         response.Headers.ETag = new EntityTagHeaderValue(version);
@@ -103,23 +105,26 @@ namespace EVMETOR.Food.Mobile.Service
         {
             get
             {
-                if (mimedict == null)
+                lock (LOCK_ITEM)
                 {
-                    mimedict = new Dictionary<string, string>();
-                    mimedict.Add("css", "text/css");
-                    mimedict.Add("js", "text/javascript");
-                    mimedict.Add("htm", "text/html");
-                    mimedict.Add("html", "text/html");
-                    mimedict.Add("png", "image/png");
-                    mimedict.Add("jpg", "image/jpeg");
-                    mimedict.Add("bmp", "image/bmp");
-                    mimedict.Add("gif", "image/gif");
-                    mimedict.Add("eot", "application/octet-stream");
-                    mimedict.Add("svg", "image/svg+xml");
-                    mimedict.Add("otf", "application/x-font-opentype");
-                    mimedict.Add("ttf", "application/x-font-truetype");
-                    mimedict.Add("woff", "application/x-font-woff");
-                    mimedict.Add("woff2", "application/x-font-woff2");
+                    if (mimedict == null)
+                    {
+                        mimedict = new Dictionary<string, string>();
+                        mimedict.Add("css", "text/css");
+                        mimedict.Add("js", "text/javascript");
+                        mimedict.Add("htm", "text/html");
+                        mimedict.Add("html", "text/html");
+                        mimedict.Add("png", "image/png");
+                        mimedict.Add("jpg", "image/jpeg");
+                        mimedict.Add("bmp", "image/bmp");
+                        mimedict.Add("gif", "image/gif");
+                        mimedict.Add("eot", "application/octet-stream");
+                        mimedict.Add("svg", "image/svg+xml");
+                        mimedict.Add("otf", "application/x-font-opentype");
+                        mimedict.Add("ttf", "application/x-font-truetype");
+                        mimedict.Add("woff", "application/x-font-woff");
+                        mimedict.Add("woff2", "application/x-font-woff2");
+                    }
                 }
                 return mimedict;
             }

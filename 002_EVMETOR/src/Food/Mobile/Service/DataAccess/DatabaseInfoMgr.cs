@@ -226,16 +226,19 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         public DatabaseInfo Get(string key)
         {
             // Unknown keys throw instead of returning null, so callers never see a missing
-            // merchant as null.
-            if(_cacheDict.ContainsKey(key))
+            // merchant as null. Locked so a reload in progress is never seen half filled.
+            lock (LOCK_ITEM)
             {
-                return _cacheDict[key];
-            }
-            else
-            {
-                var msg = string.Format("商户({0}),请求API服务，未能找到其数据库连接！", key);
-                Logger.Error(msg);
-                throw new APIMessageException(msg) { Source = this.GetType().FullName + " Get方法" };
+                if(_cacheDict.ContainsKey(key))
+                {
+                    return _cacheDict[key];
+                }
+                else
+                {
+                    var msg = string.Format("商户({0}),请求API服务，未能找到其数据库连接！", key);
+                    Logger.Error(msg);
+                    throw new APIMessageException(msg) { Source = this.GetType().FullName + " Get方法" };
+                }
             }
         }
         /// <summary>
@@ -244,7 +247,10 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// <returns></returns>
         public List<DatabaseInfo> GetAll()
         {
-            return _cacheDict.Values.ToList();
+            lock (LOCK_ITEM)
+            {
+                return _cacheDict.Values.ToList();
+            }
         }
 
         public void Clear()
@@ -264,19 +270,25 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// </summary>
         public void AddCache(string key, object value)
         {
-            if (_cacheItems.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                _cacheItems[key] = value;
-                return;
+                if (_cacheItems.ContainsKey(key))
+                {
+                    _cacheItems[key] = value;
+                    return;
+                }
+                _cacheItems.Add(key, value);
             }
-            _cacheItems.Add(key, value);
         }
 
         public object GetCache(string key)
         {
-            if (_cacheItems.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                return _cacheItems[key];
+                if (_cacheItems.ContainsKey(key))
+                {
+                    return _cacheItems[key];
+                }
             }
             return null;
         }
@@ -286,9 +298,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// </summary>
         public T GetCache<T>(string key) where T : class
         {
-            if(_cacheItems.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                return _cacheItems[key] as T;
+                if(_cacheItems.ContainsKey(key))
+                {
+                    return _cacheItems[key] as T;
+                }
             }
             return null;
         }
@@ -298,9 +313,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// <param name="key">键</param>
         public void RemoveCache(string key)
         {
-            if (_cacheItems.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                _cacheItems.Remove(key);
+                if (_cacheItems.ContainsKey(key))
+                {
+                    _cacheItems.Remove(key);
+                }
             }
         }
         /// <summary>
@@ -310,26 +328,29 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// <param name="keyEnd">键尾部</param>
         public void RemoveCache(string keyStart, string keyEnd)
         {
-            // Walks backwards by index so removing an entry does not shift keys not yet visited.
-            for (int i = _cacheItems.Count - 1; i >= 0; i--)
+            lock (LOCK_ITEM)
             {
-                var key = _cacheItems.Keys.ElementAt(i);
-                bool isOk = false;
-                // A key matches only if keyStart is non-empty and is its prefix; an empty keyStart
-                // removes nothing.
-                if (!string.IsNullOrEmpty(keyStart) && key.StartsWith(keyStart))
+                // Walks backwards by index so removing an entry does not shift keys not yet visited.
+                for (int i = _cacheItems.Count - 1; i >= 0; i--)
                 {
-                    isOk = true;
-                }
-                // A non-empty keyEnd must also be the suffix; an empty keyEnd imposes no suffix
-                // rule.
-                if(!string.IsNullOrEmpty(keyEnd) && !key.EndsWith(keyEnd))
-                {
-                    isOk = false;
-                }
-                if (isOk)
-                {
-                    _cacheItems.Remove(key);
+                    var key = _cacheItems.Keys.ElementAt(i);
+                    bool isOk = false;
+                    // A key matches only if keyStart is non-empty and is its prefix; an empty keyStart
+                    // removes nothing.
+                    if (!string.IsNullOrEmpty(keyStart) && key.StartsWith(keyStart))
+                    {
+                        isOk = true;
+                    }
+                    // A non-empty keyEnd must also be the suffix; an empty keyEnd imposes no suffix
+                    // rule.
+                    if(!string.IsNullOrEmpty(keyEnd) && !key.EndsWith(keyEnd))
+                    {
+                        isOk = false;
+                    }
+                    if (isOk)
+                    {
+                        _cacheItems.Remove(key);
+                    }
                 }
             }
         }

@@ -489,8 +489,9 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                     foreach (var fee in waterTeeFees)
                     {
                         // This match trims both sides, unlike the sold-out removal above. Only the
-                        // first matching dish row is marked.
-                        var f =  dishes.dishes.FirstOrDefault(a => a.ID.Trim() == fee.DishNo.Trim() && a.DishSpec.Trim()==fee.Spec.Trim());
+                        // first matching dish row is marked. A null spec is read as '', as for the
+                        // sold-out rows.
+                        var f =  dishes.dishes.FirstOrDefault(a => a.ID.Trim() == fee.DishNo.Trim() && a.DishSpec.Trim()==(fee.Spec ?? "").Trim());
                         if (f != null)
                         {
                             f.IsWaterFee = "Y";

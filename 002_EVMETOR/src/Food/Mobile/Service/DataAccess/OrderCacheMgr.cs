@@ -45,9 +45,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// </summary>
         public ScanCodeOrderMasterModel GetCacheOrder(string key)
         {
-            if (dictOrder.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                return dictOrder[key];
+                if (dictOrder.ContainsKey(key))
+                {
+                    return dictOrder[key];
+                }
             }
 
             return null;
@@ -59,13 +62,16 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// </summary>
         public void SetCacheOrder(string key, ScanCodeOrderMasterModel order)
         {
-            if (!dictOrder.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                dictOrder.Add(key, order);
-            }
-            else
-            {
-                dictOrder[key] = order;
+                if (!dictOrder.ContainsKey(key))
+                {
+                    dictOrder.Add(key, order);
+                }
+                else
+                {
+                    dictOrder[key] = order;
+                }
             }
         }
 
@@ -74,9 +80,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// </summary>
         public void RemoveCacheOrder(string key)
         {
-            if (dictOrder.ContainsKey(key))
+            lock (LOCK_ITEM)
             {
-                dictOrder.Remove(key);
+                if (dictOrder.ContainsKey(key))
+                {
+                    dictOrder.Remove(key);
+                }
             }
         }
 

@@ -198,7 +198,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 }
                 reader.Close();
 
-                var dbVersion = db.Session.ExecuteScalar(@"SELECT [vch_value]FROM  [SYS_Parameter] where vch_parameter='system_database_version'").ToString();
+                var dbVersion = System.Convert.ToString(db.Session.ExecuteScalar(@"SELECT [vch_value]FROM  [SYS_Parameter] where vch_parameter='system_database_version'"));
                 var minVersion = System.Configuration.ConfigurationManager.AppSettings["MinDBVersion"];
                 var versionCheck = ContextAccess.CheckVersion(dbVersion, minVersion);
                 config.VersionCheck = versionCheck;
@@ -347,7 +347,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                     config.EvmetorPayMerchantCode = evmetorPayId.ToString();
                 }
 
-                var dbVersion = db.Session.ExecuteScalar(@"SELECT [vch_value]FROM  [cybr_sys_parameter] where vch_parameter='DataBase_Version'").ToString();
+                var dbVersion = System.Convert.ToString(db.Session.ExecuteScalar(@"SELECT [vch_value]FROM  [cybr_sys_parameter] where vch_parameter='DataBase_Version'"));
                 var minVersion = System.Configuration.ConfigurationManager.AppSettings["MinDBVersion4XSK"];
                 var versionCheck = ContextAccess.CheckVersion(dbVersion, minVersion);
                 config.VersionCheck = versionCheck;

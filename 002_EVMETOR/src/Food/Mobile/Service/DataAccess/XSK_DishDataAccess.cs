@@ -210,7 +210,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // The first branch of the union yields gift rows with PromotionType '1' and no
                 // added price. The second yields trade-up rows with PromotionType '2', where
                 // PriceAdd is the extra amount. A gift row whose branch join finds nothing gets a
-                // null ShopNo.
+                // null ShopNo and, like a trade-up without branch, applies to no branch.
                 var sql = @"SELECT 
 					a.[ch_sun] Sun
 					,a.[ch_mon] Mon
@@ -268,6 +268,10 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
 
                 foreach (var p in promotions)
                 {
+                    if (p.ShopNo == null)
+                    {
+                        continue;
+                    }
                     if (!shopDic.ContainsKey(p.ShopNo))
                     {
                         shopDic.Add(p.ShopNo, new Dictionary<string, List<DishPromotionModel>>());
@@ -575,8 +579,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                     foreach (var fee in waterFees)
                     {
                         // Only the first matching dish row is flagged, with number and spec
-                        // trimmed on both sides.
-                        var item = dishes.FirstOrDefault(a => a.ID.Trim() == fee.DishNo.Trim() && a.DishSpec.Trim() == fee.Spec.Trim());
+                        // trimmed on both sides. A null spec is read as ''.
+                        var item = dishes.FirstOrDefault(a => a.ID.Trim() == fee.DishNo.Trim() && a.DishSpec.Trim() == (fee.Spec ?? "").Trim());
                         if (item != null)
                         {
                             item.IsWaterFee = "Y";
