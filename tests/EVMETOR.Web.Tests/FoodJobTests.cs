@@ -60,6 +60,21 @@ namespace EVMETOR.Web.Tests
             Assert.Equal("1", (string)data["ShopMode"]);
             Assert.Equal("18090", (string)data["Port"]);
             Assert.True((bool)data["VersionCheck"]);
+            // 库中没有版本行：报告版本问题而不出错（MST 与 XSK）
+            foreach (var m in new[] { Tuple.Create(MST, "EVMETOR_MST", "SYS_Parameter", "system_database_version", "6.0.0"), Tuple.Create(XSK, "EVMETOR_XSK", "cybr_sys_parameter", "DataBase_Version", "1.0.0") })
+            {
+                Sql(m.Item2, "DELETE FROM " + m.Item3 + " WHERE vch_parameter = @p0", m.Item4);
+                try
+                {
+                    data = Call("Config/PayConfig" + Query(m.Item1, Id("S103V")))["Data"];
+                    Assert.False((bool)data["VersionCheck"]);
+                    Assert.Contains("必须升级", (string)data["VersionMessage"]);
+                }
+                finally
+                {
+                    Sql(m.Item2, "INSERT INTO " + m.Item3 + " VALUES (@p0, @p1)", m.Item4, m.Item5);
+                }
+            }
         }
 
         [Fact]
@@ -69,10 +84,14 @@ namespace EVMETOR.Web.Tests
             MstDish(shop, Id("A104"), "鱼香肉丝", 38m, "大");
             MstDish(shop, Id("A104"), "鱼香肉丝", 28m, "小");
             MstDish(shop, Id("B104"), "米饭", 2m);
+            MstDish(shop, Id("C104"), "茶位费", 3m);
+            // 茶位费行不带规格（NULL）：按空规格标记
+            Sql("EVMETOR_MST", "INSERT INTO U_dish_teawatercharge VALUES (@p0, @p1, NULL, 'Y')", shop, Id("C104"));
             var menu = (JArray)Call("Dish/ShopDishes" + Query(MST, shop), new { })["Data"];
-            Assert.Equal(new[] { "热菜", Id("A104"), Id("B104") }, menu.Select(m => (string)m["ID"]));
+            Assert.Equal(new[] { "热菜", Id("A104"), Id("B104"), Id("C104") }, menu.Select(m => (string)m["ID"]));
             Assert.Equal(new[] { 28m, 38m }, menu[1]["Spec"].Select(s => (decimal)s["Price"]));
             Assert.Equal(2m, (decimal)menu[2]["Price"]);
+            Assert.Equal("Y", (string)menu[3]["IsWaterFee"]);
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace EVMETOR.Web.Tests
         [Fact]
         public void MerchantNumberChoosesTheMstOrXskDatabase()
         {
+            // XSK 的买赠没有下发门店（左连接门店为空）：不属于任何门店，菜单照常
             string shop = Id("S201"), dish = Id("A201"), table = Id("T201");
             MstDish(shop, dish, "MST菜", 10m);
             Sql("EVMETOR_XSK", @"INSERT INTO cybr_bt_dish_type SELECT 'T1', N'热菜' WHERE NOT EXISTS (SELECT 1 FROM cybr_bt_dish_type WHERE ch_typeno='T1');
@@ -33,7 +34,8 @@ INSERT INTO cybr_bt_dish_series SELECT 'E1', N'中餐' WHERE NOT EXISTS (SELECT 
 INSERT INTO cybr_bt_dish (ch_dishno, vch_dishname, ch_halfflag, ch_suitflag, ch_typeno, ch_seriesno, ch_stopflag, ch_curflag) VALUES (@p1, N'XSK菜', 'N', 'N', 'T1', 'E1', 'N', 'N');
 INSERT INTO t_hq_dish_price VALUES (@p0, @p1, '', 20);
 INSERT INTO t_hq_dish_download VALUES (@p0, @p1, '');
-INSERT INTO t_hq_branch_info (ch_branchno, vch_company, vch_business_mode, saoMaAssistant_address) VALUES (@p0, N'XSK店', '1', '127.0.0.1');", shop, dish);
+INSERT INTO t_hq_branch_info (ch_branchno, vch_company, vch_business_mode, saoMaAssistant_address) VALUES (@p0, N'XSK店', '1', '127.0.0.1');
+INSERT INTO cyhq_bt_dish_present (ch_dishno, vch_spec, ch_presentno, vch_pre_spec, num_num, dt_begin, dt_end, dt_begintime, dt_endtime, ch_state) VALUES (@p1, '', @p1, '', 1, @p2, @p3, @p2, @p3, 'N');", shop, dish, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1));
             foreach (var m in new[] { Tuple.Create(MST, "MST菜", 10m), Tuple.Create(XSK, "XSK菜", 20m) })
             {
                 var row = Call("Dish/ShopDishes" + Query(m.Item1, shop), new { })["Data"][1];
