@@ -7,6 +7,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using EVMETOR.Food.Mobile.Service;
+using EVMETOR.Food.Mobile.Service.DataAccess;
 using EvmetorPayCore;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -218,12 +219,29 @@ VALUES (@p0, @p1, @p2, @p3, @p3, '', 1, @p4, @p5, 3, 'N', '0')", shop, table, bi
         {
             string shop = Id("S114"), table = Id("T114");
             var pay = StartPay(shop, table, "0");
+            // 后付的单子缓存已过期且未存订单 JSON：记错误，不挡住同商户的其它单子
+            var lost = StartPay(Id("S1141"), Id("T1141"), "1");
+            OrderCacheMgr.Manager.RemoveCacheOrder(lost.Item1);
+            // 两分钟前发起的支付也要查询
+            Sql("EVMETOR_MST", "UPDATE U_EvmetorPayOrder SET pay_create_date = @p0, order_json = CASE WHEN out_trade_no = @p2 THEN '' ELSE order_json END WHERE out_trade_no IN (@p1, @p2)", DateTime.Now.AddMinutes(-5), pay.Item2, lost.Item2);
             EvmetorPayOrderUtility.InitCache();
             PayMain.MarkPaid(pay.Item2, "WX");
+            PayMain.MarkPaid(lost.Item2, "WX");
             EvmetorPayOrderUtility.DoOrderCheck();
             Assert.Equal("1", (string)Call("Order/OrderStateByOrderNo/" + pay.Item1 + Query(MST, shop, table))["Data"]);
             Assert.Equal("WX-" + pay.Item2, Sql("EVMETOR_MST", "SELECT ch_wxpayno FROM cyhq_u_tmp_orderdish_qu WHERE orderno = @p0", pay.Item1));
             Assert.Contains("/OrderConfirm?shopno=" + shop + "&orderno=" + pay.Item1, PosCalls);
+
+            // 已由 SaveCacheOrder 下单的：支付通知与轮询都不再下单
+            string shop2 = Id("S1142"), table2 = Id("T1142"), q2 = Query(MST, shop2, table2, "u" + table2);
+            var placed = StartPay(shop2, table2, "0");
+            Assert.True((bool)Call("Order/SaveCacheOrder/" + placed.Item1 + q2)["Success"]);
+            PayMain.MarkPaid(placed.Item2, "WX");
+            var notify = new { body = new JObject { ["out_trade_no"] = placed.Item2, ["pay_result"] = "TRADE_SUCCESS", ["pay_way"] = "WX" }.ToString() };
+            Assert.Equal("success", (string)Call("Order/PayCallback" + q2, notify));
+            EvmetorPayOrderUtility.DoOrderCheck();
+            Assert.Equal("1", (string)Call("Order/OrderState/" + placed.Item2 + q2)["Data"]);
+            Assert.Single(PosCalls, c => c.StartsWith("/OrderConfirm?shopno=" + shop2 + "&orderno=" + placed.Item1));
         }
 
         [Fact]

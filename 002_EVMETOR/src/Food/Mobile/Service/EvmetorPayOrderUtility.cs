@@ -64,7 +64,12 @@ namespace EVMETOR.Food.Mobile.Service
         {
 
             List<EvmetorPayOrder> orders = null;
-            foreach (var item in cacheList)
+            Dictionary<string, List<EvmetorPayOrder>> items;
+            lock (LOCK_ITEM)
+            {
+                items = cacheList.ToDictionary(a => a.Key, a => a.Value.ToList());
+            }
+            foreach (var item in items)
             {
                 orders = null;
                 if (isFirst)
@@ -76,15 +81,16 @@ namespace EVMETOR.Food.Mobile.Service
                     orders = item.Value.Where(a => a.pay_create_date.Value.AddMinutes(30) >= DateTime.Now).ToList();
                 }
 
-                if (item.Value.Count(a => a.pay_create_date.Value.AddMinutes(2) >= DateTime.Now) <= 0)
+                if (orders.Count <= 0)
                 {
                     continue;
                 }
 
+                IDbContext context = null;
                 try
                 {
                     var dbInfo = DatabaseInfoMgr.Manager.Get(item.Key);
-                    var context = dbInfo.Context();
+                    context = dbInfo.Context();
                     for (int i = orders.Count - 1; i >= 0; i--)
                     {
                         EvmetorPayOrder order = orders[i];
@@ -140,8 +146,15 @@ namespace EVMETOR.Food.Mobile.Service
                                         remote = ss.ToString();
                                     }
                                 }
-                                HttpClientHelper.OrderFinish(dbInfo.RemotePort, order.branch_no, order.table_no, orderInfo.billno, ret.mobile_pay_way + "-" + order.out_trade_no, orderInfo.Details.Sum(a => a.saleprice).ToString(), remote);
-                                OrderCacheMgr.Manager.RemoveCacheOrder(orderInfo.orderno);
+                                if (orderInfo != null)
+                                {
+                                    HttpClientHelper.OrderFinish(dbInfo.RemotePort, order.branch_no, order.table_no, orderInfo.billno, ret.mobile_pay_way + "-" + order.out_trade_no, orderInfo.Details.Sum(a => a.saleprice).ToString(), remote);
+                                    OrderCacheMgr.Manager.RemoveCacheOrder(orderInfo.orderno);
+                                }
+                                else
+                                {
+                                    Logger.Error("ExamplePay支付查询完成，订单已支付，但是无法获取对应订单信息:" + order.out_trade_no + "," + order.order_no);
+                                }
                             }
                             else
                             {
@@ -159,7 +172,7 @@ namespace EVMETOR.Food.Mobile.Service
                                     var outerOrderNo = o.orderno;
                                     DateTime dtOperDate = DateTime.Now;
 
-                                    context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", System.Data.CommandType.Text, new FakeParameter("orderno", o.orderno ?? string.Empty));
+                                    var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", System.Data.CommandType.Text, new FakeParameter("orderno", o.orderno ?? string.Empty));
 
                                     string sql = "" + string.Format(@"INSERT INTO dbo.wxsf_order_dish
         ( shopid ,branchno ,openid , orderno ,total_cost ,memo ,operdate ,tableorderno ,tableno ,state ,
@@ -244,7 +257,8 @@ o.personnum == null ? 1 : o.personnum);
                                             string posFunSql = string.Format(@" exec pr_wxsf_order_dish_proc_mid '{0}'", (o.orderno ?? string.Empty).Replace("'", "''"));
                                             cmds.Add(posFunSql, null);
                                         }
-                                        if (cmds.Count > 0)
+                                        //已有该订单（其它途径已下单）时不再插入
+                                        if (cmds.Count > 0 && int.Parse(orderData.ToString()) == 0)
                                         {
                                             context.Session.BeginTransaction();
                                             try
@@ -299,6 +313,7 @@ o.personnum == null ? 1 : o.personnum);
                                             catch (Exception ex)
                                             {
                                                 context.Session.RollbackTransaction();
+                                                throw;
                                             }
                                         }
 
@@ -310,6 +325,10 @@ o.personnum == null ? 1 : o.personnum);
                                 catch (Exception ex)
                                 {
                                     Logger.Error("支付已完成，下单失败！", ex);
+                                    //恢复支付状态并留在缓存中，下次轮询再下单
+                                    context.Session.ExecuteNonQuery("update [U_EvmetorPayOrder] set state=@state where out_trade_no=@no", System.Data.CommandType.Text,
+                                        new FakeParameter("state", order.state), new FakeParameter("no", order.out_trade_no));
+                                    continue;
                                 }
                             }
                                 else
@@ -317,14 +336,23 @@ o.personnum == null ? 1 : o.personnum);
                                     Logger.Error("ExamplePay支付查询完成，订单已支付，但是无法获取对应订单信息:" + order.out_trade_no + "," + order.order_no);
                                 }
                             }
-                            cacheList[item.Key].Remove(order);
+                            lock (LOCK_ITEM)
+                            {
+                                cacheList[item.Key].Remove(order);
+                            }
                         }
                     }
-                    context.Dispose();
                 }
                 catch (Exception ex)
                 {
                     Logger.Error("轮询线程异常：" + ex.Message);
+                }
+                finally
+                {
+                    if (context != null)
+                    {
+                        context.Dispose();
+                    }
                 }
             }
         }

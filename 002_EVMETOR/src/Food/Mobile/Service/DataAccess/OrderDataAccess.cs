@@ -141,11 +141,15 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
         /// <summary>
         /// Marks every unpaid bill row for this table and shop as paid, notifies the terminal, then
         /// drops the cached order. The cached order must still be present: its billno and Details
-        /// are read after the update.
+        /// are read after the update. Without it, this throws before the update.
         /// </summary>
         public bool SetOrderPay(string orderNo)
         {
             var order = OrderCacheMgr.Manager.GetCacheOrder(orderNo);
+            if (order == null)
+            {
+                throw new Exception("没有对应订单！");
+            }
             
             // The update is not limited to orderNo. It flags all rows of the table at this shop.
             _dbInfo.Context(_context.Request).Session.ExecuteNonQuery("update U_BarCodeOrderPay set ch_payflag='1' where ch_tableno=@tableno and ch_branchno=@shopno", CommandType.Text,
@@ -880,7 +884,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
         /// <summary>
         /// Handles a payment notification: marks the pay order paid, then either settles the open
         /// bill (afterPay "1") or inserts the cached order. This returns early for an order already
-        /// in state "1", so a repeated callback does nothing. ssorder must exist.
+        /// in state "1", so a repeated callback does nothing. ssorder must exist. If the order
+        /// cannot be placed, the state goes back and the error reaches the caller, so the
+        /// notification is sent again.
         /// </summary>
         public void PayCallback(notify_body body)
         {
@@ -897,10 +903,14 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
             string strInfo = "轮询交易成功:" + ssorder.out_trade_no;
             Logger.Info(strInfo);
 
-            // The paid state is written before the order work and outside its transaction. If the
-            // insert later fails, the pay order stays paid.
-            context.Session.ExecuteNonQuery("update [U_EvmetorPayOrder] set state=@state where out_trade_no=@no", CommandType.Text,
-                new FakeParameter("state", "1"), new FakeParameter("no", ssorder.out_trade_no));
+            // The paid state is written before the order work and outside its transaction. Of two
+            // notifications arriving together, only the one that changes the row goes on. If the
+            // insert later fails, the catch below sets the state back.
+            if (context.Session.ExecuteNonQuery("update [U_EvmetorPayOrder] set state=@state where out_trade_no=@no and state<>@state", CommandType.Text,
+                new FakeParameter("state", "1"), new FakeParameter("no", ssorder.out_trade_no)) == 0)
+            {
+                return;
+            }
 
             var order = OrderCacheMgr.Manager.GetCacheOrder(ssorder.order_no);
             if (order == null)
@@ -933,10 +943,17 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
 
                 ssorder.pay_way = body.pay_way;
 
-                // order must be non-null here. The bill is settled with payway-outTradeNo as the
-                // pay reference.
-                HttpClientHelper.OrderFinish(dbinfo.RemotePort, ssorder.branch_no, ssorder.table_no, order.billno, ssorder.pay_way + "-" + ssorder.out_trade_no, order.Details.Sum(a => a.saleprice).ToString(), robotaddress);
-                OrderCacheMgr.Manager.RemoveCacheOrder(order.orderno);
+                // The bill is settled with payway-outTradeNo as the pay reference. Without the order
+                // its bill number is unknown, so that is only logged.
+                if (order != null)
+                {
+                    HttpClientHelper.OrderFinish(dbinfo.RemotePort, ssorder.branch_no, ssorder.table_no, order.billno, ssorder.pay_way + "-" + ssorder.out_trade_no, order.Details.Sum(a => a.saleprice).ToString(), robotaddress);
+                    OrderCacheMgr.Manager.RemoveCacheOrder(order.orderno);
+                }
+                else
+                {
+                    Logger.Error("思迅Pay支付查询完成，订单已支付，但是无法获取对应订单信息:" + ssorder.out_trade_no + "," + ssorder.order_no);
+                }
             }
             else
             {
@@ -954,7 +971,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                         mm.paymode = "2";//手机自主点餐都是走微信收款，
                         var orderno = mm.orderno;
 
-                        // The existence count is read but does not stop the insert.
+                        // An order already in wxsf_order_dish is not inserted or confirmed again.
                         var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", CommandType.Text, new FakeParameter("orderno", mm.orderno));
 
                         // Dictionary keys must be unique, so each command text gets index leading
@@ -1031,7 +1048,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                             dic.Add(" exec pr_wxsf_order_dish_proc_mid @orderno", new FakeParameter[] { new FakeParameter("orderno", mm.orderno) });
                         }
 
-                        if (dic.Count > 0)
+                        if (dic.Count > 0 && int.Parse(orderData.ToString()) == 0)
                         {
                             context.Session.BeginTransaction();
                             try
@@ -1111,8 +1128,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                             }
                             catch (Exception)
                             {
-                                // The rollback is not logged, and no error reaches the caller.
+                                // The error is logged by the catch below and reaches the caller.
                                 context.Session.RollbackTransaction();
+                                throw;
                             }
                         }
 
@@ -1120,6 +1138,10 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                     catch (Exception ex)
                     {
                         Logger.Error("支付已完成，下单失败！" , ex);
+                        //恢复支付状态，重发的通知再下单
+                        context.Session.ExecuteNonQuery("update [U_EvmetorPayOrder] set state=@state where out_trade_no=@no", CommandType.Text,
+                            new FakeParameter("state", ssorder.state), new FakeParameter("no", ssorder.out_trade_no));
+                        throw;
                     }
                 }
                 else
