@@ -108,10 +108,12 @@ INSERT INTO OM_SpecialPriceShop SELECT MAX(int_flowID), @p12 FROM OM_SpecialPric
             string shop = Id("S206" + afterPay), table = Id("T206" + afterPay), q = Query(MST, shop, table, "u" + table);
             var pay = FoodJobTests.StartPay(shop, table, afterPay);
             Assert.Equal(0, (int)Call("Order/EvmetorPayState/" + pay.Item2 + q)["Data"]);
+            var notify = new { body = new JObject { ["out_trade_no"] = pay.Item2, ["pay_result"] = "TRADE_SUCCESS", ["pay_way"] = "ALI" }.ToString() };
+            // 易付Pay 未确认支付前的通知不改订单
+            Call("Order/PayCallback" + q, notify);
             PayMain.MarkPaid(pay.Item2, "ALI");
             Assert.Equal(1, (int)Call("Order/EvmetorPayState/" + pay.Item2 + q)["Data"]);
             Assert.Equal("0", (string)Call("Order/OrderState/" + pay.Item2 + q)["Data"]);
-            var notify = new { body = new JObject { ["out_trade_no"] = pay.Item2, ["pay_result"] = "TRADE_SUCCESS", ["pay_way"] = "ALI" }.ToString() };
             for (int i = 0; i < 2; i++)
             {
                 Assert.Equal("success", (string)Call("Order/PayCallback" + q, notify));
@@ -135,6 +137,8 @@ INSERT INTO OM_SpecialPriceShop SELECT MAX(int_flowID), @p12 FROM OM_SpecialPric
             Func<string, bool> canSubmit = uuid => (bool)Call("Order/HasMemberPaying" + Query(MST, Id("S205"), table, uuid))["Data"];
             Assert.True(canSubmit("first"));
             Assert.False(canSubmit("second"));
+            // 另一门店的同号桌台不受此锁
+            Assert.True((bool)Call("Order/HasMemberPaying" + Query(MST, Id("S205b"), table, "second"))["Data"]);
             Assert.Equal("当前桌台已有数据提交中！", (string)Call("Order/Confirm" + Query(MST, Id("S205"), table, "second"), Order(null, "A", 1, 1m, "N"))["Message"]);
             Thread.Sleep(31000);
             Assert.True(canSubmit("second"));

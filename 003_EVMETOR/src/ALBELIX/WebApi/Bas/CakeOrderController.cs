@@ -73,14 +73,14 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
 
             try
             {
-                if (string.IsNullOrEmpty(data["sheet_no"].ToObject<string>()))
+                if (string.IsNullOrEmpty(data["sheet_no"]?.ToObject<string>()))
                 {
                     result.State = false;
                     result.Msg = "参数缺失：sheet_no";
                     return result;
                 }
 
-                if (string.IsNullOrEmpty(data["state"].ToObject<string>()))
+                if (string.IsNullOrEmpty(data["state"]?.ToObject<string>()))
                 {
                     result.State = false;
                     result.Msg = "参数缺失：state";

@@ -108,8 +108,9 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         }
         public bool CanSubmit(string tableno, string currentUUID)
         {
-            //检查是否能提交数据，防止多人扫码提交
-            var keyMemberPaying = tableno;
+            //检查是否能提交数据，防止多人扫码提交（按商户、门店、桌台区分）
+            var context = GetHeaderContext(Request);
+            var keyMemberPaying = context.MerchantNo + "_" + context.ShopNo + "_" + tableno;
 
             var uuidPaying = WebCache.GetCache(keyMemberPaying);
             if (uuidPaying != null)
@@ -174,6 +175,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             catch (Exception ex)
             {
                 Logger.Error(ex.Message);
+                return new APIResult() { Success = false, Message = "查询订单失败！" };
             }
             return new APIResult() { Success = true, Message = msg, Data = date };
         }
@@ -204,6 +206,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             catch (Exception ex)
             {
                 Logger.Error(ex.Message);
+                return new APIResult() { Success = false, Message = "查询订单失败！" };
             }
             return new APIResult() { Success = true, Message = msg, Data = date };
         }
@@ -335,6 +338,12 @@ namespace EVMETOR.Food.Mobile.Service.Controller
 
             var orderDataAccess = new OrderDataAccess(context);
             var orderInDb = orderDataAccess.FindEvmetorPayOrder(tradeNo);
+            if (orderInDb == null)
+            {
+                response.Success = false;
+                response.Message = "没有找到对应的支付订单！";
+                return response;
+            }
 
             var evmetorPayInfo = new EvmetorPayInfo();
             evmetorPayInfo.interface_type = 3;
@@ -388,7 +397,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             var orderDataAccess = new OrderDataAccess(context);
             var orderInDb = orderDataAccess.FindEvmetorPayOrder(tradeNo);
 
-            if (orderInDb.state == "1")
+            if (orderInDb != null && orderInDb.state == "1")
             {
                 response.Data = "1";
             }
@@ -412,7 +421,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             var orderDataAccess = new OrderDataAccess(context);
             var orderInDb = orderDataAccess.FindEvmetorPayOrderByOrderNo(orderNo);
 
-            if (orderInDb.state == "1")
+            if (orderInDb != null && orderInDb.state == "1")
             {
                 response.Data = "1";
             }
@@ -441,7 +450,8 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         public string PayCallback(notify_main notify)
         {
             var body = JsonConvert.DeserializeObject<notify_body>(notify.body);
-            if (body.pay_result == "TRADE_SUCCESS")
+            //只处理易付Pay查询确认已支付的交易
+            if (body.pay_result == "TRADE_SUCCESS" && 1.Equals(EvmetorPayState(body.out_trade_no).Data))
             {
                 var context = GetHeaderContext(Request);
 
