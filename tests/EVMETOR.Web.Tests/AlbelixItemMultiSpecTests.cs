@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Linq;
+using EVMETOR.ALBELIX.Application.Bas;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace EVMETOR.Web.Tests
@@ -88,8 +92,29 @@ namespace EVMETOR.Web.Tests
             Assert.Null(Scalar("SELECT Id FROM t_bak_multiSpec WHERE spec_item_no = @p0", item + "-6"));
         }
 
+        /// <summary>同一服务实例上一次调用失败后，成功的列表与明细仍报成功</summary>
+        [Fact]
+        public void A_listing_after_a_failed_call_on_the_same_service_reports_success()
+        {
+            string item = "MS9" + U;
+            Item(item + "-6", "六寸", 58m);
+            Spec(item, item + "-6", "小");
+            using (var service = new ItemMultiSpecAppService())
+            {
+                Assert.False(service.GetSpecMaster(null).State);
+                var master = service.GetSpecMaster(new Dictionary<string, JToken> { { "searchStr", item } });
+                Assert.True(master.State, master.Msg);
+                Assert.Equal(1, ((DataTable)master.Data).Rows.Count);
+
+                Assert.False(service.GetSpecDetail(null).State);
+                var detail = service.GetSpecDetail(new Dictionary<string, JToken> { { "searchStr", "" }, { "item_no", item } });
+                Assert.True(detail.State, detail.Msg);
+                Assert.Equal(1, ((DataTable)detail.Data).Rows.Count);
+            }
+        }
+
         /// <summary>
-        /// 一批中新增、修改、删除各自生效；计数：addNum 为整批行数，updateNum、deleteNum 为各自行数，errorNum 为新增行数
+        /// 一批中新增、修改、删除各自生效；计数：addNum 为整批行数，updateNum、deleteNum 为各自行数，errorNum 为 0
         /// </summary>
         [Fact]
         public void A_mixed_batch_adds_updates_deletes_and_counts_them()
@@ -113,7 +138,7 @@ namespace EVMETOR.Web.Tests
             Assert.Equal(4, (int)data["addNum"]);
             Assert.Equal(1, (int)data["updateNum"]);
             Assert.Equal(1, (int)data["deleteNum"]);
-            Assert.Equal(2, (int)data["errorNum"]);
+            Assert.Equal(0, (int)data["errorNum"]);
 
             Assert.Equal(3L, SpecCount(item));
             Assert.Equal("六寸", Scalar("SELECT spec_item_easyname FROM t_bak_multiSpec WHERE Id = @p0", keep));

@@ -45,8 +45,13 @@ namespace EVMETOR.Web.Tests
             Assert.Equal(3L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM t_bak_fenhuo WHERE flow_no = @p0", flowNo)));
             Assert.Equal(15m, Convert.ToDecimal(Scalar("SELECT SUM(fh_num) FROM t_bak_fenhuo WHERE sheet_no = @p0", pm1)));
 
+            // 门店只看到自己的分货单
+            Exec("INSERT INTO t_bak_fenhuo (flow_no, sheet_no, branch_no, item_no, fh_num, created) VALUES (@p0, @p1, @p2, @p3, 1, @p4)",
+                "FHX10" + U, pm1, "N10" + U, "G10A" + U, now);
+            SignIn(shop);
             var sheets = PostOk("SortGoods/GetFhInfo", new { });
             Assert.Single(sheets, s => (string)s["flow_no"] == flowNo);
+            Assert.DoesNotContain(sheets, s => (string)s["flow_no"] == "FHX10" + U);
         }
     }
 }

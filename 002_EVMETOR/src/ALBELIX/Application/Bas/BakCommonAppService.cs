@@ -32,6 +32,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
         /// <returns></returns>
         public IResult QueryItemClasses(string pid, string curOperId)
         {
+            ir = new IResult();
             try
             {
                 //查询商品类别
@@ -66,8 +67,8 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 List<t_bd_item_cls> classes = Query.ToList();
                 //结果集
                 List<object> data = classes.Select(b => Convert(b)).ToList();
-                // The result object is a field, so a second call on the same instance reuses it
-                // and keeps any earlier State or Msg.
+                // The result object is renewed at the start of each call, so no earlier State or
+                // Msg is kept.
                 ir.Data = data;
             }
             catch (Exception ex)
@@ -81,9 +82,10 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
         private object Convert(t_bd_item_cls c)
         {
-            // Only classes with a null or empty parent get an empty Children list and isLeaf
-            // false, which marks them as expandable tree roots.
-            if (string.IsNullOrEmpty(c.cls_parent))
+            // Root classes (parent null, blank after trimming, or the text "NULL", as in the
+            // query) get an empty Children list and isLeaf false, which marks them as expandable
+            // tree roots.
+            if (string.IsNullOrEmpty(c.cls_parent) || c.cls_parent.Trim() == "" || c.cls_parent.Trim() == "NULL")
             {
                 return new
                 {
@@ -118,6 +120,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
             string currentOperId,
             string currentBranchNo, int? pageIndex, int? pageSize)
         {
+            ir = new IResult();
             try
             {
                 int totalRecords = 0;
@@ -193,7 +196,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 }
             }
             //商品类别判断是否根节点
-            var cTreeId = conditions["id"].ToObject<string>().Trim();
+            var cTreeId = conditions != null && conditions.ContainsKey("id") ? conditions["id"].ToObject<string>().Trim() : "all";
             if (cTreeId != "all")
             {
                 // Class numbers are matched by prefix, so a parent class number also selects items

@@ -15,12 +15,13 @@ namespace EVMETOR.ALBELIX.Application.Bas
     public class ItemMultiSpecAppService: BaseAppService
     {
       /// <summary>
-      /// Every method reuses this one result object, so any field a call does not set keeps its
-      /// value from the previous call on this instance.
+      /// Every method starts from a new result object, so nothing set by an earlier call on this
+      /// instance carries over.
       /// </summary>
       private  IResult ir=new IResult();
         public IResult SaveSpec(Dictionary<string,JToken> conditions,string currentOperId)
         {
+            ir = new IResult();
             try
             {
                 // A missing "add_data" key throws here and is reported through the catch below.
@@ -75,13 +76,13 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 }
                 // addNum is the size of the whole batch, not only the "add" rows. For 3 add, 2
                 // update and 1 delete rows this gives addNum 6, updateNum 2, deleteNum 1 and
-                // errorNum 3.
+                // errorNum 0: a failing row rolls back the whole batch and ends in the catch.
                 ir.Data = new
                 {
                     addNum = add_datas.Count(),
                     updateNum = add_datas.Where(s=>s.bakSaveMode.Equals("update")).Count(),
                     deleteNum = add_datas.Where(s => s.bakSaveMode.Equals("delete")).Count(),
-                    errorNum = add_datas.Where(s => s.bakSaveMode.Equals("add")).Count(),
+                    errorNum = 0,
                 };
                 ir.State = true;
                 return ir;
@@ -97,6 +98,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
         public IResult GetSpecMaster(Dictionary<string, JToken> conditions)
         {
+            ir = new IResult();
             try
             {
                 var keywords = conditions["searchStr"] == null ? "" : conditions["searchStr"].ToObject<string>();
@@ -119,6 +121,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 }
                 // ReadUncommitted keeps the listing from waiting on locks held by concurrent
                 // saves, so it may include rows that are not yet committed.
+                using (conn)
                 using (SqlTransaction tran = conn.BeginTransaction(IsolationLevel.ReadUncommitted))
                 {
                     try
@@ -152,6 +155,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
         public IResult GetSpecDetail(Dictionary<string, JToken> conditions)
         {
+            ir = new IResult();
             try
             {
                 var keywords = conditions["searchStr"] == null ? "" : conditions["searchStr"].ToObject<string>();
@@ -185,6 +189,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 {
                     conn.Open();
                 }
+                using (conn)
                 using (SqlTransaction tran = conn.BeginTransaction(IsolationLevel.ReadUncommitted))
                 {
                     try
@@ -218,6 +223,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
         public IResult Delete(Dictionary<string, JToken> conditions)
         {
+            ir = new IResult();
             var id = conditions["id"] == null ? 0 : conditions["id"].ToObject<int>();
             // The id is an int, so the formatted SQL can only carry a number. A JSON null id
             // becomes 0.

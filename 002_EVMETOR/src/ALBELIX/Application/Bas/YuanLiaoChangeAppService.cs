@@ -16,12 +16,13 @@ namespace EVMETOR.ALBELIX.Application.Bas
 	public class YuanLiaoChangeAppService:BaseAppService
 	{
 		/// <summary>
-		/// The result object is a field, so State, Msg and Data set by one call stay on this
-		/// instance and are seen by later calls on it.
+		/// Every method starts from a new result object, so State, Msg and Data set by one call
+		/// are not seen by later calls on this instance.
 		/// </summary>
 		IResult ir = new IResult();
 		public IResult GetBomReplaceMasterInfo(string sheet_no,string beginDate,string endDate,string beginDate_sh, string endDate_sh, int pagesize, int pageindex)
 		{
+			ir = new IResult();
 			try
 			{
 				var dashlist = new List<Expression<Func<t_bd_item_replace_master, bool>>>();
@@ -70,6 +71,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 
 		public IResult Save(string item_no,string item_no_new, string oper_id, string memo, string branchNo)
 		{
+			ir = new IResult();
 			using(var ts=Repository.Database.BeginTransaction())
 			{
 				try
@@ -111,9 +113,16 @@ namespace EVMETOR.ALBELIX.Application.Bas
 		/// </summary>
 		public IResult Confirm(string sheet_no,string oper_id)
 		{
+			ir = new IResult();
 			var detail = Repository.t_bd_item_replace_detail.Where(f => f.sheet_no == sheet_no).FirstOrDefault();
 			var sql = string.Empty;
-			var Items_replace_master = Repository.t_bd_item_info.Where(f => f.item_no == detail.item_no).FirstOrDefault();
+			var Items_replace_master = detail == null ? null : Repository.t_bd_item_info.Where(f => f.item_no == detail.item_no).FirstOrDefault();
+			if(Items_replace_master == null)
+			{
+				ir.Msg = string.Format("{0}单据没有明细或商品不存在,审核失败", sheet_no);
+				ir.State = false;
+				return ir;
+			}
 			if(!Items_replace_master.combine_sta.Equals("9"))
             {
 				ir.Msg = string.Format("{0}商品类型不是原料,审核失败",Items_replace_master.item_no);
@@ -190,6 +199,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 		/// <returns></returns>
 		public IResult GetBomReplaceDetailInfo(string sheet_no)
 		{
+			ir = new IResult();
 			try
 			{
 				string strSql = @"SELECT
@@ -215,6 +225,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 				}
 				// Read-uncommitted lets the lookup read rows from other open transactions. The
 				// commit only ends the read and writes nothing.
+				using(connection)
 				using(SqlTransaction st = connection.BeginTransaction(IsolationLevel.ReadUncommitted))
 				{
 					try
@@ -253,6 +264,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
         /// <returns></returns>
         public IResult UpdateItemPrice(string sheet_no)
 		{
+			ir = new IResult();
 
 			//判断是否审核了
 			var detail_replace_master = Repository.t_bd_item_replace_master.Where(f => f.sheet_no == sheet_no).FirstOrDefault();
@@ -318,6 +330,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
         /// <returns></returns>
         public IResult DeleteSheet(string sheet_no)
 		{
+			ir = new IResult();
 			using(var ts=Repository.Database.BeginTransaction())
 			{
 				try

@@ -30,6 +30,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
         /// <returns></returns>
         public IResult GetPmDetailInfo(string sheet_no)
         {
+            ir = new IResult();
             try
             {
                 string sql = @"SELECT b.item_name,b.unit_no,a.real_qty FROM dbo.t_pm_sheet_detail AS a
@@ -40,6 +41,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
                 {
                     conn.Open();
                 }
+                using (conn)
                 using (SqlTransaction tran = conn.BeginTransaction(IsolationLevel.ReadUncommitted))
                 {
                     try
@@ -84,6 +86,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
         /// <returns></returns>
         public IResult GetPmMaster(string beginTime, string endTime)
         {
+            ir = new IResult();
             try
             {
                 string sql = string.Format(@"SELECT b.branch_name,a.* FROM t_pm_sheet_master AS a
@@ -100,6 +103,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
                 {
                     conn.Open();
                 }
+                using (conn)
                 using (SqlTransaction tran = conn.BeginTransaction(IsolationLevel.ReadUncommitted))
                 {
                     try
@@ -143,6 +147,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
         /// <returns></returns>
         public IResult GetYhInfo(string sheet_no)
         {
+            ir = new IResult();
             try
             {
                 // The input is a comma-separated list of sheet numbers, and each one gets its own
@@ -166,6 +171,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
                 {
                     conn.Open();
                 }
+                using (conn)
                 using (SqlTransaction tran = conn.BeginTransaction(IsolationLevel.ReadUncommitted))
                 {
                     try
@@ -209,6 +215,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
         /// <returns></returns>
         public IResult SaveFhSheet(List<t_bak_fenhuo> data, string branch_no)
         {
+            ir = new IResult();
             try
             {
                 using (DbContextTransaction tran = ((DbContext)Repository).Database.BeginTransaction())
@@ -254,11 +261,11 @@ namespace EVMETOR.ALBELIX.Application.DCM
         /// <returns></returns>
         public IResult GetFhInfo(string branch_no)
         {
+            ir = new IResult();
             try
             {
-                // Only the distinct sheet numbers are returned; the branch_no argument does not
-                // narrow the rows.
-                var data = Repository.t_bak_fenhuo.Select(f => new { flow_no = f.flow_no });
+                // Only the distinct sheet numbers of the given branch are returned.
+                var data = Repository.t_bak_fenhuo.Where(f => f.branch_no == branch_no).Select(f => new { flow_no = f.flow_no });
                 data = data.Distinct();
 
                 ir.Data = data.ToList();
