@@ -264,8 +264,9 @@ namespace EVMETOR.ALBELIX.Application.DCM
             ir = new IResult();
             try
             {
-                // Only the distinct sheet numbers of the given branch are returned.
-                var data = Repository.t_bak_fenhuo.Where(f => f.branch_no == branch_no).Select(f => new { flow_no = f.flow_no });
+                // Only the distinct sheet numbers are returned, of the given branch when one is
+                // given.
+                var data = Repository.t_bak_fenhuo.Where(f => string.IsNullOrEmpty(branch_no) || f.branch_no == branch_no).Select(f => new { flow_no = f.flow_no });
                 data = data.Distinct();
 
                 ir.Data = data.ToList();
