@@ -231,11 +231,17 @@ namespace FaceRecognition
                             {
                                 if (base.Enabled)
                                 {
-                                    e.Graphics.FillPath(new SolidBrush(base.BackColor), path2);
+                                    using (SolidBrush brush = new SolidBrush(base.BackColor))
+                                    {
+                                        e.Graphics.FillPath(brush, path2);
+                                    }
                                 }
                                 else
                                 {
-                                    e.Graphics.FillPath(new SolidBrush(this.disenableColor), path2);
+                                    using (SolidBrush brush = new SolidBrush(this.disenableColor))
+                                    {
+                                        e.Graphics.FillPath(brush, path2);
+                                    }
                                 }
                             }
                             borderColor = this.borderColor;
@@ -245,18 +251,27 @@ namespace FaceRecognition
                             {
                                 borderColor = this.pressBorderColor;
                             }
-                            e.Graphics.DrawPath(new System.Drawing.Pen(borderColor, this.borderWidth), path2);
+                            using (System.Drawing.Pen pen = new System.Drawing.Pen(borderColor, this.borderWidth))
+                            {
+                                e.Graphics.DrawPath(pen, path2);
+                            }
                         }
                     }
                     else if (base.BackgroundImage == null)
                     {
                         if (base.Enabled)
                         {
-                            e.Graphics.FillPath(new SolidBrush(base.BackColor), path);
+                            using (SolidBrush brush = new SolidBrush(base.BackColor))
+                            {
+                                e.Graphics.FillPath(brush, path);
+                            }
                         }
                         else
                         {
-                            e.Graphics.FillPath(new SolidBrush(this.disenableColor), path);
+                            using (SolidBrush brush = new SolidBrush(this.disenableColor))
+                            {
+                                e.Graphics.FillPath(brush, path);
+                            }
                         }
                     }
                 }
@@ -317,55 +332,57 @@ namespace FaceRecognition
                                 stringFormat.Alignment = StringAlignment.Near;
                                 break;
                         }
-                        e.Graphics.DrawString(this.myText, this.myTextFont, new SolidBrush(this.myTextColor), base.ClientRectangle, stringFormat);
+                        using (SolidBrush brush = new SolidBrush(this.myTextColor))
+                        {
+                            e.Graphics.DrawString(this.myText, this.myTextFont, brush, base.ClientRectangle, stringFormat);
+                        }
                     }
                     else
                     {
                         SizeF empty = SizeF.Empty;
                         float num = 0f;
                         float num2 = 0f;
-                        // The size is measured against the control's size, but the offsets below
-                        // use e.ClipRectangle. When only part of the control is invalidated, the
-                        // position is computed from the clip rather than the full control.
+                        // The size is measured against the control's size, and the offsets below
+                        // use the whole client rectangle, so a partial repaint keeps the position.
                         empty = e.Graphics.MeasureString(this.myText, this.myTextFont, new System.Drawing.Size(base.Width, base.Height));
                         switch (this.myTextAlign)
                         {
                             case ContentAlignment.TopCenter:
-                                // Example: clip width 100 and text width 40 give x = (100 - 40) /
-                                // 2 = 30 before MyTextLocation is added.
-                                num = (e.ClipRectangle.Width - empty.Width) / 2f;
+                                // Example: client width 100 and text width 40 give x = (100 - 40)
+                                // / 2 = 30 before MyTextLocation is added.
+                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
                                 break;
 
                             case ContentAlignment.TopRight:
-                                num = e.ClipRectangle.Width - empty.Width;
+                                num = base.ClientRectangle.Width - empty.Width;
                                 break;
 
                             case ContentAlignment.MiddleLeft:
-                                num2 = (e.ClipRectangle.Height - empty.Height) / 2f;
+                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
                                 break;
 
                             case ContentAlignment.MiddleCenter:
-                                num = (e.ClipRectangle.Width - empty.Width) / 2f;
-                                num2 = (e.ClipRectangle.Height - empty.Height) / 2f;
+                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
+                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
                                 break;
 
                             case ContentAlignment.MiddleRight:
-                                num = e.ClipRectangle.Width - empty.Width;
-                                num2 = (e.ClipRectangle.Height - empty.Height) / 2f;
+                                num = base.ClientRectangle.Width - empty.Width;
+                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
                                 break;
 
                             case ContentAlignment.BottomLeft:
-                                num2 = e.ClipRectangle.Height - empty.Height;
+                                num2 = base.ClientRectangle.Height - empty.Height;
                                 break;
 
                             case ContentAlignment.BottomCenter:
-                                num = (e.ClipRectangle.Width - empty.Width) / 2f;
-                                num2 = e.ClipRectangle.Height - empty.Height;
+                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
+                                num2 = base.ClientRectangle.Height - empty.Height;
                                 break;
 
                             case ContentAlignment.BottomRight:
-                                num = e.ClipRectangle.Width - empty.Width;
-                                num2 = e.ClipRectangle.Height - empty.Height;
+                                num = base.ClientRectangle.Width - empty.Width;
+                                num2 = base.ClientRectangle.Height - empty.Height;
                                 // TopLeft and unlisted values leave both offsets at 0, so only
                                 // MyTextLocation positions the text.
                                 break;
@@ -374,7 +391,10 @@ namespace FaceRecognition
                         // rather than an absolute position except in the TopLeft case.
                         num += this.myTextLocation.X;
                         num2 += this.myTextLocation.Y;
-                        e.Graphics.DrawString(this.myText, this.myTextFont, new SolidBrush(this.myTextColor), num, num2);
+                        using (SolidBrush brush = new SolidBrush(this.myTextColor))
+                        {
+                            e.Graphics.DrawString(this.myText, this.myTextFont, brush, num, num2);
+                        }
                     }
                 }
             }
@@ -390,11 +410,12 @@ namespace FaceRecognition
             {
                 return this.isSelected;
             }
-            // Only stores the flag. Nothing repaints here; the new border colour and mouse-up
-            // state appear on the next paint or mouse event.
+            // Stores the flag and repaints, so the border colour follows at once; the mouse-up
+            // state appears on the next mouse event.
             set
             {
                 this.isSelected = value;
+                base.Invalidate();
             }
         }
 
@@ -551,6 +572,7 @@ namespace FaceRecognition
                 {
                     this.myText = value;
                 }
+                base.Invalidate();
             }
         }
 

@@ -38,6 +38,11 @@ namespace FaceRecognition
         RSFaceCaptureSDK faceCapture;
         LPXImage image;
         Mat framResize;
+        /// <summary>
+        /// Guards MatImage and framResize: the frame callback frees the Mat it replaces, and the
+        /// other threads copy their bitmap under the same lock.
+        /// </summary>
+        readonly object frameLock = new object();
         Thread m_thread = null;
         CapFrameCallBackFun CapFrameCall = null;
         Action<string> callBack;
@@ -188,31 +193,31 @@ namespace FaceRecognition
                     // Called while the camera runs, this toggles it off and pauses a second before
                     // logging out and aborting the workers.
                     btn_open_Click(null, null);
-                    try
-                    {
-                        rsFacePortalLogout(ref this.rsHandle);
-                        LogWriter.WriteLog("注销登录 ***");
-                    }
-                    catch (Exception ex)
-                    {
-                        LogWriter.WriteErrLog("注销登录失败!", ex);
-                    }
-                    if (_autoTh != null)
-                    {
-                        _autoTh.Abort();
-                    }
-                    if (_threadEx != null)
-                    {
-                        _threadEx.Abort();
-                    }
-                    if (m_thread != null)
-                    {
-                        m_thread.Abort();
-                    }
-                    if (_doubleTh != null)
-                    {
-                        _doubleTh.Abort();
-                    }
+                }
+                try
+                {
+                    rsFacePortalLogout(ref this.rsHandle);
+                    LogWriter.WriteLog("注销登录 ***");
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.WriteErrLog("注销登录失败!", ex);
+                }
+                if (_autoTh != null)
+                {
+                    _autoTh.Abort();
+                }
+                if (_threadEx != null)
+                {
+                    _threadEx.Abort();
+                }
+                if (m_thread != null)
+                {
+                    m_thread.Abort();
+                }
+                if (_doubleTh != null)
+                {
+                    _doubleTh.Abort();
                 }
             }
             catch (Exception ex)
@@ -315,6 +320,7 @@ namespace FaceRecognition
 
         private void FaceUsbDataProcess()
         {
+            IntPtr acHandle = IntPtr.Zero;
             try
             {
                 // The delegate is kept in a field so it stays reachable while native code calls
@@ -322,12 +328,16 @@ namespace FaceRecognition
                 CapFrameCall = new CapFrameCallBackFun(LocalCallBackFun);
                 faceCapture = new RSFaceCaptureSDK(CapFrameCall);
                 // The form is wrapped in a GCHandle and passed as the capture context. The
-                // callback turns the pointer back into the form.
+                // callback turns the pointer back into the form. The handle is freed when this
+                // thread ends.
                 handle = GCHandle.Alloc(this);
-                IntPtr acHandle = GCHandle.ToIntPtr(handle);
+                acHandle = GCHandle.ToIntPtr(handle);
                 int ret = faceCapture.StartFaceCapture(acHandle);
                 if (ret != 0)
                 {
+                    // The camera did not start, so the flag and the button go back to stopped.
+                    m_judge = true;
+                    this.BeginInvoke(new Action(() => btn_open.Text = "开启摄像头(&O)"));
                     MessageBox.Show("摄像头初始化失败！" + ret, string.Empty, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
@@ -352,6 +362,13 @@ namespace FaceRecognition
             catch (Exception ex)
             {
                 LogWriter.WriteErrLog("FrmMicroFace.FaceUsbDataProcess()方法异常！", ex);
+            }
+            finally
+            {
+                if (acHandle != IntPtr.Zero)
+                {
+                    GCHandle.FromIntPtr(acHandle).Free();
+                }
             }
         }
 
@@ -392,12 +409,13 @@ namespace FaceRecognition
                             if (!target.m_judge)
                             {
                                 capture_at = rs.capture_at;
-                                this.MatImage = im;
+                                SwapFrame(ref this.MatImage, im);
                             }
                             else
                             {
                                 capture_at = null;
-                                this.MatImage = null;
+                                SwapFrame(ref this.MatImage, null);
+                                im.Dispose();
                             }
                             CvInvoke.WaitKey(1);
                             CvInvoke.Rectangle(inputImageRGB, rectx, new MCvScalar(255, 255, 255), 2, LineType.EightConnected, 0);
@@ -429,13 +447,14 @@ namespace FaceRecognition
                     else
                     {
                         capture_at = null;
-                        this.MatImage = null;
+                        SwapFrame(ref this.MatImage, null);
                     }
                     Mat resized = new Mat();
                     // framResize matches the picture box size, and DoubleRec sends this same frame
                     // to the second screen.
                     CvInvoke.Resize(inputImageRGB, resized, new System.Drawing.Size(pic_face.Width, pic_face.Height), 0, 0, Inter.Linear);
-                    this.framResize = resized;
+                    SwapFrame(ref this.framResize, resized);
+                    inputImageRGB.Dispose();
 
                     System.Drawing.Bitmap bit = null;
                     // While a request is pending the preview shows a notice over the frame.
@@ -483,6 +502,21 @@ namespace FaceRecognition
                 return 0;
             }
         }
+        /// <summary>
+        /// Puts the newest frame Mat into field and frees the one it replaces.
+        /// </summary>
+        private void SwapFrame(ref Mat field, Mat value)
+        {
+            lock (frameLock)
+            {
+                if (field != null)
+                {
+                    field.Dispose();
+                }
+                field = value;
+            }
+        }
+
         //通过系统自带的图片显示
         private void WindowsImageShow()
         {
@@ -506,7 +540,13 @@ namespace FaceRecognition
                     }
                     else
                     {
+                        // The picture shown before is a per-frame copy, freed once replaced.
+                        Image old = pic_face.Image;
                         pic_face.Image = ima;
+                        if (old != null && old != ima)
+                        {
+                            old.Dispose();
+                        }
                     }
                 }
             }
@@ -637,7 +677,11 @@ namespace FaceRecognition
                                 {
                                     Directory.CreateDirectory(pathDate);
                                 }
-                                var bit = MatImage.Bitmap;
+                                Bitmap bit;
+                                lock (frameLock)
+                                {
+                                    bit = MatImage.Bitmap;
+                                }
                                 // The crop is written to a dated jpg and read back as a 3-channel
                                 // colour Mat, and that Mat is what goes to the service.
                                 bit.Save(pathFile);
@@ -789,8 +833,13 @@ namespace FaceRecognition
                         {
                             using (MemoryStream ms = new MemoryStream())
                             {
-                                Bitmap bmp = framResize.Bitmap;
+                                Bitmap bmp;
+                                lock (frameLock)
+                                {
+                                    bmp = framResize.Bitmap;
+                                }
                                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                                bmp.Dispose();
                                 bytes = new byte[ms.Length];
                                 ms.Position = 0;//设置MemoryStream的指针到开始处
                                 ms.Read(bytes, 0, Convert.ToInt32(bytes.Length)); //从第0个开始读起，直到末尾
@@ -806,9 +855,11 @@ namespace FaceRecognition
                 }
                 _isDoubleIng = false;
             }
-            catch
+            catch (Exception ex)
             {
-
+                // Cleared here too, so the next frame starts a new mirror thread.
+                _isDoubleIng = false;
+                LogWriter.WriteErrLog("FrmMicroFace.DoubleRec方法异常", ex);
             }
         }
 
@@ -840,6 +891,11 @@ namespace FaceRecognition
                 g.FillRectangle(fillBrush, x, y, w, h);//填充指定区域
                 //************根据指定的区域，填充文字内容到指定的位置*****************
                 g.DrawString(text, font, writeBrush, rect, format);
+                g.Dispose();
+                font.Dispose();
+                writeBrush.Dispose();
+                fillBrush.Dispose();
+                format.Dispose();
                 return n;
             }
             catch

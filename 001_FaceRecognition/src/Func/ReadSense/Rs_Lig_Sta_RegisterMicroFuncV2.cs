@@ -191,7 +191,7 @@ namespace FaceRecognition.Func.ReadSense
                 ReadFile(MicroDictionaryV2.MicroDicPath["PicPath"], ref picData, length2);
 
                 // This buffer is handed to the native recognition call through pData, so it must
-                // stay allocated until that call returns.
+                // stay allocated until that call returns, and is freed right after it.
                 IntPtr unmanagedPointer = Marshal.AllocHGlobal(length2);
                 Marshal.Copy(picData, 0, unmanagedPointer, length2);
 
@@ -201,6 +201,7 @@ namespace FaceRecognition.Func.ReadSense
                 rsximage.pData = unmanagedPointer;
 
                 RSLoginStr = myOrionDllObj.RSFaceRecognition(rsximage, param.FaceSettingData.VipGroupId, 0);
+                Marshal.FreeHGlobal(unmanagedPointer);
                 jse = HttpClient.DeserializeObject<JObject>(RSLoginStr);
                 if (jse["status"].TryString("") != "ok")
                 {
@@ -261,6 +262,7 @@ namespace FaceRecognition.Func.ReadSense
                 rsxi.pData = unmaged;
 
                 RSLoginStr = myOrionDllObj.RSCreatePerson(person, rsxi);
+                Marshal.FreeHGlobal(unmaged);
 
                 dd = System.Text.Encoding.GetEncoding("GBK").GetBytes(RSLoginStr);//将字节流gbk
                 d = System.Text.Encoding.UTF8.GetString(dd);
