@@ -115,17 +115,30 @@ namespace FaceRecognition.Tests
             var set = Stands.Cloud(Stands.ReadSense, "", device);
             Stands.Camera(Stands.Picture(true, ImageFormat.Png, new Rectangle(240, 120, 150, 180)));
             int frames = 0;
-            FaceMarager.MicroImage = (png, flag) => { if (flag == 0) frames++; };
+            // 副屏第一次没准备好（抛异常），之后的画面照样送过去
+            FaceMarager.MicroImage = (png, flag) => { if (flag == 0 && frames++ == 0) throw new InvalidOperationException("副屏未就绪"); };
             try
             {
                 var reg = Stands.OnScreen(() => FaceMarager.MicroFaceRegister(set), 2500, "btn_recog");
                 Assert.False(string.IsNullOrEmpty(reg.PicUrl));
-                Assert.True(frames > 0);
+                Assert.True(frames > 1);
                 var member = FaceMarager.Rs_Lig_Sta_RegisterMicro(new VipAndSetData() { FaceSettingData = set, VipData = new VipData() { VipName = "李四", PicUrl = reg.PicUrl } });
                 Assert.Equal(FuncResultStatus.Success, member.Status);
 
-                var rec = Stands.OnScreen(() => FaceMarager.MicroFaceRecognition(set), 30000, "btnCancel");
-                Assert.Equal(member.Data.FaceID, rec.FaceID);
+                var window = new WeakReference(null);
+                using (var look = new Timer() { Interval = 100 })
+                {
+                    look.Tick += (s, e) => { look.Stop(); window.Target = Application.OpenForms["FrmMicroFace"]; };
+                    look.Start();
+                    var rec = Stands.OnScreen(() => FaceMarager.MicroFaceRecognition(set), 30000, "btnCancel");
+                    Assert.Equal(member.Data.FaceID, rec.FaceID);
+                }
+                // 关掉的窗口不再被占用，能被回收
+                System.Threading.Thread.Sleep(2000);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                Assert.False(window.IsAlive);
             }
             finally
             {
