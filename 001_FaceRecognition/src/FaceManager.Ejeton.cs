@@ -123,6 +123,12 @@ namespace FaceRecognition
                 mainRef.Msg = "初始化参数为null";
                 return mainRef;
             }
+            //没取到过初始化参数
+            if (InitInfo == null)
+            {
+                mainRef.Msg = "初始化参数为null";
+                return mainRef;
+            }
 
             FrogModelMain<List<FrogInitModelSub>> sInitData = new FrogModelMain<List<FrogInitModelSub>>();
             List<FrogInitModelSub> subData = new List<FrogInitModelSub>();
@@ -840,8 +846,8 @@ namespace FaceRecognition
                     {
                         // Size the array according to the length of the Stream:
                         data = new byte[stream.Length];
-                        // Read the manifest entry:
-                        stream.Read(data, 0, data.Length);
+                        // Read the manifest entry (a single Read may return only part of it):
+                        data = new BinaryReader(stream).ReadBytes(data.Length);
                         // Write the bytes:
                         fs.Write(data, 0, data.Length);
                     }
@@ -901,7 +907,8 @@ namespace FaceRecognition
                     return -1;
                 }
             }
-            return 0;
+            //前面各段相同时，段数少的版本小
+            return currs.Length < lasts.Length ? -1 : 0;
         }
 
         /// <summary>

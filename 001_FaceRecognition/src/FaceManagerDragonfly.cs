@@ -413,6 +413,8 @@ namespace FaceRecognition
                 #endregion
 
                 LogWriter.WriteLog("人脸支付请求:" + reqStr);
+                // 新的一笔支付：清掉上一位顾客的uid
+                _aliUid = string.Empty;
                 int code = AliTinyAPI.AsyncSend2Com(100, reqStr);
 
                 if (code != 0)
@@ -706,7 +708,8 @@ namespace FaceRecognition
                     using (var fStream = File.Create(putPath, (int)stream.Length))
                     {
                         byte[] readByte = new byte[stream.Length];
-                        stream.Read(readByte, 0, readByte.Length);
+                        // 一次Read可能只读到一部分
+                        readByte = new BinaryReader(stream).ReadBytes(readByte.Length);
                         fStream.Write(readByte, 0, readByte.Length);
                     }
                 }
@@ -782,7 +785,8 @@ namespace FaceRecognition
                     }
                 }
             }
-            return 0;
+            //前面各段相同时，段数少的版本小
+            return ver1Array.Length < ver2Array.Length ? -1 : 0;
         }
         #endregion
 

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FaceRecognition.Func;
 using FaceRecognition.Model;
@@ -22,6 +23,13 @@ namespace FaceRecognition.Tests
         {
             var seen = new BlockingCollection<object>();
             FaceManagerBase.OpenIdOrFaceCodeHandler = o => seen.Add(o);
+            // 刚加载的库：收银端第一次初始化没给参数时回消息
+            typeof(FaceManagerEjeton).GetProperty("InitInfo", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var none = Stands.Ejeton("127.0.0.1");
+            none.LoadInitDataHandler = names => new Dictionary<string, string>();
+            var first = none.Init();
+            Assert.False(first.status);
+            Assert.Equal("初始化参数为null", first.Msg);
             var ej = Stands.Ejeton("127.0.0.1");
             var init = ej.Init();
             Assert.True(init.status, init.Msg);
@@ -88,6 +96,13 @@ namespace FaceRecognition.Tests
                 Assert.Equal("2088000000000001", df.PayQuery().UidOrFaceCode);
                 Assert.Equal("2088000000000001", df.AliUid);
                 Assert.Equal(string.Empty, df.AliUid);
+                // 下一位顾客付款没成功：查不到上一位的 uid
+                Assert.True(df.PayIdentity().status);
+                Assert.True(seen.TryTake(out got, 5000));
+                File.WriteAllLines(guest, new[] { "phoneNo=13900000001" });
+                Assert.True(df.PayIdentity().status);
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(df.PayQuery().status);
                 Assert.True(df.PhoneQueryOpen().status);
                 Assert.True(seen.TryTake(out got, 5000));
                 Assert.Equal("13900000001", got);
@@ -172,6 +187,10 @@ namespace FaceRecognition.Tests
             Assert.Equal(3, total.Data.PeopleTotal);
             Assert.Equal(new long[] { 1, 2, 0 }, new[] { total.Data.FaceSexData.female, total.Data.FaceSexData.male, total.Data.FaceSexData.unknown });
             Assert.Equal(new long[] { 1, 2 }, total.Data.FaceAgeDataList.Select(g => g.Count));
+            // 图片地址带查询参数（含 &）时原样登记
+            string link = Stands.PictureUrl("8091", a) + "?w=640&h=480";
+            var other = FaceMarager.Rs_Lig_Sta_Register(new VipAndSetData() { FaceSettingData = set, VipData = new VipData() { VipName = "钱八", PicUrl = link } });
+            Assert.Equal(link, other.Data.PicUrl);
         }
 
         [Fact]

@@ -101,6 +101,8 @@ namespace FaceRecognition.Func.ReadSense
                 if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("未经授权"))
                 {
                     result.Msg = "平台授权码错误";
+                    // 令牌已失效：清掉，下一次重新登录
+                    param.OtherData = null;
                 }
                 else if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("404"))
                 {

@@ -26,13 +26,7 @@ namespace FaceRecognition.Func.ReadSense
             try
             {
                 var sb = new StringBuilder();
-                // The JSON is built by plain concatenation, so a quote or backslash in the account
-                // or password is not escaped.
-                sb.Append("{\"admin\": {\"phone\": \"");
-                sb.Append(param.Acc);
-                sb.Append("\",\"password\": \"");
-                sb.Append(param.Pwd);
-                sb.Append("\"}}");
+                sb.Append(HttpClient.SerializeObject(new { admin = new { phone = param.Acc, password = param.Pwd } }));
                 var hr = HttpClient.SendData(ModelType.ReadSense, param.Url + "admins/sign_in",
                     sb.ToString(), null, true, 30000, 60000);
 

@@ -27,13 +27,7 @@ namespace FaceRecognition.Func.ReadSense
             try
             {
                 StringBuilder parameters = new StringBuilder();
-                // The JSON is built by hand without escaping, so a quote or backslash in Acc or
-                // Pwd will break the request body.
-                parameters.Append("{\"admin\": {\"phone\": \"");
-                parameters.Append(param.Acc);
-                parameters.Append("\",\"password\": \"");
-                parameters.Append(param.Pwd);
-                parameters.Append("\"}}");
+                parameters.Append(HttpClient.SerializeObject(new { admin = new { phone = param.Acc, password = param.Pwd } }));
 
                 var result = HttpClient.SendData(ModelType.ReadSense, param.Url2 + "v1/admins/sign_in", parameters.ToString(), null, true, 30000, 60000);
                 var otherData = HttpClient.DeserializeObject<SignInData>(result);
@@ -175,6 +169,8 @@ namespace FaceRecognition.Func.ReadSense
                 if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("未经授权"))
                 {
                     ret.Msg = "平台授权码错误";
+                    // 令牌已失效：清掉，下一次重新登录
+                    param.OtherData = null;
                 }
                 else if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("404"))
                 {

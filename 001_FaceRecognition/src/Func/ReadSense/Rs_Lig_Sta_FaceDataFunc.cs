@@ -26,11 +26,7 @@ namespace FaceRecognition.Func.ReadSense
             try
             {
                 StringBuilder parameters = new StringBuilder();
-                parameters.Append("{\"admin\": {\"phone\": \"");
-                parameters.Append(param.FaceSettingData.Acc);
-                parameters.Append("\",\"password\": \"");
-                parameters.Append(param.FaceSettingData.Pwd);
-                parameters.Append("\"}}");
+                parameters.Append(HttpClient.SerializeObject(new { admin = new { phone = param.FaceSettingData.Acc, password = param.FaceSettingData.Pwd } }));
 
                 var result = HttpClient.SendData(ModelType.ReadSense, param.FaceSettingData.Url2 + "v1/admins/sign_in", parameters.ToString(), null, true, 30000, 60000);
                 var otherData = HttpClient.DeserializeObject<SignInData>(result);
@@ -188,6 +184,8 @@ namespace FaceRecognition.Func.ReadSense
                 if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("未经授权"))
                 {
                     ret.Msg = "平台授权码错误";
+                    // 令牌已失效：清掉，下一次重新登录
+                    param.FaceSettingData.RsLigSignData = null;
                 }
                 else if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("404"))
                 {
@@ -234,15 +232,15 @@ namespace FaceRecognition.Func.ReadSense
 
                 #endregion
 
-                // Values are put into the form body without URL encoding, so an '&' or '=' in
-                // VipName or PicUrl will change the fields that are sent.
+                // Values are URL-encoded, so an '&' or '=' in VipName or PicUrl stays inside its
+                // own field.
                 StringBuilder parameters = new StringBuilder();
                 parameters.Append("customer[name]=");
-                parameters.Append(param.VipData.VipName);
+                parameters.Append(System.Net.WebUtility.UrlEncode(param.VipData.VipName));
                 parameters.Append("&customer[avatar_url]=");
-                parameters.Append(param.VipData.PicUrl);
+                parameters.Append(System.Net.WebUtility.UrlEncode(param.VipData.PicUrl));
                 parameters.Append("&customer[customer_group_id]=");
-                parameters.Append(param.FaceSettingData.VipGroupId);
+                parameters.Append(System.Net.WebUtility.UrlEncode(param.FaceSettingData.VipGroupId));
                 parameters.Append("&synchronized=true");
 
 
@@ -279,6 +277,8 @@ namespace FaceRecognition.Func.ReadSense
                 if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("未经授权"))
                 {
                     ret.Msg = "平台授权码错误";
+                    // 令牌已失效：清掉，下一次重新登录
+                    param.FaceSettingData.RsLigSignData = null;
                 }
                 else if (!string.IsNullOrEmpty(ex.Message) && ex.Message.Contains("404"))
                 {

@@ -26,13 +26,7 @@ namespace FaceRecognition.Func.ReadSense
             try
             {
                 var sb = new StringBuilder();
-                // The values are inserted without JSON escaping, so quotes in the account or
-                // password break the request body.
-                sb.Append("{\"admin\": {\"phone\": \"");
-                sb.Append(param.FaceSettingData.Acc);
-                sb.Append("\",\"password\": \"");
-                sb.Append(param.FaceSettingData.Pwd);
-                sb.Append("\"}}");
+                sb.Append(HttpClient.SerializeObject(new { admin = new { phone = param.FaceSettingData.Acc, password = param.FaceSettingData.Pwd } }));
                 var hr = HttpClient.SendData(ModelType.ReadSense, param.FaceSettingData.Url + "admins/sign_in",
                     sb.ToString(), null, true, 30000, 60000);
                 var signInRes = HttpClient.DeserializeObject<SignInData>(hr);

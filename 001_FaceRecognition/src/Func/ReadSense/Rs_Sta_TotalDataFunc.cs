@@ -78,7 +78,11 @@ namespace FaceRecognition.Func.ReadSense
                     // 404 status to choose a hint for staff; any other error gets the generic
                     // message for this stage.
                     if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("未经授权"))
+                    {
                         result.Msg = "平台授权码错误";
+                        // 令牌已失效：清掉，下一次重新登录
+                        param.FaceSettingData.RsSignData = null;
+                    }
                     else if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("404"))
                         result.Msg = "获取统计数据失败\r\n请检查请求地址,账号、密码、门店编号是否正确";
                     else
@@ -367,6 +371,7 @@ namespace FaceRecognition.Func.ReadSense
                     }
                     catch (Exception err)
                     {
+                        result.Msg = "获取统计数据失败";
                         LogWriter.WriteErrLog("获取统计数据方法调用回调委托出错", err);
                     }
                 }

@@ -41,9 +41,11 @@ namespace FaceRecognition.Func.Reconova
                 // The token is sent as-is, with no "Bearer" prefix, unlike the ReadSense requests.
                 dic.Add("Authorization", param.FaceSettingData.RnSignData.token);
 
+                // 签名和请求体用同一个日期，跨零点时也一致
+                string date = DateTime.Now.ToString("yyyy-MM-dd");
                 StringBuilder DataStr = new StringBuilder();
                 DataStr.Append("date=");
-                DataStr.Append(DateTime.Now.ToString("yyyy-MM-dd"));
+                DataStr.Append(date);
                 DataStr.Append("&equipmentno=");
                 DataStr.Append(param.FaceSettingData.DeviceId);
                 DataStr.Append("&id=");
@@ -72,7 +74,7 @@ namespace FaceRecognition.Func.Reconova
                 DataStr.Append("&equipmentno=");
                 DataStr.Append(param.FaceSettingData.DeviceId);
                 DataStr.Append("&date=");
-                DataStr.Append(DateTime.Now.ToString("yyyy-MM-dd"));
+                DataStr.Append(date);
                 DataStr.Append("&id=");
                 DataStr.Append("1577");
 
@@ -140,15 +142,22 @@ namespace FaceRecognition.Func.Reconova
                     result.Msg = resultInfo.message;
                     #endregion
                 }
-                // This is reached even when resultInfo is null, so Success can come back with Data
-                // left null.
-                result.Status = FuncResultStatus.Success;
+                else
+                {
+                    result.Msg = "未收到返回数据";
+                }
+                // Success only when a reply came back; a null reply stays Fail with Data left null.
+                result.Status = resultInfo != null ? FuncResultStatus.Success : FuncResultStatus.Fail;
                 #endregion
             }
             catch (Exception err)
             {
                 if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("未经授权"))
+                {
                     result.Msg = "平台授权码错误";
+                    // 令牌已失效：清掉，下一次重新登录
+                    param.FaceSettingData.RnSignData = null;
+                }
                 else if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("404"))
                     result.Msg = "获取人脸数据失败\r\n请检查硬件编号是否正确";
                 else
