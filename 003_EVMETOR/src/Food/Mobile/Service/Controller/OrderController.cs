@@ -26,7 +26,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
                 return new APIResult() { Success = false, Message = "当前桌台已有数据提交中！" }; ;
             }
 
-            var merchantDataAccess = new OrderDataAccess(context);
+            var orderDataAccess = new OrderDataAccess(context);
 
             order.shopid = context.MerchantNo;
             order.branchno = context.ShopNo;
@@ -61,9 +61,9 @@ namespace EVMETOR.Food.Mobile.Service.Controller
                     POSControllerUrl = fbAddress.ToString();
                 }
             }
-            if (HttpClientHelper.CheckShop(merchantDataAccess.GetRemotePort(), context.ShopNo, POSControllerUrl))
+            if (HttpClientHelper.CheckShop(orderDataAccess.GetRemotePort(), context.ShopNo, POSControllerUrl))
             {
-                var re = merchantDataAccess.UploadScanBarCodeOrders(order);
+                var re = orderDataAccess.UploadScanBarCodeOrders(order);
                 var apiresult = new APIResult() { Success = re };
                 if (!re)
                 {
@@ -82,7 +82,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         {
             var context = GetHeaderContext(Request);
 
-            var merchantDataAccess = new OrderDataAccess(context);
+            var orderDataAccess = new OrderDataAccess(context);
 
             order.operdate = DateTime.Now;
             order.paymode = "2";
@@ -90,7 +90,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             {
                 order.memo = order.memo.Substring(0, 128);
             }
-            var orderNo = merchantDataAccess.CacheOrder(order);
+            var orderNo = orderDataAccess.CacheOrder(order);
 
             return new APIResult() { Success = true, Data = orderNo };
         }
@@ -140,9 +140,9 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         {
             var context = GetHeaderContext(Request);
 
-            var merchantDataAccess = new OrderDataAccess(context);
+            var orderDataAccess = new OrderDataAccess(context);
 
-            var re = merchantDataAccess.UploadCacheOrder(orderNo);
+            var re = orderDataAccess.UploadCacheOrder(orderNo);
             return new APIResult() { Success = re };
         }
 
@@ -152,9 +152,9 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         {
             var context = GetHeaderContext(Request);
 
-            var merchantDataAccess = new OrderDataAccess(context);
+            var orderDataAccess = new OrderDataAccess(context);
 
-            merchantDataAccess.CallPay();
+            orderDataAccess.CallPay();
             return new APIResult() { Success = true };
         }
 
@@ -164,28 +164,28 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         {
             var context = GetHeaderContext(Request);
 
-            var merchantDataAccess = new OrderDataAccess(context);
-            object date = 0;
+            var orderDataAccess = new OrderDataAccess(context);
+            object data = 0;
             var msg = "";
             try
             {
-                date = merchantDataAccess.GetOrder(ref msg, 60);
-                Logger.Info(date.ToString());
+                data = orderDataAccess.GetOrder(ref msg, 60);
+                Logger.Info(data.ToString());
             }
             catch (Exception ex)
             {
                 Logger.Error(ex.Message);
                 return new APIResult() { Success = false, Message = "查询订单失败！" };
             }
-            return new APIResult() { Success = true, Message = msg, Data = date };
+            return new APIResult() { Success = true, Message = msg, Data = data };
         }
         [HttpGet]
         [Route("Order/SetOrderPay/{orderNo}")]
         public APIResult SetOrderPay(String orderNo)
         {
             var context = GetHeaderContext(Request);
-            var merchantDataAccess = new OrderDataAccess(context);
-            merchantDataAccess.SetOrderPay(orderNo);
+            var orderDataAccess = new OrderDataAccess(context);
+            orderDataAccess.SetOrderPay(orderNo);
             return new APIResult() { Success = true };
         }
 
@@ -195,20 +195,20 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         public APIResult HistoryOrder()
         {
             var context = GetHeaderContext(Request);
-            var merchantDataAccess = new OrderDataAccess(context);
-            object date = 0;
+            var orderDataAccess = new OrderDataAccess(context);
+            object data = 0;
             var msg = "";
             try
             {
-                date = merchantDataAccess.GetOrder(ref msg, 60);
-                Logger.Info(date.ToString());
+                data = orderDataAccess.GetOrder(ref msg, 60);
+                Logger.Info(data.ToString());
             }
             catch (Exception ex)
             {
                 Logger.Error(ex.Message);
                 return new APIResult() { Success = false, Message = "查询订单失败！" };
             }
-            return new APIResult() { Success = true, Message = msg, Data = date };
+            return new APIResult() { Success = true, Message = msg, Data = data };
         }
 
         [HttpGet]
