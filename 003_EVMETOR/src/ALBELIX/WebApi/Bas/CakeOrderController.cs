@@ -26,7 +26,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
             var result = new IResult();
             try
             {
-                var loadAll = (object)data["loadAll"] != null ? data["loadAll"].ToObject<bool>() : false;
+                var loadAll = data["loadAll"] != null ? data["loadAll"].ToObject<bool>() : false;
                 int? pageSize = loadAll ? null : data["pagesize"].ToObject<int?>();
                 int? pageIndex = loadAll ? null : data["pageindex"].ToObject<int?>();
                 var paramDic = BakCommonController.CreateDic(data);
@@ -47,7 +47,7 @@ namespace EVMETOR.ALBELIX.WebApi.Bas
             var result = new IResult();
             try
             {
-                var loadAll = (object)data["loadAll"] != null ? data["loadAll"].ToObject<bool>() : false;
+                var loadAll = data["loadAll"] != null ? data["loadAll"].ToObject<bool>() : false;
                 int? pageSize = loadAll ? null : data["pagesize"].ToObject<int?>();
                 int? pageIndex = loadAll ? null : data["pageindex"].ToObject<int?>();
                 var paramDic = BakCommonController.CreateDic(data);
