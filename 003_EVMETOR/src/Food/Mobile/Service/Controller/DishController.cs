@@ -52,7 +52,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
                     return new APIResult()
                     {
                         Success = false,
-                        Message = string.Format("没有找到该套餐对应菜品!")
+                        Message = "没有找到该套餐对应菜品!"
                     };
                 }
 
@@ -91,7 +91,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
                 return new APIResult()
                 {
                     Success = false,
-                    Message = string.Format("获取套餐明细失败！")
+                    Message = "获取套餐明细失败！"
                 };
             }
         }

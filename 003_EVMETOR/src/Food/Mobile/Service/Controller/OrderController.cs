@@ -23,7 +23,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             var context = GetHeaderContext(Request);
             if (!CanSubmit(context.TableNo, context.UUID))
             {
-                return new APIResult() { Success = false, Message = "当前桌台已有数据提交中！" }; ;
+                return new APIResult() { Success = false, Message = "当前桌台已有数据提交中！" };
             }
 
             var orderDataAccess = new OrderDataAccess(context);
@@ -50,7 +50,7 @@ namespace EVMETOR.Food.Mobile.Service.Controller
                 }
                 i++;
             }
-            var POSControllerUrl = string.Format("localhost");
+            var POSControllerUrl = "localhost";
             if (context.MerchantNo.ToUpper().StartsWith("XSK"))
             {
                 var dbInfo = DatabaseInfoMgr.Manager.Get(context.MerchantNo);
