@@ -23,8 +23,8 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             var dishDataAccess = new DishDataAccess(contextModel);
 
             //下载最新图片到本地
-            bool flag = dishDataAccess.SaveMerchantPicture(dishNo);
-            if (!flag)
+            bool saved = dishDataAccess.SaveMerchantPicture(dishNo);
+            if (!saved)
             {
                 return "0";
             }
@@ -39,8 +39,8 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             contextModel.Request = this.Request;
             var dishDataAccess = new DishDataAccess(contextModel);
 
-            bool flag = dishDataAccess.RemoveMerchantPicture(dishNo);
-            if (!flag)
+            bool removed = dishDataAccess.RemoveMerchantPicture(dishNo);
+            if (!removed)
             {
                 return "0";
             }
@@ -78,11 +78,11 @@ namespace EVMETOR.Food.Mobile.Service.Controller
             if (!fileinfo.Exists || fileinfo.Length == 0)
             {
 
-                string pictrueName = fileinfo.Name;
-                string[] ss = pictrueName.Split(new string[] { "x50.jpg", "x256.jpg" }, StringSplitOptions.RemoveEmptyEntries);
-                if (ss.Length > 0)
+                string pictureName = fileinfo.Name;
+                string[] nameParts = pictureName.Split(new string[] { "x50.jpg", "x256.jpg" }, StringSplitOptions.RemoveEmptyEntries);
+                if (nameParts.Length > 0)
                 {
-                    string dishNo = ss[0];
+                    string dishNo = nameParts[0];
                     var contextModel = new ContextModel();
                     contextModel.MerchantNo = merchantNo;
                     contextModel.Request = this.Request;

@@ -44,12 +44,12 @@ namespace EVMETOR.Food.Mobile.Service.Controller
         /// <returns></returns>
         public APIResult GetName(string shopno)
         {
-            var respone = new APIResult();
+            var response = new APIResult();
             var context = GetHeaderContext(Request);
             var dataAccess = new ShopDataAccess(context);
-            respone.Data = dataAccess.GetName(shopno);
-            respone.Success = true;
-            return respone;
+            response.Data = dataAccess.GetName(shopno);
+            response.Success = true;
+            return response;
         }
     }
 }
