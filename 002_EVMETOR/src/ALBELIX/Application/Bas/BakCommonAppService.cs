@@ -126,7 +126,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
                 int totalRecords = 0;
                 List<t_bd_item_info> dataList = new List<t_bd_item_info>();
                 List<Expression<Func<t_bd_item_info, bool>>> exList = CreateQueryItemDTOWhereExpression(conditions);
-                var query = ((DbContext)Repository).Set<t_bd_item_info>().AsQueryable();
+                var query = Repository.Set<t_bd_item_info>().AsQueryable();
                 foreach (Expression<Func<t_bd_item_info, bool>> ex in exList)
                 {
                     query = query.Where(ex);

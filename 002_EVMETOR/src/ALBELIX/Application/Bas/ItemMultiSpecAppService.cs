@@ -55,11 +55,11 @@ namespace EVMETOR.ALBELIX.Application.Bas
                             // Nulls are sent as empty strings because ADO.NET omits a parameter
                             // whose value is null, which would make the statement fail.
                             Repository.Database.ExecuteSqlCommand(cmdsql,
-                                new SqlParameter("@item_no", (object)data.item_no ?? ""),
-                                new SqlParameter("@spec_item_no", (object)data.spec_item_no ?? ""),
-                                new SqlParameter("@spec_item_easyname", (object)data.spec_item_easyname ?? ""),
-                                new SqlParameter("@status", (object)data.status ?? ""),
-                                new SqlParameter("@oper", (object)data.oper ?? ""),
+                                new SqlParameter("@item_no", data.item_no ?? ""),
+                                new SqlParameter("@spec_item_no", data.spec_item_no ?? ""),
+                                new SqlParameter("@spec_item_easyname", data.spec_item_easyname ?? ""),
+                                new SqlParameter("@status", data.status ?? ""),
+                                new SqlParameter("@oper", data.oper ?? ""),
                                 new SqlParameter("@Id", data.Id));
                         }
                         else if (item.bakSaveMode=="delete")
@@ -127,7 +127,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
                     try
                     {
                         SqlCommand cmd = new SqlCommand(cmdsql, conn, tran);
-                        cmd.Parameters.AddWithValue("@keywords", (object)keywords ?? "");
+                        cmd.Parameters.AddWithValue("@keywords", keywords ?? "");
                         // The timeout is 360 seconds, i.e. six minutes.
                         cmd.CommandTimeout = 360;//数据库超时时限，以秒位单位
                         DataTable dt = new DataTable();
@@ -195,8 +195,8 @@ namespace EVMETOR.ALBELIX.Application.Bas
                     try
                     {
                         SqlCommand cmd = new SqlCommand(cmdsql, conn, tran);
-                        cmd.Parameters.AddWithValue("@item_no", (object)item_no ?? "");
-                        cmd.Parameters.AddWithValue("@keywords", (object)keywords ?? "");
+                        cmd.Parameters.AddWithValue("@item_no", item_no ?? "");
+                        cmd.Parameters.AddWithValue("@keywords", keywords ?? "");
                         cmd.CommandTimeout = 360;//数据库超时时限，以秒位单位
                         DataTable dt = new DataTable();
                         SqlDataAdapter da = new SqlDataAdapter(cmd);

@@ -218,7 +218,7 @@ namespace EVMETOR.ALBELIX.Application.DCM
             ir = new IResult();
             try
             {
-                using (DbContextTransaction tran = ((DbContext)Repository).Database.BeginTransaction())
+                using (DbContextTransaction tran = Repository.Database.BeginTransaction())
                 {
                     try
                     {
