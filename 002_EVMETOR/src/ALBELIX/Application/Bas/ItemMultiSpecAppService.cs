@@ -102,10 +102,10 @@ namespace EVMETOR.ALBELIX.Application.Bas
             try
             {
                 var keywords = conditions["searchStr"] == null ? "" : conditions["searchStr"].ToObject<string>();
-                var cmdsql = string.Format(@"SELECT 
+                var cmdsql = @"SELECT 
 	                                        DISTINCT(Extent1.item_no) AS item_no,b.item_name
 	                                        from t_bak_multiSpec AS Extent1
-	                                        LEFT JOIN dbo.t_bd_item_info AS b ON b.item_no =Extent1.item_no ");
+	                                        LEFT JOIN dbo.t_bd_item_info AS b ON b.item_no =Extent1.item_no ";
                 // An empty keyword lists every product that has at least one specification row.
                 if (!string.IsNullOrEmpty(keywords))
                 {

@@ -131,7 +131,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
 			}
 			// Loads every recipe line in memory, so the work grows with the whole BOM table and
 			// not only with the lines that use the old ingredient.
-			var boms = Repository.t_bd_item_bom_detail.Select(f => f).ToList();
+			var boms = Repository.t_bd_item_bom_detail.ToList();
 			var sqlList = new List<KeyValuePair<string, object[]>>();
 			// All statements are queued first and run later inside one transaction, so the
 			// replacement and the cost updates are committed together or not at all.

@@ -89,9 +89,9 @@ namespace EVMETOR.ALBELIX.Application.DCM
             ir = new IResult();
             try
             {
-                string sql = string.Format(@"SELECT b.branch_name,a.* FROM t_pm_sheet_master AS a
+                string sql = @"SELECT b.branch_name,a.* FROM t_pm_sheet_master AS a
 		                                  LEFT JOIN dbo.t_bd_branch_info AS b ON a.branch_no=b.branch_no
-		                                  WHERE trans_no='DY' AND approve_flag=1 AND a.valid_date > GETDATE() ");
+		                                  WHERE trans_no='DY' AND approve_flag=1 AND a.valid_date > GETDATE() ";
                 // The date range is applied only when both ends are given; one missing end drops
                 // the range completely.
                 bool useRange = !string.IsNullOrEmpty(beginTime) && !string.IsNullOrEmpty(endTime);
