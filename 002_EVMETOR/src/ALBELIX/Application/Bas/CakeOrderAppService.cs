@@ -364,8 +364,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
             List<MCDetailDominDTO> list = new List<MCDetailDominDTO>();
 
 
-            var backStr = mc_Domin.SaveSheet(mcm, list, operId, branchNo.Trim(), operName, branchName, ref rinfo);
-            return backStr;
+            return mc_Domin.SaveSheet(mcm, list, operId, branchNo.Trim(), operName, branchName, ref rinfo);
         }
 
         /// <summary>
@@ -421,9 +420,7 @@ namespace EVMETOR.ALBELIX.Application.Bas
             //自动审核
             if (masterModel != null)
             {
-                var do_dtomaster = do_Domin.ApproveSheet(masterModel, dto_items, operId, operName, branchNo, branchName);
-
-                return do_dtomaster;
+                return do_Domin.ApproveSheet(masterModel, dto_items, operId, operName, branchNo, branchName);
             }
 
             return null;
