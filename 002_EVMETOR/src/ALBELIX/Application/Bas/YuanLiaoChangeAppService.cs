@@ -25,34 +25,34 @@ namespace EVMETOR.ALBELIX.Application.Bas
 			ir = new IResult();
 			try
 			{
-				var dashlist = new List<Expression<Func<t_bd_item_replace_master, bool>>>();
+				var exList = new List<Expression<Func<t_bd_item_replace_master, bool>>>();
 				var count = 0;
 				if(!string.IsNullOrEmpty(sheet_no))
 				{
-					dashlist.Add(a => a.sheet_no.Contains(sheet_no));
+					exList.Add(a => a.sheet_no.Contains(sheet_no));
 				}
 				if(!string.IsNullOrEmpty(beginDate))
 				{
 					var begindate = Convert.ToDateTime(beginDate);
-					dashlist.Add(a => a.oper_date >= begindate);
+					exList.Add(a => a.oper_date >= begindate);
 				}
 				if(!string.IsNullOrEmpty(endDate))
 				{
 					var enddate = Convert.ToDateTime(endDate);
-					dashlist.Add(a => a.oper_date <= enddate);
+					exList.Add(a => a.oper_date <= enddate);
 				}
 				if(!string.IsNullOrEmpty(beginDate_sh))
 				{
 					var begindate = Convert.ToDateTime(beginDate_sh);
-					dashlist.Add(a => a.work_date >= begindate);
+					exList.Add(a => a.work_date >= begindate);
 				}
 				if(!string.IsNullOrEmpty(endDate_sh))
 				{
 					
 					var enddate = Convert.ToDateTime(endDate_sh);
-					dashlist.Add(a => a.work_date <= enddate);
+					exList.Add(a => a.work_date <= enddate);
 				}
-				var info = Repository.Query<t_bd_item_replace_master, string>(dashlist, m => m.sheet_no, false, pageindex, pagesize, out count);
+				var info = Repository.Query<t_bd_item_replace_master, string>(exList, m => m.sheet_no, false, pageindex, pagesize, out count);
                 // Sorting again after paging only orders the rows already fetched for this page.
                 info = info.OrderByDescending(m => m.sheet_no);
 				var list = info.ToList();
@@ -116,16 +116,16 @@ namespace EVMETOR.ALBELIX.Application.Bas
 			ir = new IResult();
 			var detail = Repository.t_bd_item_replace_detail.Where(f => f.sheet_no == sheet_no).FirstOrDefault();
 			var sql = string.Empty;
-			var Items_replace_master = detail == null ? null : Repository.t_bd_item_info.Where(f => f.item_no == detail.item_no).FirstOrDefault();
-			if(Items_replace_master == null)
+			var newItem = detail == null ? null : Repository.t_bd_item_info.Where(f => f.item_no == detail.item_no).FirstOrDefault();
+			if(newItem == null)
 			{
 				ir.Msg = string.Format("{0}单据没有明细或商品不存在,审核失败", sheet_no);
 				ir.State = false;
 				return ir;
 			}
-			if(!Items_replace_master.combine_sta.Equals("9"))
+			if(!newItem.combine_sta.Equals("9"))
             {
-				ir.Msg = string.Format("{0}商品类型不是原料,审核失败",Items_replace_master.item_no);
+				ir.Msg = string.Format("{0}商品类型不是原料,审核失败",newItem.item_no);
 				ir.State = false;
 				return ir;
 			}
@@ -235,8 +235,8 @@ namespace EVMETOR.ALBELIX.Application.Bas
 						// Raises the command timeout from the 30-second default to 360 seconds.
 						sqlcommand.CommandTimeout = 360; // 默认30秒
 						DataTable dt = new DataTable();
-						SqlDataAdapter dr = new SqlDataAdapter(sqlcommand);
-						dr.Fill(dt);
+						SqlDataAdapter da = new SqlDataAdapter(sqlcommand);
+						da.Fill(dt);
 						st.Commit();
 						ir.Data = dt;
 						return ir;
@@ -267,10 +267,10 @@ namespace EVMETOR.ALBELIX.Application.Bas
 			ir = new IResult();
 
 			//判断是否审核了
-			var detail_replace_master = Repository.t_bd_item_replace_master.Where(f => f.sheet_no == sheet_no).FirstOrDefault();
+			var replace_master = Repository.t_bd_item_replace_master.Where(f => f.sheet_no == sheet_no).FirstOrDefault();
 			// An unapproved sheet returns State true with Data "1000" and not an error, so callers
 			// must check Data to tell it apart from success.
-			if(!detail_replace_master.approve_flag.Equals("1"))
+			if(!replace_master.approve_flag.Equals("1"))
 			{
 				ir.Data = "1000";
 				ir.Msg = string.Format("{0}单据还未审核,请先审核后再进行操作", sheet_no);
