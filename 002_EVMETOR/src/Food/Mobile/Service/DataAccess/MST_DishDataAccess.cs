@@ -23,7 +23,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             // The set-meal cache key is per merchant only. Set-meal contents are loaded for all
             // shops and grouped by set-meal number; within each group, items keep the query order
             // by item number.
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_suit_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SUIT_CACHE_KEY);
             var temp = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<DishSuitItemModel>>>(key);
             if (temp == null)
             {
@@ -66,7 +66,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             // Special prices are grouped by shop and then by "dishNo_spec". The lookup returns
             // only the current shop's group, or null when that shop has none.
             var shopNo = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_sprice_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SPRICE_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<SpecialPriceModel>>>>(key);
             if (cache == null)
             {
@@ -176,7 +176,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override Dictionary<string, List<DishPromotionModel>> GetDishPromotions()
         {
             var shopNo = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_promotion_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_PROMOTION_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<DishPromotionModel>>>>(key);
             if (cache == null)
             {
@@ -287,7 +287,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override PromotionModel GetPromotion()
         {
             var branchno = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "promotion_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.PROMOTIONS_CACHE_KEY);
 
             IDbContext context = null;
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<PromotionModel>>>(key);
@@ -420,7 +420,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         /// </summary>
         public override List<PageDishModel> GetMerchantDishList()
         {
-            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_key");
+            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<List<PageDishModel>>(key);
             if (cache == null)
             {
@@ -687,7 +687,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // This second cache entry maps "dishNo_spec" to the first row loaded for that
                 // pair, with the ID already trimmed. It is written under the same merchant and
                 // shop scope as the menu, so both entries stay in step.
-                var key1 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_price_key");
+                var key1 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_PRICE_CACHE_KEY);
                 DatabaseInfoMgr.Manager.AddCache(key1, relationDic);
                 return menu;
             }

@@ -26,7 +26,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         {
             // The cache key is per merchant only, so the dictionary holds every set meal of the
             // merchant, not just the current branch's.
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_suit_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SUIT_CACHE_KEY);
             var dic = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<DishSuitItemModel>>>(key);
             if (dic == null)
             {
@@ -79,7 +79,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             var shopNo = ContextAccess._context.ShopNo;
             // The cache holds every branch of the merchant, keyed by branch number. Only
             // availability is worked out per call.
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_sprice_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SPRICE_CACHE_KEY);
             var shopDic = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<SpecialPriceModel>>>>(key);
             if (shopDic == null)
             {
@@ -202,7 +202,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override Dictionary<string, List<DishPromotionModel>> GetDishPromotions()
         {
             var shopNo = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_promotion_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_PROMOTION_CACHE_KEY);
             var shopDic = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<DishPromotionModel>>>>(key);
             if (shopDic == null)
             {
@@ -357,7 +357,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override PromotionModel GetPromotion()
         {
             var shopNo = ContextAccess._context.ShopNo;
-            var cacheKey = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "promotion_key");
+            var cacheKey = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.PROMOTIONS_CACHE_KEY);
             IDbContext context = null;
 
             var dic = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<PromotionModel>>>(cacheKey);
@@ -499,7 +499,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         /// </summary>
         public override List<PageDishModel> GetMerchantDishList()
         {
-            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_key");
+            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_CACHE_KEY);
 
             var list = DatabaseInfoMgr.Manager.GetCache<List<PageDishModel>>(key);
             // An empty cached list counts as a miss, so a branch with no dishes queries again on
@@ -795,7 +795,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // The menu and price map are cached together, both keyed by merchant and branch.
                 DatabaseInfoMgr.Manager.AddCache(key, list);
                 //价格根据门店号存储
-                var key3 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_price_key");
+                var key3 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_PRICE_CACHE_KEY);
                 DatabaseInfoMgr.Manager.AddCache(key3, prices);
             }
             return list;
