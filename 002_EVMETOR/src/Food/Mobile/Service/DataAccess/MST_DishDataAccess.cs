@@ -302,13 +302,13 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 .OrderByDesc(a => a.Operatedate)
                 .ToList();
 
-                var ps1 = ps.Map<List<PromotionModel>>();
+                var models = ps.Map<List<PromotionModel>>();
                 context = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
-                var pss = context.Query<PromotionShop>().ToList();
-                foreach (var p in ps1)
+                var promotionShops = context.Query<PromotionShop>().ToList();
+                foreach (var p in models)
                 {
                     var promotionno = p.Promotionno;
-                    var shops = pss.Where(a => a.Promotionno == promotionno);
+                    var shops = promotionShops.Where(a => a.Promotionno == promotionno);
                     foreach (var shop in shops)
                     {
                         if (!cache.ContainsKey(shop.Branchno))
@@ -321,8 +321,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
             }
             if (cache.ContainsKey(branchno))
             {
-                var enties = cache[branchno];
-                foreach (var item in enties)
+                var promotions = cache[branchno];
+                foreach (var item in promotions)
                 {       
                     var available = true;
                     if (DateTime.Now.TimeOfDay < item.Begintime.TimeOfDay || DateTime.Now.TimeOfDay > item.Endtime.TimeOfDay)
@@ -435,8 +435,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 }
 
                 //cybr_bt_offshelves_management 
-                var num =Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM sysobjects where id = object_id('[cybr_bt_offshelves_management]')"));
-                bool isNewCoInsutree = num > 0;
+                var offTableCount =Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM sysobjects where id = object_id('[cybr_bt_offshelves_management]')"));
+                bool hasOffTable = offTableCount > 0;
                 var menu = new List<PageDishModel>();
                 var dishes = new
                 {
@@ -455,7 +455,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
               join dbo.BD_Dish b on a.ch_dishno=b.ch_dishno
               join dbo.BD_DishType c on b.ch_typeno=c.ch_typeno
               join dbo.BD_DishSeries e on b.ch_seriesno=e.ch_seriesno
-              left join BD_DishPicture d on d.ch_dishno=b.ch_dishno "+(isNewCoInsutree?" LEFT JOIN [cybr_bt_offshelves_management] f ON f.ch_dishno=o.ch_dishno AND f.ch_branchno=o.ch_branchno AND f.vch_spec=o.vch_spec ":" ")+@"where o.ch_branchno=@shopno  and b.ch_stopflag='N' and b.ch_curflag='N' " + (isNewCoInsutree ? "and  (f.ch_status IS NULL OR f.ch_status ='1')" : ""),
+              left join BD_DishPicture d on d.ch_dishno=b.ch_dishno "+(hasOffTable?" LEFT JOIN [cybr_bt_offshelves_management] f ON f.ch_dishno=o.ch_dishno AND f.ch_branchno=o.ch_branchno AND f.vch_spec=o.vch_spec ":" ")+@"where o.ch_branchno=@shopno  and b.ch_stopflag='N' and b.ch_curflag='N' " + (hasOffTable ? "and  (f.ch_status IS NULL OR f.ch_status ='1')" : ""),
              CommandType.Text, new FakeParameter("@shopno", ContextAccess._context.ShopNo)).ToList()
                 };
                 //沽清商品移除
@@ -467,8 +467,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
 
                 // Older schemas lack the multi-select column, so the query then reports every
                 // behavior type as multi-select 'Y'.
-                var c = Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM syscolumns WHERE id = OBJECT_ID('BD_MakeBehaviorType') AND name = 'ch_multiselect'"));
-                bool isColumn = c > 0;
+                var multiSelectCount = Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM syscolumns WHERE id = OBJECT_ID('BD_MakeBehaviorType') AND name = 'ch_multiselect'"));
+                bool isColumn = multiSelectCount > 0;
                 var adds = new List<string>();
                 var behaviors = context.SqlQuery<DishBehavior>(@"SELECT 
               d.ch_dishno DishNo

@@ -143,42 +143,42 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                             if (pri.Sun.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Sunday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Mon.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Monday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Tue.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Tuesday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Wed.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Wednesday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Thu.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Thursday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Fri.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Friday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pri.Sat.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Saturday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             // Reached only when weekday flags exist and none of them is today.
                             pri.Available = false;
                         }
-                    RAGE:
+                    DayChecked:
                         if (pri.Available && !has)
                         {
                             has = true;
@@ -305,43 +305,43 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                             if (pro.Sun.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Sunday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Mon.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Monday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Tue.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Tuesday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Wed.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Wednesday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Thu.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Thursday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Fri.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Friday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             if (pro.Sat.IsTrue())
                             {
                                 if (DateTime.Now.DayOfWeek == DayOfWeek.Saturday)
-                                    goto RAGE;
+                                    goto DayChecked;
                             }
                             pro.Available = false;
                         }
                     // The empty block only gives the label a statement. No single-winner rule
                     // applies here.
-                    RAGE:
+                    DayChecked:
                         { }
                     }
                 }
@@ -409,41 +409,41 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                         if (item.Sun.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Sunday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Mon.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Monday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Tue.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Tuesday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Wed.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Wednesday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Thu.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Thursday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Fri.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Friday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         if (item.Sat.IsTrue())
                         {
                             if (DateTime.Now.DayOfWeek == DayOfWeek.Saturday)
-                                goto RAGE;
+                                goto DayChecked;
                         }
                         available = false;
                     }
-                RAGE:
+                DayChecked:
                     if (available )
                     {
                         // Exclusions and details are loaded once and stored on the cached model.
@@ -511,12 +511,12 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // The branch parameter ScanCodeShowType decides the grouping. "1" groups by series
                 // name, while any other value or a missing value groups by type name.
                 var type = context.Session.ExecuteScalar("SELECT [vch_value] FROM  [cybr_sys_parameter] where [vch_parameter]=@parameter", CommandType.Text, new FakeParameter("@parameter", "ScanCodeShowType_" + ContextAccess._context.ShopNo));
-                var showType = true;
+                var isTypeName = true;
                 if (type != null)
                 {
                     if (type.ToString() == "1")
                     {
-                        showType = false;
+                        isTypeName = false;
                     }
                 }
                 //是否有下架功能（为了兼容旧有商户，下架功能为后面新增的）
@@ -531,7 +531,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
               b.ch_halfflag HalfFlag,
               b.ch_suitflag IsSuit,
               b.vch_dishname Name,
-              c.ch_typeno TypeNo," + (showType ? "c.vch_typename [Type]," : "e.vch_seriesname [Type],") + @"a.vch_spec DishSpec,
+              c.ch_typeno TypeNo," + (isTypeName ? "c.vch_typename [Type]," : "e.vch_seriesname [Type],") + @"a.vch_spec DishSpec,
               a.num_price1 Price,
               d.ch_dishno Pic,
               d.vch_memo [Desc],
@@ -556,14 +556,14 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
 
                 //读取备注类型是否有ch_multiselect字段
                 var multiSelectCount = Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM syscolumns WHERE id = OBJECT_ID('cybr_cp_memo_type') AND name = 'ch_multiselect'", CommandType.Text));
-                var HasmultiSelect = multiSelectCount > 0;
+                var hasMultiSelect = multiSelectCount > 0;
                 var types = new List<string>();
                 var behaviors = context.SqlQuery<DishBehavior>(@"SELECT 
               d.ch_dishno DishNo
               ,a.[ch_no] BehaviorNo
               ,a.[vch_print_memo] BehaviorName
               ,a.[ch_typeno] BehaviorTypeNo
-              ,b.vch_typename BehaviorTypeName " + (HasmultiSelect ? ",b.ch_multiselect MultiSelect " : ",'Y' MultiSelect ") + @",a.ch_qtyflag QtyFlag
+              ,b.vch_typename BehaviorTypeName " + (hasMultiSelect ? ",b.ch_multiselect MultiSelect " : ",'Y' MultiSelect ") + @",a.ch_qtyflag QtyFlag
               ,a.num_price AddPrice
               FROM [cybr_cp_dish_memo] d
               join cybr_cp_memo a on a.ch_no=d.ch_memono
@@ -673,15 +673,15 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                         find.Spec = find.Spec.OrderBy(a => a.Price).ToList();
                     }
 
-                    var key2 = string.Format("{0}_{1}", item.ID, item.DishSpec);
+                    var specialPriceKey = string.Format("{0}_{1}", item.ID, item.DishSpec);
                     if (!isSuit)
                     {
-                        if (specs != null && specs.ContainsKey(key2))
+                        if (specs != null && specs.ContainsKey(specialPriceKey))
                         {
                             // Only the single available special price, chosen earlier, is applied.
                             // An extra spec takes it on its own SpecModel, while the first spec
                             // changes the dish row's price. OldPrice keeps the list price.
-                            var s = specs[key2].FirstOrDefault(a => a.Available == true);
+                            var s = specs[specialPriceKey].FirstOrDefault(a => a.Available == true);
                             if (s != null)
                             {
                                 hasDiscount = true;
@@ -733,32 +733,32 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                         {
                             find.HalfFlag = "N";
                         }
-                        var spe = false;
+                        var isSpecialDiscount = false;
                         if (find.DiscountInfo == null)
                         {
-                            spe = false;
+                            isSpecialDiscount = false;
                         }
                         else
                         {
-                            spe = find.DiscountInfo.Contains("特价");
+                            isSpecialDiscount = find.DiscountInfo.Contains("特价");
                         }
                         // Gift and trade-up promotions apply only to dishes without a special
                         // price and with HalfFlag exactly "N". A null or other non-"N" flag skips
                         // them.
-                        if (!spe && find.HalfFlag == "N")
+                        if (!isSpecialDiscount && find.HalfFlag == "N")
                         {
-                            if (proms != null && proms.ContainsKey(key2))
+                            if (proms != null && proms.ContainsKey(specialPriceKey))
                             {
                                 // The discount header is turned on as soon as the dish has
                                 // promotion entries, even when none of them is available now.
                                 hasDiscount = true;
-                                var ims = proms[key2].Where(a => a.Available);
-                                if (ims.Count() > 0)
+                                var availablePromotions = proms[specialPriceKey].Where(a => a.Available);
+                                if (availablePromotions.Count() > 0)
                                 {
                                     // The label follows the first available entry only: "1" is a
                                     // gift, anything else a trade-up. It replaces any earlier info
                                     // text.
-                                    if (ims.FirstOrDefault().PromotionType == "1")
+                                    if (availablePromotions.FirstOrDefault().PromotionType == "1")
                                     {
                                         find.DiscountInfo = "买赠";
                                     }
@@ -770,7 +770,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                                     {
                                         find.Promotions = new List<DishPromotionModel>();
                                     }
-                                    find.Promotions.AddRange(ims);
+                                    find.Promotions.AddRange(availablePromotions);
                                 }
                             }
                         }
@@ -795,8 +795,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // The menu and price map are cached together, both keyed by merchant and branch.
                 DatabaseInfoMgr.Manager.AddCache(key, list);
                 //价格根据门店号存储
-                var key3 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_PRICE_CACHE_KEY);
-                DatabaseInfoMgr.Manager.AddCache(key3, prices);
+                var priceKey = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_PRICE_CACHE_KEY);
+                DatabaseInfoMgr.Manager.AddCache(priceKey, prices);
             }
             return list;
         }
