@@ -57,10 +57,10 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                                         GetSuitInfo(suitNo);
         }
 
-        public Dictionary<string, List<SpecialPriceModel>> GetSpecailPrice()
+        public Dictionary<string, List<SpecialPriceModel>> GetSpecialPrice()
         {
             return GetDataAccess().
-                            GetSpecailPrice();
+                            GetSpecialPrice();
         }
 
         public Dictionary<string, List<DishPromotionModel>> GetDishPromotions()

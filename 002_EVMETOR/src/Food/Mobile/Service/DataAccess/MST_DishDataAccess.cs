@@ -61,7 +61,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             }
             return null;            
         }
-        public override Dictionary<string, List<SpecialPriceModel>> GetSpecailPrice() 
+        public override Dictionary<string, List<SpecialPriceModel>> GetSpecialPrice() 
         {
             // Special prices are grouped by shop and then by "dishNo_spec". The lookup returns
             // only the current shop's group, or null when that shop has none.
@@ -500,7 +500,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 }
 
                 //获取特价 促销
-                var specailPrices = GetSpecailPrice();
+                var specialPrices = GetSpecialPrice();
                 var promotions = GetDishPromotions();
                 bool hasDiscount = false;
                 //生成菜谱
@@ -573,11 +573,11 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                     if (isSuit == false)
                     {
                         //特价
-                        if (specailPrices != null && specailPrices.ContainsKey(specialPriceKey) == true)
+                        if (specialPrices != null && specialPrices.ContainsKey(specialPriceKey) == true)
                         {
 
-                            var specailPrice = specailPrices[specialPriceKey].FirstOrDefault(a => a.Available);
-                            if (specailPrice != null)
+                            var specialPrice = specialPrices[specialPriceKey].FirstOrDefault(a => a.Available);
+                            if (specialPrice != null)
                             {
                                 hasDiscount = true;
                                 // sp is set only for a second or later size. In that case the
@@ -586,12 +586,12 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                                 if (sp != null)
                                 {
                                     sp.OldPrice = sp.Price;
-                                    sp.Price = specailPrice.Price;
+                                    sp.Price = specialPrice.Price;
                                 }
                                 else
                                 {
                                     m.OldPrice = m.Price;
-                                    m.Price = specailPrice.Price;
+                                    m.Price = specialPrice.Price;
                                 }
                                 if (string.IsNullOrEmpty(m.DiscountInfo))
                                 {

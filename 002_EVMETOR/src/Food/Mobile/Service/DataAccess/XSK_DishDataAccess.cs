@@ -74,7 +74,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         /// Returns the current branch's special prices, keyed "DishNo_Spec", or null when the
         /// branch has none. Within each list at most one entry ends up Available.
         /// </summary>
-        public override Dictionary<string, List<SpecialPriceModel>> GetSpecailPrice()
+        public override Dictionary<string, List<SpecialPriceModel>> GetSpecialPrice()
         {
             var shopNo = ContextAccess._context.ShopNo;
             // The cache holds every branch of the merchant, keyed by branch number. Only
@@ -589,7 +589,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 }
                 // The special prices and promotions are computed for this call's current time,
                 // then baked into the cached menu until it is rebuilt.
-                var specs = GetSpecailPrice();
+                var specs = GetSpecialPrice();
                 var proms = GetDishPromotions();
                 var hasDiscount = false;
                 var prices = new Dictionary<string, PageDishModel>();

@@ -27,7 +27,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess.IDataAccess
         /// <summary>
         /// 获取特殊价格
         /// </summary>
-        public abstract Dictionary<string, List<SpecialPriceModel>> GetSpecailPrice();
+        public abstract Dictionary<string, List<SpecialPriceModel>> GetSpecialPrice();
 
         /// <summary>
         /// 获取促销的菜品保利润设置信息
