@@ -140,15 +140,15 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         {
             var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
 
-            var row = db.SqlQuery<string>("select RTRIM([ch_branchno]) from BD_Shop where RTRIM([ch_branchno])=@shopno ",
+            var shopExists = db.SqlQuery<string>("select RTRIM([ch_branchno]) from BD_Shop where RTRIM([ch_branchno])=@shopno ",
                 System.Data.CommandType.Text, new Core.Data.Flying.FakeParameter("@shopno", ContextAccess._context.ShopNo)).Any();
-            if (!row)
+            if (!shopExists)
             {
                 return enum_LoginStatus.店铺不存在;
             }
 
-            var row2 = db.SqlQuery<string>(@"SELECT PValue FROM dbo.t_sys_boss WHERE Pkey = 'Wct.State' AND PValue = '1'").Any();
-            if (!row2)
+            var serviceOpen = db.SqlQuery<string>(@"SELECT PValue FROM dbo.t_sys_boss WHERE Pkey = 'Wct.State' AND PValue = '1'").Any();
+            if (!serviceOpen)
             {
                 return enum_LoginStatus.店铺未开通;
             }
@@ -164,7 +164,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             if (config == null)
             {
                 //缓存不存在从数据库查询出
-                var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request); ;
+                var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
                 var reader = db.Session.ExecuteReader(@"SELECT [vch_parameter]
                   ,[vch_value]
               FROM  [SYS_Parameter] 
@@ -206,11 +206,11 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 {
                     config.VersionMessage = string.Format("扫码点餐已升级，当前美食通+的版本号为{0},必须升级到{1}以上版本才能使用扫码点餐啦！", dbVersion, minVersion);
                 }
-                var bm = db.Session.ExecuteScalar(@"select vch_business_mode from BD_Shop where RTRIM([ch_branchno])=@shopno ",
+                var businessMode = db.Session.ExecuteScalar(@"select vch_business_mode from BD_Shop where RTRIM([ch_branchno])=@shopno ",
                     System.Data.CommandType.Text, new Core.Data.Flying.FakeParameter("@shopno", ContextAccess._context.ShopNo));
-                if (bm != null)
+                if (businessMode != null)
                 {
-                    config.ShopMode = bm.ToString();
+                    config.ShopMode = businessMode.ToString();
                     //如果是快餐店 就要求是在线支付订单
                     if (config.ShopMode == "0")
                     {
@@ -243,13 +243,13 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 //缓存不存在从数据库查询出
                 var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
 
-                var pwd = db.Session.ExecuteScalar(@"SELECT [vch_company] FROM [BD_Shop] where ch_branchno=@shopno", 
+                var name = db.Session.ExecuteScalar(@"SELECT [vch_company] FROM [BD_Shop] where ch_branchno=@shopno", 
                     System.Data.CommandType.Text,
                     new Core.Data.Flying.FakeParameter("shopno", shopno));
-                if (pwd != null)
+                if (name != null)
                 {
-                    DatabaseInfoMgr.Manager.AddCache(key, pwd);
-                    return pwd.ToString();
+                    DatabaseInfoMgr.Manager.AddCache(key, name);
+                    return name.ToString();
                 }
                 else
                 {
@@ -275,21 +275,21 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
         {
             var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
 
-            var row = db.SqlQuery<string>("select RTRIM([ch_branchno]) from t_hq_branch_info where RTRIM([ch_branchno])=@shopno ",
+            var shopExists = db.SqlQuery<string>("select RTRIM([ch_branchno]) from t_hq_branch_info where RTRIM([ch_branchno])=@shopno ",
                 System.Data.CommandType.Text, new Core.Data.Flying.FakeParameter("@shopno", ContextAccess._context.ShopNo)).Any();
-            if (!row)
+            if (!shopExists)
             {
                 return enum_LoginStatus.店铺不存在;
             }
 
-            var row2 = db.SqlQuery<string>(@"SELECT PValue FROM dbo.t_sys_boss WHERE Pkey = 'Wct.State' AND PValue = '1'").Any();
-            if (!row2)
+            var serviceOpen = db.SqlQuery<string>(@"SELECT PValue FROM dbo.t_sys_boss WHERE Pkey = 'Wct.State' AND PValue = '1'").Any();
+            if (!serviceOpen)
             {
                 return enum_LoginStatus.店铺未开通;
             }
-            var row3 = db.SqlQuery<string>(@"SELECT vch_value FROM dbo.cybr_sys_parameter WHERE  vch_value='0' AND vch_parameter ='IsOpenSaoMa_' + @shopno",
+            var shopScanClosed = db.SqlQuery<string>(@"SELECT vch_value FROM dbo.cybr_sys_parameter WHERE  vch_value='0' AND vch_parameter ='IsOpenSaoMa_' + @shopno",
                 System.Data.CommandType.Text, new Core.Data.Flying.FakeParameter("@shopno", ContextAccess._context.ShopNo)).Any();
-            if (row3)
+            if (shopScanClosed)
             {
                 return enum_LoginStatus.店铺未开通;
             }
@@ -305,7 +305,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             if (config == null)
             {
                 //缓存不存在从数据库查询出
-                var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request); ;
+                var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
                 var reader = db.Session.ExecuteReader(@"SELECT [vch_parameter]
                   ,[vch_value]
               FROM  cybr_sys_parameter 
@@ -355,11 +355,11 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 {
                     config.VersionMessage = string.Format("扫码点餐已升级，当前美食通+的版本号为{0},必须升级到{1}以上版本才能使用扫码点餐啦！", dbVersion, minVersion);
                 }
-                var bm = db.Session.ExecuteScalar(@"select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ",
+                var businessMode = db.Session.ExecuteScalar(@"select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ",
                     System.Data.CommandType.Text, new Core.Data.Flying.FakeParameter("@shopno", ContextAccess._context.ShopNo));
-                if (bm != null)
+                if (businessMode != null)
                 {
-                    config.ShopMode = bm.ToString();
+                    config.ShopMode = businessMode.ToString();
                     //如果是快餐店 就要求是在线支付订单
                     if (config.ShopMode == "0")
                     {
@@ -392,13 +392,13 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 //缓存不存在从数据库查询出
                 var db = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
 
-                var pwd = db.Session.ExecuteScalar(@"SELECT [vch_company] FROM [t_hq_branch_info] where ch_branchno=@shopno",
+                var name = db.Session.ExecuteScalar(@"SELECT [vch_company] FROM [t_hq_branch_info] where ch_branchno=@shopno",
                     System.Data.CommandType.Text,
                     new Core.Data.Flying.FakeParameter("shopno", shopno));
-                if (pwd != null)
+                if (name != null)
                 {
-                    DatabaseInfoMgr.Manager.AddCache(key, pwd);
-                    return pwd.ToString();
+                    DatabaseInfoMgr.Manager.AddCache(key, name);
+                    return name.ToString();
                 }
                 else
                 {
