@@ -118,17 +118,17 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
             result.Details = new List<ScanCodeOrderDetailModel>(list);
             // Bill number, time, memo and person count are read from the first row only. orderno
             // is set to billno, so later cache lookups key on the bill number.
-            var ml = list.FirstOrDefault();
-            result.billno = ml.billno;
-            result.orderno = ml.billno;
-            if (ml.operdate != null)
+            var firstLine = list.FirstOrDefault();
+            result.billno = firstLine.billno;
+            result.orderno = firstLine.billno;
+            if (firstLine.operdate != null)
             {
                 // Shifts the stored time back 8 hours. For example, 20:00 in the table becomes
                 // 12:00 on the model.
-                result.operdate = ml.operdate.Value.AddHours(-8);//后台数据表都是utc时间操作时要*8
+                result.operdate = firstLine.operdate.Value.AddHours(-8);//后台数据表都是utc时间操作时要*8
             }
-            result.memo = ml.billmemo;
-            result.personnum = ml.person;
+            result.memo = firstLine.billmemo;
+            result.personnum = firstLine.person;
 
             return result;
         }
@@ -320,7 +320,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                 var result = order.Details.Any(item => item.itemno == p.dishno && (item.item_spec == p.spec || (item.item_spec == null && p.spec == "")));
                 if (result)
                 {
-                    throw new APIMessageException($"订单中包含已售罄菜品,请重新点餐！");
+                    throw new APIMessageException("订单中包含已售罄菜品,请重新点餐！");
                 }
             });
         }
@@ -348,8 +348,8 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                 string strText = string.Empty;
                 string strOrderNo = string.Empty;
 
-                DishDataAccess dda = new DishDataAccess(_context);
-                var listPrice = dda.GetDishPriceCache();
+                DishDataAccess dishDataAccess = new DishDataAccess(_context);
+                var listPrice = dishDataAccess.GetDishPriceCache();
 
                 foreach (ScanCodeOrderMasterModel order in listMaster)
                 {
@@ -462,13 +462,13 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
 
                             // A half-portion line is split into full-price rows and single
                             // half-price rows ("H"). The split depends on how many half units of
-                            // the same dish and spec came earlier in the list (cheNum), so that an
+                            // the same dish and spec came earlier in the list (earlierHalfNum), so that an
                             // odd leftover pairs up with the earlier line.
                             if (orderDetail.half.IsTrue())
                             {
-                                string cheKey = string.Format("{0}_{1}", orderDetail.itemno, orderDetail.item_spec);
+                                string halfKey = string.Format("{0}_{1}", orderDetail.itemno, orderDetail.item_spec);
                                 //判断是否已经添加，有的话再添加，不然不需要再添加一次
-                                decimal cheNum = 0;
+                                decimal earlierHalfNum = 0;
                                 //计算数量到之前那一项，然后在加入新增的，这样可以合并
                                 foreach (var de in listDetail)
                                 {
@@ -478,14 +478,14 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                     }
                                     if (de.itemno == orderDetail.itemno && de.item_spec == orderDetail.item_spec && de.half.IsTrue())
                                     {//判断菜品编码和规格是否相同，但是调料也作为一个orderdetail，需要剔除掉
-                                        cheNum = cheNum + de.ordernum.Value;
+                                        earlierHalfNum = earlierHalfNum + de.ordernum.Value;
                                     }
                                 }
                                 decimal add = 0;
                                 decimal oldAdd = 0;
-                                // With cheNum even and 3 ordered: oldAdd=1 and add=2. With an even
+                                // With earlierHalfNum even and 3 ordered: oldAdd=1 and add=2. With an even
                                 // count of 4: add=oldAdd=2.
-                                if ((cheNum) % 2 == 0)
+                                if ((earlierHalfNum) % 2 == 0)
                                 {
                                     if (orderDetail.ordernum % 2 == 0 && orderDetail.ordernum % 2 == 0)
                                     {
@@ -500,7 +500,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                 else
                                 {
 
-                                    // With cheNum odd and 3 ordered: add=1 and oldAdd=2. The extra
+                                    // With earlierHalfNum odd and 3 ordered: add=1 and oldAdd=2. The extra
                                     // half goes back to the earlier line.
                                     if (orderDetail.ordernum % 2 == 0 && orderDetail.ordernum % 2 == 0)
                                     {
@@ -513,9 +513,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                     }
                                 }
                                 //处理之前的记录，如果数量为0就不用添加了
-                                int dicindex = 0;
+                                int placedHalfRows = 0;
                                 // Only here is a half row placed right after the earlier line's
-                                // key, through dicHalfInfo. dicindex then becomes 1, so the loop
+                                // key, through dicHalfInfo. placedHalfRows then becomes 1, so the loop
                                 // below writes one fewer. If the earlier key is not found, nothing
                                 // is written here and the loop writes all oldAdd rows.
                                 if (oldAdd > add)//之前那份数量多时，多出的一份跟在之前添加的明细后面
@@ -530,9 +530,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                     }
                                     strText = OrderDetailInsertSql;
                                     var detailParams = OrderDetailParameters(orderDetail, 1, orderDetail.saleprice == null ? 0 : num, "H", discount);
-                                    if (dicHalfInfo.ContainsKey(cheKey))
+                                    if (dicHalfInfo.ContainsKey(halfKey))
                                     {
-                                        var sortIndex = dicHalfInfo[cheKey];
+                                        var sortIndex = dicHalfInfo[halfKey];
                                         if (sortColls.ContainsKey(sortIndex))
                                         {
                                             var checkItem = sortColls[sortIndex];
@@ -540,9 +540,9 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                             // the same line get distinct keys. SortedList.Add
                                             // throws on a duplicate key.
                                             checkItem.AddRandom = checkItem.AddRandom + 1;//创多一个明细，为了避免和之前添加的明细相同所以加一些小点出来避免被覆盖
-                                            var sortIndex1 = checkItem.Index + checkItem.AddRandom / 100;
-                                            sortColls.Add(sortIndex1, new SortCmdItem() { CmdText = strText, Params = detailParams, Index = sortIndex1 });
-                                            dicindex++;
+                                            var followIndex = checkItem.Index + checkItem.AddRandom / 100;
+                                            sortColls.Add(followIndex, new SortCmdItem() { CmdText = strText, Params = detailParams, Index = followIndex });
+                                            placedHalfRows++;
                                         }
                                     }
                                 }
@@ -556,22 +556,22 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
 
                                     // Remembers the newest row for this dish and spec, so a later
                                     // odd half can be attached after it.
-                                    if (dicHalfInfo.ContainsKey(cheKey))
+                                    if (dicHalfInfo.ContainsKey(halfKey))
                                     {
-                                        dicHalfInfo[cheKey] = index;
+                                        dicHalfInfo[halfKey] = index;
                                     }
                                     else
                                     {
-                                        dicHalfInfo.Add(cheKey, index);
+                                        dicHalfInfo.Add(halfKey, index);
                                     }
                                     index++;
                                 }
                                 if (oldAdd > 0)
                                 {
                                     // Writes the remaining oldAdd half rows, quantity 1 each. For
-                                    // example, with oldAdd=2 and dicindex=1, one row is written
+                                    // example, with oldAdd=2 and placedHalfRows=1, one row is written
                                     // here.
-                                    for (int i = dicindex; i < (oldAdd); i++)//数量多的添加完成，下面添加少的那份
+                                    for (int i = placedHalfRows; i < (oldAdd); i++)//数量多的添加完成，下面添加少的那份
                                     {
                                         decimal num = 0;
                                         if (orderDetail.saleprice != null)
@@ -675,8 +675,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                 fastMode = "_";
             }
             var no = GetOrderNo("wxsf_order_dish_" + DateTime.Now.ToString("yyyyMMdd"), 4);
-            var outTradeNo = string.Format("SMDC_{0}{2}{1}", DateTime.Now.ToString("yyyyMMdd"), no, fastMode);
-            return outTradeNo;
+            return string.Format("SMDC_{0}{2}{1}", DateTime.Now.ToString("yyyyMMdd"), no, fastMode);
         }
 
         /// <summary>
@@ -686,8 +685,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
         public string GetNewEvmetorPayFlowNo()
         {
             var no = GetOrderNo("U_EvmetorPayOrder", 6);
-            var outTradeNo = string.Format("{0}_{1}", DateTime.Now.ToString("yyyyMMdd"), no);
-            return outTradeNo;
+            return string.Format("{0}_{1}", DateTime.Now.ToString("yyyyMMdd"), no);
         }
 
         /// <summary>
@@ -704,9 +702,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
             context.Session.ExecuteNonQuery(sql, CommandType.Text);
 
             string selectSql = string.Format(@"select [no] from(select *, ROW_NUMBER() OVER (ORDER BY ID) as [no] from SYS_Identity where TableName='{1}' ) a where a.UUID='{0}'", guid, tableName);
-            object no = null;
-
-            no = context.Session.ExecuteScalar(selectSql, CommandType.Text);
+            object no = context.Session.ExecuteScalar(selectSql, CommandType.Text);
 
             // This throws if the just-inserted row is not found and the query returns null.
             string sNo = no.ToString();
@@ -817,8 +813,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
         public EvmetorPayOrder FindEvmetorPayOrder(string tradeNo)
         {
             var context = _dbInfo.Context(_context.Request);
-            var result = context.Query<EvmetorPayOrder>().Where(a => a.out_trade_no == tradeNo).FirstOrDefault();
-            return result;
+            return context.Query<EvmetorPayOrder>().Where(a => a.out_trade_no == tradeNo).FirstOrDefault();
         }
 
         /// <summary>
@@ -900,8 +895,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
             // queries still use this instance's context.
             var dbinfo = DatabaseInfoMgr.Manager.Get(ssorder.merchant_no);
 
-            string strInfo = "轮询交易成功:" + ssorder.out_trade_no;
-            Logger.Info(strInfo);
+            Logger.Info("轮询交易成功:" + ssorder.out_trade_no);
 
             // The paid state is written before the order work and outside its transaction. Of two
             // notifications arriving together, only the one that changes the row goes on. If the
@@ -966,13 +960,12 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                         var index = 0;
                         var cmdText = string.Empty;
 
-                        var mm = order;
                         // Paid mobile orders are always stored with paymode "2".
-                        mm.paymode = "2";//手机自主点餐都是走微信收款，
-                        var orderno = mm.orderno;
+                        order.paymode = "2";//手机自主点餐都是走微信收款，
+                        var orderno = order.orderno;
 
                         // An order already in wxsf_order_dish is not inserted or confirmed again.
-                        var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", CommandType.Text, new FakeParameter("orderno", mm.orderno));
+                        var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", CommandType.Text, new FakeParameter("orderno", order.orderno));
 
                         // Dictionary keys must be unique, so each command text gets index leading
                         // spaces. For example, detail rows 0, 1 and 2 get 0, 1 and 2 spaces. index
@@ -981,7 +974,7 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                         cmdText = "".PadLeft(index) + OrderMasterInsertSql;
                         Logger.Info(cmdText);
 
-                        dic.Add(cmdText, OrderMasterParameters(mm));
+                        dic.Add(cmdText, OrderMasterParameters(order));
                         index++;
 
                         index = 0;
@@ -1041,11 +1034,11 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
 
                         if (dbinfo.Key.ToUpper().StartsWith("XSK"))//XSK商户用触发器处理，存储过程直接往cyhq_u_tmp_orderdish_qu更数据，触发器从表中取数
                         {
-                            dic.Add(" exec pr_smdc_order_dish_proc_mid @orderno", new FakeParameter[] { new FakeParameter("orderno", mm.orderno) });
+                            dic.Add(" exec pr_smdc_order_dish_proc_mid @orderno", new FakeParameter[] { new FakeParameter("orderno", order.orderno) });
                         }
                         else
                         {
-                            dic.Add(" exec pr_wxsf_order_dish_proc_mid @orderno", new FakeParameter[] { new FakeParameter("orderno", mm.orderno) });
+                            dic.Add(" exec pr_wxsf_order_dish_proc_mid @orderno", new FakeParameter[] { new FakeParameter("orderno", order.orderno) });
                         }
 
                         if (dic.Count > 0 && int.Parse(orderData.ToString()) == 0)
@@ -1062,15 +1055,15 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
 
                                 // The business mode decides the pickup number. A null result only
                                 // updates the pay reference.
-                                object work_model = "0";
+                                object businessMode = "0";
                                 if (dbinfo.Key.ToUpper().StartsWith("XSK"))
                                 {
-                                    work_model = context.Session.ExecuteScalar("select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ", CommandType.Text,
+                                    businessMode = context.Session.ExecuteScalar("select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ", CommandType.Text,
                                     new FakeParameter("@shopno", ssorder.branch_no));
                                 }
                                 else
                                 {
-                                    work_model = context.Session.ExecuteScalar("select vch_business_mode from BD_Shop where RTRIM([ch_branchno]) = @shopno", CommandType.Text, new FakeParameter("@shopno", ssorder.branch_no));
+                                    businessMode = context.Session.ExecuteScalar("select vch_business_mode from BD_Shop where RTRIM([ch_branchno]) = @shopno", CommandType.Text, new FakeParameter("@shopno", ssorder.branch_no));
                                 }
                                 
                                 ssorder.pay_way = body.pay_way;
@@ -1078,12 +1071,12 @@ CommandType.Text, new FakeParameter("tableno", _context.TableNo), new FakeParame
                                 {
                                     Logger.Error("思迅Pay返回pay_way为空：" + EVMETOR.Food.Mobile.Middleware.Utility.ToJson(body));
                                 }
-                                if (work_model != null)
+                                if (businessMode != null)
                                 {
                                     // Only mode "0" sets ch_getfoodno to the last 4 characters of
                                     // the order number. For example, SMDC_<date>_0012 gives
                                     // "0012".
-                                    if (work_model.ToString() == "0")
+                                    if (businessMode.ToString() == "0")
                                     {//仅当快餐才需要将showNo改为OrderNO的后4位，否则会导致屏显时与Z类系统显示的订单号不一样
                                         context.Session.ExecuteNonQuery("update [cyhq_u_tmp_orderdish_qu] set ch_getfoodno=@getfoodno , ch_wxpayno=@wxpayno where orderno=@orderno", CommandType.Text,
                                             new FakeParameter("getfoodno", orderno.Substring(orderno.Length - 4, 4)), new FakeParameter("wxpayno", ssorder.pay_way + "-" + ssorder.out_trade_no), new FakeParameter("orderno", orderno));
