@@ -140,10 +140,10 @@ namespace EVMETOR.Food.Mobile.Service
                                 if (dbInfo.Key.ToUpper().StartsWith("XSK"))
                                 {
                                     //////获取门店的餐厅消息通知服务IP地址
-                                    var ss = context.Session.ExecuteScalar("SELECT [saoMaAssistant_address] FROM  [t_hq_branch_info] where ch_branchno=@shopno", System.Data.CommandType.Text, new FakeParameter("shopno", order.branch_no));
-                                    if (ss != null)
+                                    var assistantAddress = context.Session.ExecuteScalar("SELECT [saoMaAssistant_address] FROM  [t_hq_branch_info] where ch_branchno=@shopno", System.Data.CommandType.Text, new FakeParameter("shopno", order.branch_no));
+                                    if (assistantAddress != null)
                                     {
-                                        remote = ss.ToString();
+                                        remote = assistantAddress.ToString();
                                     }
                                 }
                                 if (orderInfo != null)
@@ -167,25 +167,24 @@ namespace EVMETOR.Food.Mobile.Service
                                     IDictionary<string, DbParameter[]> cmds = new Dictionary<string, DbParameter[]>();
                                     var j = 0;
 
-                                    var o = orderInfo;
-                                    o.paymode = "2";
-                                    var outerOrderNo = o.orderno;
+                                    orderInfo.paymode = "2";
+                                    var outerOrderNo = orderInfo.orderno;
                                     DateTime dtOperDate = DateTime.Now;
 
-                                    var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", System.Data.CommandType.Text, new FakeParameter("orderno", o.orderno ?? string.Empty));
+                                    var orderData = context.Session.ExecuteScalar("select count(1) from wxsf_order_dish where orderno = @orderno", System.Data.CommandType.Text, new FakeParameter("orderno", orderInfo.orderno ?? string.Empty));
 
                                     string sql = "" + string.Format(@"INSERT INTO dbo.wxsf_order_dish
         ( shopid ,branchno ,openid , orderno ,total_cost ,memo ,operdate ,tableorderno ,tableno ,state ,
           deliverdate ,payflag ,paymode ,wxpayno ,upflag ,is_proc ,card_id ,card_remain ,personnum
 )  VALUES  ('{0}','{1}','{2}','{3}',{4},'{5}','{6}','{7}','{8}','{9}',
 '{10}','{11}','{12}','{13}','{14}','{15}','{16}',{17},{18} ) ",
-                EscapeSqlText(o.shopid), EscapeSqlText(o.branchno), EscapeSqlText(o.openid), EscapeSqlText(o.orderno), o.total_cost == null ? 0 : o.total_cost,
-EscapeSqlText(o.memo), EscapeSqlText(o.operdate),
-EscapeSqlText(o.tableorderno), EscapeSqlText(o.tableno), EscapeSqlText(o.state),
-EscapeSqlText(o.deliverdate), EscapeSqlText(o.payflag), EscapeSqlText(o.paymode),
-EscapeSqlText(o.wxpayno), EscapeSqlText(o.upflag), "0", EscapeSqlText(o.card_id),
-o.card_remain == null ? 0 : o.card_remain,
-o.personnum == null ? 1 : o.personnum);
+                EscapeSqlText(orderInfo.shopid), EscapeSqlText(orderInfo.branchno), EscapeSqlText(orderInfo.openid), EscapeSqlText(orderInfo.orderno), orderInfo.total_cost == null ? 0 : orderInfo.total_cost,
+EscapeSqlText(orderInfo.memo), EscapeSqlText(orderInfo.operdate),
+EscapeSqlText(orderInfo.tableorderno), EscapeSqlText(orderInfo.tableno), EscapeSqlText(orderInfo.state),
+EscapeSqlText(orderInfo.deliverdate), EscapeSqlText(orderInfo.payflag), EscapeSqlText(orderInfo.paymode),
+EscapeSqlText(orderInfo.wxpayno), EscapeSqlText(orderInfo.upflag), "0", EscapeSqlText(orderInfo.card_id),
+orderInfo.card_remain == null ? 0 : orderInfo.card_remain,
+orderInfo.personnum == null ? 1 : orderInfo.personnum);
 
                                     Logger.Info(sql);
                                     cmds.Add(sql, null);
@@ -194,16 +193,16 @@ o.personnum == null ? 1 : o.personnum);
                                     j = 0;
 
                                     decimal preferPrice = 0;
-                                    if (o.payflag == "1")
+                                    if (orderInfo.payflag == "1")
                                     {
-                                        var disItem = o.Details.FirstOrDefault(a => a.itemno == "Dis0005");
+                                        var disItem = orderInfo.Details.FirstOrDefault(a => a.itemno == "Dis0005");
                                         if (disItem != null)
                                         {
                                             preferPrice = Math.Abs(disItem.saleprice.Value);
                                         }
                                     }
 
-                                        foreach (ScanCodeOrderDetailModel d in o.Details)
+                                        foreach (ScanCodeOrderDetailModel d in orderInfo.Details)
                                         {
                                             if (!string.IsNullOrEmpty(d.behaviors))
                                             {
@@ -249,12 +248,12 @@ o.personnum == null ? 1 : o.personnum);
                                         }
                                         if (item.Key.ToUpper().StartsWith("XSK"))
                                         {
-                                            string posFunSql = string.Format(@" exec pr_smdc_order_dish_proc_mid '{0}'", (o.orderno ?? string.Empty).Replace("'", "''"));
+                                            string posFunSql = string.Format(@" exec pr_smdc_order_dish_proc_mid '{0}'", (orderInfo.orderno ?? string.Empty).Replace("'", "''"));
                                             cmds.Add(posFunSql, null);
                                         }
                                         else
                                         {
-                                            string posFunSql = string.Format(@" exec pr_wxsf_order_dish_proc_mid '{0}'", (o.orderno ?? string.Empty).Replace("'", "''"));
+                                            string posFunSql = string.Format(@" exec pr_wxsf_order_dish_proc_mid '{0}'", (orderInfo.orderno ?? string.Empty).Replace("'", "''"));
                                             cmds.Add(posFunSql, null);
                                         }
                                         //已有该订单（其它途径已下单）时不再插入
@@ -268,21 +267,21 @@ o.personnum == null ? 1 : o.personnum);
 
                                                     context.Session.ExecuteNonQuery(kv.Key, CommandType.Text);
                                                 }
-                                                object isReast = null;
+                                                object businessMode = null;
                                                 if (item.Key.ToUpper().StartsWith("XSK"))
                                                 {
-                                                    isReast = context.Session.ExecuteScalar("select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ", CommandType.Text, new FakeParameter("@shopno", order.branch_no));
+                                                    businessMode = context.Session.ExecuteScalar("select vch_business_mode from t_hq_branch_info  where RTRIM([ch_branchno])=@shopno ", CommandType.Text, new FakeParameter("@shopno", order.branch_no));
                                                 }
                                                 else
                                                 {
-                                                    isReast = context.Session.ExecuteScalar("select vch_business_mode from BD_Shop where RTRIM([ch_branchno]) = @shopno", CommandType.Text, new FakeParameter("@shopno", order.branch_no));
+                                                    businessMode = context.Session.ExecuteScalar("select vch_business_mode from BD_Shop where RTRIM([ch_branchno]) = @shopno", CommandType.Text, new FakeParameter("@shopno", order.branch_no));
                                                 }
 
 
-                                                if (isReast != null)
+                                                if (businessMode != null)
                                                 {
                                                     //到号即下单
-                                                    if (isReast.ToString() == "0")
+                                                    if (businessMode.ToString() == "0")
                                                     {
                                                         context.Session.ExecuteNonQuery("update [cyhq_u_tmp_orderdish_qu] set ch_getfoodno=@foodno , ch_wxpayno=@wxpayno where orderno=@orderno", CommandType.Text,
                                                             new FakeParameter("foodno", outerOrderNo.Substring(outerOrderNo.Length - 4, 4)), new FakeParameter("wxpayno", ret.mobile_pay_way + "-" + order.out_trade_no), new FakeParameter("orderno", outerOrderNo));
@@ -290,7 +289,7 @@ o.personnum == null ? 1 : o.personnum);
                                                     else
                                                     {//餐前点单
                                                         context.Session.ExecuteNonQuery("update [cyhq_u_tmp_orderdish_qu] set ch_wxpayno=@wxpayno where orderno=@orderno", CommandType.Text,
-                                                            new FakeParameter("wxpayno", ret.mobile_pay_way + "-" + order.out_trade_no), new FakeParameter("orderno", o.orderno ?? string.Empty));
+                                                            new FakeParameter("wxpayno", ret.mobile_pay_way + "-" + order.out_trade_no), new FakeParameter("orderno", orderInfo.orderno ?? string.Empty));
                                                     }
                                                 }
                                                 context.Session.CommitTransaction();
@@ -299,10 +298,10 @@ o.personnum == null ? 1 : o.personnum);
                                                 if (dbInfo.Key.ToUpper().StartsWith("XSK"))
                                                 {
                                                     //////获取门店的餐厅消息通知服务IP地址
-                                                    var ss = context.Session.ExecuteScalar("SELECT [saoMaAssistant_address] FROM  [t_hq_branch_info] where ch_branchno=@shopno", System.Data.CommandType.Text, new FakeParameter("shopno", order.branch_no));
-                                                    if (ss != null)
+                                                    var assistantAddress = context.Session.ExecuteScalar("SELECT [saoMaAssistant_address] FROM  [t_hq_branch_info] where ch_branchno=@shopno", System.Data.CommandType.Text, new FakeParameter("shopno", order.branch_no));
+                                                    if (assistantAddress != null)
                                                     {
-                                                        remote = ss.ToString();
+                                                        remote = assistantAddress.ToString();
                                                     }
                                                 }
 
