@@ -63,24 +63,23 @@ namespace EVMETOR.Food.Mobile.Service
                 }
                 else
                 {
-                    var ext = GetMime(path);
+                    var mime = GetMime(path);
 
 
-                    if (ext.StartsWith("text") && MIMEDict.ContainsValue(ext))
+                    if (mime.StartsWith("text") && MIMEDict.ContainsValue(mime))
                     {
                         response.Content = new StringContent(System.IO.File.ReadAllText(path), Encoding.UTF8);
                     }
-                    else if (ext.StartsWith("image") || ext.StartsWith("application"))
+                    else if (mime.StartsWith("image") || mime.StartsWith("application"))
                     {
-                        var fs = System.IO.File.OpenRead(path);
-                        response.Content = new StreamContent(fs);
+                        response.Content = new StreamContent(System.IO.File.OpenRead(path));
                     }
                     else
                     {
                         response.Content = new StreamContent(System.IO.File.OpenRead(path));
                     }
 
-                    response.Content.Headers.ContentType = new MediaTypeHeaderValue(ext) { CharSet = response.Content.Headers.ContentType?.CharSet };
+                    response.Content.Headers.ContentType = new MediaTypeHeaderValue(mime) { CharSet = response.Content.Headers.ContentType?.CharSet };
                     if (!notCache)
                     {
                         response.Headers.ETag = new EntityTagHeaderValue(version);
@@ -96,8 +95,7 @@ namespace EVMETOR.Food.Mobile.Service
             else
             {
                 Logger.Error("服务器收到静态文件请求，但是没有找到对应文件：" + path);
-                var response = new HttpResponseMessage(HttpStatusCode.NotFound);
-                return response;
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
             }
         }
 
