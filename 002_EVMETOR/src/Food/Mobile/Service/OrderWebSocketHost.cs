@@ -23,7 +23,6 @@ namespace EVMETOR.Food.Mobile.Service
         /// 桌台Session对应的桌台用户临时下单的信息
         /// </summary>
         private static LockDictionary<LockDictionary<LockDictionary<string>>> _tlistDict = new LockDictionary<LockDictionary<LockDictionary<string>>>();
-        private static Action<IWebSocketConnection> eh;
 
         /// <summary>
         /// 开放webSocket--socket
@@ -41,8 +40,8 @@ namespace EVMETOR.Food.Mobile.Service
             }
             nport++;
             var stUrl = "ws://0.0.0.0:" + nport;
-            var port = new WebSocketServer(stUrl);
-            port.Start(
+            var server = new WebSocketServer(stUrl);
+            server.Start(
                 socket =>
                 {
                     /// <summary>
