@@ -95,7 +95,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 // loads no merchants.
                 if (!File.Exists(localPath))
                 {
-                    using (FileStream file1 = new FileStream(localPath, FileMode.OpenOrCreate))
+                    using (FileStream file = new FileStream(localPath, FileMode.OpenOrCreate))
                     {
                     }
                 }
@@ -146,7 +146,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 string errorMessage = "";
                 if (!File.Exists(localPath))
                 {
-                    errorMessage = string.Format("请先安装云途在线助手！");
+                    errorMessage = "请先安装云途在线助手！";
                     Logger.Error(errorMessage);
                     if (CallEvent != null)
                         CallEvent(errorMessage);
@@ -154,17 +154,13 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 }
 
                 Logger.Info("开始读取本地配置文件");
-                ReadConfig(1);
+                ReadConfig();
             }
 
         }
 
-        /// <summary>
-        /// The argument is only cast and not otherwise used.
-        /// </summary>
-        private void ReadConfig(object time)
+        private void ReadConfig()
         {
-            int milTime = (int)time;
             bool hasException = false;
             Logger.Info(localPath);
             try
