@@ -249,12 +249,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
                 #endregion
 
                 #region 删除256*256图
-                var relativePath1 = string.Format("DishImages/{1}/{0}x256.jpg", dishNo, _context.MerchantNo);
-                var absolutePath1 = Path.Combine(dir, relativePath1);
-                EnsureInFolder(path, absolutePath1);
-                if (File.Exists(absolutePath1))
+                var largeRelativePath = string.Format("DishImages/{1}/{0}x256.jpg", dishNo, _context.MerchantNo);
+                var largeAbsolutePath = Path.Combine(dir, largeRelativePath);
+                EnsureInFolder(path, largeAbsolutePath);
+                if (File.Exists(largeAbsolutePath))
                 {
-                    File.Delete(absolutePath1);
+                    File.Delete(largeAbsolutePath);
                 }
                 #endregion
                 return true;
