@@ -23,7 +23,7 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             // The set-meal cache key is per merchant only. Set-meal contents are loaded for all
             // shops and grouped by set-meal number; within each group, items keep the query order
             // by item number.
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_suit_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SUIT_CACHE_KEY);
             var temp = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<DishSuitItemModel>>>(key);
             if (temp == null)
             {
@@ -61,12 +61,12 @@ namespace EVMETOR.Food.Mobile.Service.DataAccess
             }
             return null;            
         }
-        public override Dictionary<string, List<SpecialPriceModel>> GetSpecailPrice() 
+        public override Dictionary<string, List<SpecialPriceModel>> GetSpecialPrice() 
         {
             // Special prices are grouped by shop and then by "dishNo_spec". The lookup returns
             // only the current shop's group, or null when that shop has none.
             var shopNo = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_sprice_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_SPRICE_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<SpecialPriceModel>>>>(key);
             if (cache == null)
             {
@@ -176,7 +176,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override Dictionary<string, List<DishPromotionModel>> GetDishPromotions()
         {
             var shopNo = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "dish_promotion_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.DISH_PROMOTION_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, Dictionary<string, List<DishPromotionModel>>>>(key);
             if (cache == null)
             {
@@ -287,7 +287,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         public override PromotionModel GetPromotion()
         {
             var branchno = ContextAccess._context.ShopNo;
-            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, "promotion_key");
+            var key = string.Format("{0}_{1}", ContextAccess._context.MerchantNo, DishDataAccess.PROMOTIONS_CACHE_KEY);
 
             IDbContext context = null;
             var cache = DatabaseInfoMgr.Manager.GetCache<Dictionary<string, List<PromotionModel>>>(key);
@@ -302,13 +302,13 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 .OrderByDesc(a => a.Operatedate)
                 .ToList();
 
-                var ps1 = ps.Map<List<PromotionModel>>();
+                var models = ps.Map<List<PromotionModel>>();
                 context = ContextAccess._dbInfo.Context(ContextAccess._context.Request);
-                var pss = context.Query<PromotionShop>().ToList();
-                foreach (var p in ps1)
+                var promotionShops = context.Query<PromotionShop>().ToList();
+                foreach (var p in models)
                 {
                     var promotionno = p.Promotionno;
-                    var shops = pss.Where(a => a.Promotionno == promotionno);
+                    var shops = promotionShops.Where(a => a.Promotionno == promotionno);
                     foreach (var shop in shops)
                     {
                         if (!cache.ContainsKey(shop.Branchno))
@@ -321,8 +321,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
             }
             if (cache.ContainsKey(branchno))
             {
-                var enties = cache[branchno];
-                foreach (var item in enties)
+                var promotions = cache[branchno];
+                foreach (var item in promotions)
                 {       
                     var available = true;
                     if (DateTime.Now.TimeOfDay < item.Begintime.TimeOfDay || DateTime.Now.TimeOfDay > item.Endtime.TimeOfDay)
@@ -420,7 +420,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
         /// </summary>
         public override List<PageDishModel> GetMerchantDishList()
         {
-            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_key");
+            var key = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_CACHE_KEY);
             var cache = DatabaseInfoMgr.Manager.GetCache<List<PageDishModel>>(key);
             if (cache == null)
             {
@@ -435,8 +435,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 }
 
                 //cybr_bt_offshelves_management 
-                var num =Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM sysobjects where id = object_id('[cybr_bt_offshelves_management]')"));
-                bool isNewCoInsutree = num > 0;
+                var offTableCount =Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM sysobjects where id = object_id('[cybr_bt_offshelves_management]')"));
+                bool hasOffTable = offTableCount > 0;
                 var menu = new List<PageDishModel>();
                 var dishes = new
                 {
@@ -455,7 +455,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
               join dbo.BD_Dish b on a.ch_dishno=b.ch_dishno
               join dbo.BD_DishType c on b.ch_typeno=c.ch_typeno
               join dbo.BD_DishSeries e on b.ch_seriesno=e.ch_seriesno
-              left join BD_DishPicture d on d.ch_dishno=b.ch_dishno "+(isNewCoInsutree?" LEFT JOIN [cybr_bt_offshelves_management] f ON f.ch_dishno=o.ch_dishno AND f.ch_branchno=o.ch_branchno AND f.vch_spec=o.vch_spec ":" ")+@"where o.ch_branchno=@shopno  and b.ch_stopflag='N' and b.ch_curflag='N' " + (isNewCoInsutree ? "and  (f.ch_status IS NULL OR f.ch_status ='1')" : ""),
+              left join BD_DishPicture d on d.ch_dishno=b.ch_dishno "+(hasOffTable?" LEFT JOIN [cybr_bt_offshelves_management] f ON f.ch_dishno=o.ch_dishno AND f.ch_branchno=o.ch_branchno AND f.vch_spec=o.vch_spec ":" ")+@"where o.ch_branchno=@shopno  and b.ch_stopflag='N' and b.ch_curflag='N' " + (hasOffTable ? "and  (f.ch_status IS NULL OR f.ch_status ='1')" : ""),
              CommandType.Text, new FakeParameter("@shopno", ContextAccess._context.ShopNo)).ToList()
                 };
                 //沽清商品移除
@@ -467,8 +467,8 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
 
                 // Older schemas lack the multi-select column, so the query then reports every
                 // behavior type as multi-select 'Y'.
-                var c = Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM syscolumns WHERE id = OBJECT_ID('BD_MakeBehaviorType') AND name = 'ch_multiselect'"));
-                bool isColumn = c > 0;
+                var multiSelectCount = Convert.ToInt32(context.Session.ExecuteScalar("select COUNT(0) FROM syscolumns WHERE id = OBJECT_ID('BD_MakeBehaviorType') AND name = 'ch_multiselect'"));
+                bool isColumn = multiSelectCount > 0;
                 var adds = new List<string>();
                 var behaviors = context.SqlQuery<DishBehavior>(@"SELECT 
               d.ch_dishno DishNo
@@ -500,7 +500,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 }
 
                 //获取特价 促销
-                var specailPrices = GetSpecailPrice();
+                var specialPrices = GetSpecialPrice();
                 var promotions = GetDishPromotions();
                 bool hasDiscount = false;
                 //生成菜谱
@@ -573,11 +573,11 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                     if (isSuit == false)
                     {
                         //特价
-                        if (specailPrices != null && specailPrices.ContainsKey(specialPriceKey) == true)
+                        if (specialPrices != null && specialPrices.ContainsKey(specialPriceKey) == true)
                         {
 
-                            var specailPrice = specailPrices[specialPriceKey].FirstOrDefault(a => a.Available);
-                            if (specailPrice != null)
+                            var specialPrice = specialPrices[specialPriceKey].FirstOrDefault(a => a.Available);
+                            if (specialPrice != null)
                             {
                                 hasDiscount = true;
                                 // sp is set only for a second or later size. In that case the
@@ -586,12 +586,12 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                                 if (sp != null)
                                 {
                                     sp.OldPrice = sp.Price;
-                                    sp.Price = specailPrice.Price;
+                                    sp.Price = specialPrice.Price;
                                 }
                                 else
                                 {
                                     m.OldPrice = m.Price;
-                                    m.Price = specailPrice.Price;
+                                    m.Price = specialPrice.Price;
                                 }
                                 if (string.IsNullOrEmpty(m.DiscountInfo))
                                 {
@@ -687,7 +687,7 @@ a.[ch_sun] Sun,a.[ch_mon] Mon,a.[ch_tues] Tue,a.[ch_wed] Wed,a.[ch_thurs] Thu,a.
                 // This second cache entry maps "dishNo_spec" to the first row loaded for that
                 // pair, with the ID already trimmed. It is written under the same merchant and
                 // shop scope as the menu, so both entries stay in step.
-                var key1 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, "dish_price_key");
+                var key1 = string.Format("{0}_{1}_{2}", ContextAccess._context.MerchantNo, ContextAccess._context.ShopNo, DishDataAccess.DISH_PRICE_CACHE_KEY);
                 DatabaseInfoMgr.Manager.AddCache(key1, relationDic);
                 return menu;
             }
