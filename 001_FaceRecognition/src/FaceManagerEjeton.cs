@@ -296,10 +296,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/init";
                 LogWriter.WriteLog("初始化请求:" + url + "，Data:" + MaskInitSecrets(sInitData), false);
                 string data = AESEncrypt(HttpClient.SerializeObject(sInitData), "utf-8", key, "");
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("初始化响应：" + str1, false);
-                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("初始化响应：" + reply, false);
+                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 mainRef.MsgData = ret;
                 if (ret.code == "0")
                 {
@@ -347,10 +347,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/clear";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("清理数据请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("清理数据响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("清理数据响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "数据清理出错，" + ret.message;
@@ -386,10 +386,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/item/commit";
                 LogWriter.WriteLog("销售数据请求：URL:" + url + "，Data:" + Model.HttpClient.SerializeObject(Data), false);
                 string data = AESEncrypt(Model.HttpClient.SerializeObject(Data), "utf-8", key, "");
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("销售数据响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("销售数据响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "发送销售数据出错，" + ret.message;
@@ -435,10 +435,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/vip/identify";
                 string data = AESEncrypt(HttpClient.SerializeObject(sIdentifyData), "utf-8", key, "");
                 LogWriter.WriteLog("会员识别请求：URL:" + url + "，Data:" + HttpClient.SerializeObject(sIdentifyData), false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("会员识别响应：" + str1, false);
-                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("会员识别响应：" + reply, false);
+                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     errResult.MsgData = "获取openId出错，" + ret.message;
@@ -473,10 +473,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/vip/query";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("会员查询请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("会员查询响应：" + str1, false);
-                ServerRefModel tempRes = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("会员查询响应：" + reply, false);
+                ServerRefModel tempRes = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 mainRef.MsgData = tempRes;
                 if (mainRef.MsgData.code == "0")
                 {
@@ -507,10 +507,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/vip/commit";
                 LogWriter.WriteLog("提交会员信息请求：URL:" + url + "，Data:" + HttpClient.SerializeObject(sCommitData), false);
                 string data = AESEncrypt(HttpClient.SerializeObject(sCommitData), "utf-8", key, "");
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("提交会员信息响应：" + str1, false);
-                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("提交会员信息响应：" + reply, false);
+                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     result.MsgData = "提交会员信息出错，" + ret.message;
@@ -555,10 +555,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/pay/identify";
                 string data = AESEncrypt(HttpClient.SerializeObject(sIdentifyData), "utf-8", key, "");
                 LogWriter.WriteLog("人脸支付请求：URL:" + url + "，Data:" + HttpClient.SerializeObject(sIdentifyData), false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("人脸支付响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("人脸支付响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "人脸支付出错，" + ret.message;
@@ -593,10 +593,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/pay/query";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("人脸支付查询请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("人脸支付查询响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("人脸支付查询响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "人脸支付查询出错，" + ret.message;
@@ -634,8 +634,8 @@ namespace FaceRecognition
                     {
                         byte[] bFileData = File2Bytes(Path);
                         string url = FSettingData.ipAddress + "/sys/update";
-                        string str1 = Model.HttpClient.SendDataEx(ModelType.WeiXin, url, bFileData, null, true, 30000, 60000);
-                        ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                        string reply = Model.HttpClient.SendDataEx(ModelType.WeiXin, url, bFileData, null, true, 30000, 60000);
+                        ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                         LogWriter.WriteLog("升级响应：" + HttpClient.SerializeObject(ret), false);
                         if (ret.code != "0")
                         {
@@ -679,10 +679,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/vip/recharge";
                 LogWriter.WriteLog("会员充值请求：URL:" + url + "，Data:" + HttpClient.SerializeObject(sCommitData), false);
                 string data = AESEncrypt(HttpClient.SerializeObject(sCommitData), "utf-8", key, "");
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("会员充值响应：" + str1, false);
-                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("会员充值响应：" + reply, false);
+                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     result.MsgData = "发送数据出错，" + ret.message;
@@ -924,10 +924,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/clear/vip";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("清会员请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("清会员响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("清会员响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "清会员出错，" + ret.message;
@@ -966,10 +966,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/clear/list";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("清明细请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("清明细响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("清明细响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "清明细出错，" + ret.message;
@@ -1007,10 +1007,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/face/disable";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("刷脸按钮置灰请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("刷脸按钮置灰响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("刷脸按钮置灰响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "刷脸按钮置灰出错，" + ret.message;
@@ -1264,10 +1264,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/pay/coupon";
                 LogWriter.WriteLog("提交优惠券请求：URL:" + url + "，Data:" + HttpClient.SerializeObject(cCommitData), false);
                 string data = AESEncrypt(HttpClient.SerializeObject(cCommitData), "utf-8", key, "");
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("提交优惠券响应：" + str1, false);
-                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("提交优惠券响应：" + reply, false);
+                ServerRefModel ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     result.MsgData = "提交优惠券出错，" + ret.message;
@@ -1301,10 +1301,10 @@ namespace FaceRecognition
                 string url = FSettingData.ipAddress + "/sys/face/clean";
                 string data = AESEncrypt("{}", "utf-8", key, "");
                 LogWriter.WriteLog("重置付款码请求：URL:" + url + "，Data:{}", false);
-                string str1 = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
-                str1 = AESDecrypt(str1, "utf-8", key, "");
-                LogWriter.WriteLog("重置付款码响应：" + str1, false);
-                var ret = HttpClient.DeserializeObject<ServerRefModel>(str1);
+                string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
+                reply = AESDecrypt(reply, "utf-8", key, "");
+                LogWriter.WriteLog("重置付款码响应：" + reply, false);
+                var ret = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (ret.code != "0")
                 {
                     mainRef.MsgData = "重置付款码出错，" + ret.message;
