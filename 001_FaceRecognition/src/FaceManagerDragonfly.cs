@@ -569,7 +569,6 @@ namespace FaceRecognition
                 Array.Copy(System.Text.Encoding.GetEncoding(charset).GetBytes(vector.PadRight(vectorBytes.Length, ' ')), vectorBytes, vectorBytes.Length);
             }
 
-            string result = null;
             var rm = new AesCryptoServiceProvider();
             rm.Mode = CipherMode.CBC;
             rm.Padding = PaddingMode.PKCS7;
@@ -579,9 +578,7 @@ namespace FaceRecognition
 
             // CBC mode with PKCS7 padding; the output is Base64.
             var resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-            result = Convert.ToBase64String(resultArray, 0, resultArray.Length);
-
-            return result;
+            return Convert.ToBase64String(resultArray, 0, resultArray.Length);
         }
 
         private string AESDecrypt(string txt, string charset, string key, string vector)
@@ -714,8 +711,7 @@ namespace FaceRecognition
                     }
                 }
             }
-            string fileName = putPath;
-            byte[] fileBytes = File.ReadAllBytes(fileName);
+            byte[] fileBytes = File.ReadAllBytes(putPath);
             // An empty extracted manifest is treated as an error, not as "no version".
             if (fileBytes.Length == 0)
             {

@@ -476,8 +476,7 @@ namespace FaceRecognition
                 string reply = Model.HttpClient.SendData(ModelType.WeiXin, url, data, null, true, 30000, 60000);
                 reply = AESDecrypt(reply, "utf-8", key, "");
                 LogWriter.WriteLog("会员查询响应：" + reply, false);
-                ServerRefModel tempRes = HttpClient.DeserializeObject<ServerRefModel>(reply);
-                mainRef.MsgData = tempRes;
+                mainRef.MsgData = HttpClient.DeserializeObject<ServerRefModel>(reply);
                 if (mainRef.MsgData.code == "0")
                 {
                     mainRef.status = true;
@@ -763,8 +762,7 @@ namespace FaceRecognition
             aesProvider.Padding = PaddingMode.PKCS7;
             ICryptoTransform transform = aesProvider.CreateDecryptor(keys, IV);
             byte[] doFinal = transform.TransformFinalBlock(doInput, 0, doInput.Length);
-            string encoded = encoding.GetString(doFinal);
-            return encoded.TrimEnd('\0');
+            return encoding.GetString(doFinal).TrimEnd('\0');
         }
 
         /// <summary>
@@ -1165,8 +1163,7 @@ namespace FaceRecognition
                 }
                 if (OpenIdOrFaceCodeHandler != null && ret.code == "0")
                 {
-                    object temp = string.IsNullOrWhiteSpace(ret.subOpenId) ? ret.openId : ret.subOpenId;
-                    OpenIdOrFaceCodeHandler(temp);
+                    OpenIdOrFaceCodeHandler(string.IsNullOrWhiteSpace(ret.subOpenId) ? ret.openId : ret.subOpenId);
                 }
                 else if (_queryIng)
                 {

@@ -267,8 +267,7 @@ namespace FaceRecognition
             // used to log in here.
             admin.phone = SettingData.Acc;
             admin.password = SettingData.Pwd;
-            int ret = 100;
-            ret = rsFacePortalLogin(out this.rsHandle, ref admin);
+            int ret = rsFacePortalLogin(out this.rsHandle, ref admin);
             LogWriter.WriteLog("用户登录 ***");
             // A failed login disables the recognise button, but the camera still opens below.
             if (ret != 0)

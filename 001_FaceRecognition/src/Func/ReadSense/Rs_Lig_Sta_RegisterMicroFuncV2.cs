@@ -41,7 +41,7 @@ namespace FaceRecognition.Func.ReadSense
                 {
                     // The response is not read. Only a thrown exception (no answer within 15
                     // seconds) stops registration here.
-                    var getDeviceVersionRes = HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/getDeviceVersion", null, null, true, 15000, 15000);
+                    HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/getDeviceVersion", null, null, true, 15000, 15000);
                 }
                 catch(Exception ex)
                 {

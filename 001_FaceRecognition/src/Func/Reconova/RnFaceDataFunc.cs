@@ -60,8 +60,7 @@ namespace FaceRecognition.Func.Reconova
                 // the same values in a different order and adds the lowercase key. The values in
                 // the two strings must stay identical or the signature will not match.
                 DataStr.Append("&vi=00400300200");
-                string keyStr1 = DataStr.ToString();
-                string md5Str_key = HttpClient.GetMD5(keyStr1);
+                string md5Str_key = HttpClient.GetMD5(DataStr.ToString());
 
                 DataStr = new StringBuilder();
                 DataStr.Append("phoneNo=");
@@ -82,7 +81,6 @@ namespace FaceRecognition.Func.Reconova
                 DataStr.Append(md5Str_key.ToLower());
 
                 string result_faceStr = HttpClient.SendData(ModelType.Reconova, param.FaceSettingData.Url + "api/v4/snapAppAction!getSnapList.action", DataStr.ToString(), dic, true, 30000, 60000);
-                string faceStr = result_faceStr;
 
                 RnFuncResult<List<RnDataInfo>> resultInfo = JsonConvert.DeserializeObject<RnFuncResult<List<RnDataInfo>>>(result_faceStr);
                 if (resultInfo != null)
