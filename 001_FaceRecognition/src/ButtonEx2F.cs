@@ -205,7 +205,7 @@ namespace FaceRecognition
                 // The same path both clips the control through Region and is the fill shape when
                 // no border is drawn. Radius and RoundStyle therefore change the hit area as well
                 // as the look.
-                using (GraphicsPath path = GraphicsPathHelperF.CreatePathF(base.ClientRectangle, (float) this.radius, this.roundStyle, 0f))
+                using (GraphicsPath path = GraphicsPathHelperF.CreatePathF(base.ClientRectangle, this.radius, this.roundStyle, 0f))
                 {
                     // A new Region is assigned on every paint and the previous one is not disposed
                     // here.
@@ -223,7 +223,7 @@ namespace FaceRecognition
                             rectF.Width -= 0.5f;
                             rectF.Height -= 0.5f;
                         }
-                        using (GraphicsPath path2 = GraphicsPathHelperF.CreatePathF(rectF, (float) this.radius, this.roundStyle, 0f))
+                        using (GraphicsPath path2 = GraphicsPathHelperF.CreatePathF(rectF, this.radius, this.roundStyle, 0f))
                         {
                             // With a background image the image shows through; only the border is
                             // stroked over it.

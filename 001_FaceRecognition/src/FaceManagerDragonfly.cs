@@ -207,7 +207,7 @@ namespace FaceRecognition
                     {
                         for (int i = 0; i < Math.Abs(count); i++)
                         {
-                            Data.Data.items.RemoveAt((0));
+                            Data.Data.items.RemoveAt(0);
                         }
                     }
                 }

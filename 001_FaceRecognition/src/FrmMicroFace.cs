@@ -841,7 +841,7 @@ namespace FaceRecognition
                                 bmp.Dispose();
                                 bytes = new byte[ms.Length];
                                 ms.Position = 0;//设置MemoryStream的指针到开始处
-                                ms.Read(bytes, 0, Convert.ToInt32(bytes.Length)); //从第0个开始读起，直到末尾
+                                ms.Read(bytes, 0, bytes.Length); //从第0个开始读起，直到末尾
                             }
                         }
                         string base64 = Convert.ToBase64String(bytes);//把图片转化为base64信息.
