@@ -339,61 +339,61 @@ namespace FaceRecognition
                     }
                     else
                     {
-                        SizeF empty = SizeF.Empty;
-                        float num = 0f;
-                        float num2 = 0f;
+                        SizeF textSize = SizeF.Empty;
+                        float x = 0f;
+                        float y = 0f;
                         // The size is measured against the control's size, and the offsets below
                         // use the whole client rectangle, so a partial repaint keeps the position.
-                        empty = e.Graphics.MeasureString(this.myText, this.myTextFont, new System.Drawing.Size(base.Width, base.Height));
+                        textSize = e.Graphics.MeasureString(this.myText, this.myTextFont, new System.Drawing.Size(base.Width, base.Height));
                         switch (this.myTextAlign)
                         {
                             case ContentAlignment.TopCenter:
                                 // Example: client width 100 and text width 40 give x = (100 - 40)
                                 // / 2 = 30 before MyTextLocation is added.
-                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
+                                x = (base.ClientRectangle.Width - textSize.Width) / 2f;
                                 break;
 
                             case ContentAlignment.TopRight:
-                                num = base.ClientRectangle.Width - empty.Width;
+                                x = base.ClientRectangle.Width - textSize.Width;
                                 break;
 
                             case ContentAlignment.MiddleLeft:
-                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
+                                y = (base.ClientRectangle.Height - textSize.Height) / 2f;
                                 break;
 
                             case ContentAlignment.MiddleCenter:
-                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
-                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
+                                x = (base.ClientRectangle.Width - textSize.Width) / 2f;
+                                y = (base.ClientRectangle.Height - textSize.Height) / 2f;
                                 break;
 
                             case ContentAlignment.MiddleRight:
-                                num = base.ClientRectangle.Width - empty.Width;
-                                num2 = (base.ClientRectangle.Height - empty.Height) / 2f;
+                                x = base.ClientRectangle.Width - textSize.Width;
+                                y = (base.ClientRectangle.Height - textSize.Height) / 2f;
                                 break;
 
                             case ContentAlignment.BottomLeft:
-                                num2 = base.ClientRectangle.Height - empty.Height;
+                                y = base.ClientRectangle.Height - textSize.Height;
                                 break;
 
                             case ContentAlignment.BottomCenter:
-                                num = (base.ClientRectangle.Width - empty.Width) / 2f;
-                                num2 = base.ClientRectangle.Height - empty.Height;
+                                x = (base.ClientRectangle.Width - textSize.Width) / 2f;
+                                y = base.ClientRectangle.Height - textSize.Height;
                                 break;
 
                             case ContentAlignment.BottomRight:
-                                num = base.ClientRectangle.Width - empty.Width;
-                                num2 = base.ClientRectangle.Height - empty.Height;
+                                x = base.ClientRectangle.Width - textSize.Width;
+                                y = base.ClientRectangle.Height - textSize.Height;
                                 // TopLeft and unlisted values leave both offsets at 0, so only
                                 // MyTextLocation positions the text.
                                 break;
                         }
                         // MyTextLocation is added on top of the alignment, acting as a nudge
                         // rather than an absolute position except in the TopLeft case.
-                        num += this.myTextLocation.X;
-                        num2 += this.myTextLocation.Y;
+                        x += this.myTextLocation.X;
+                        y += this.myTextLocation.Y;
                         using (SolidBrush brush = new SolidBrush(this.myTextColor))
                         {
-                            e.Graphics.DrawString(this.myText, this.myTextFont, brush, num, num2);
+                            e.Graphics.DrawString(this.myText, this.myTextFont, brush, x, y);
                         }
                     }
                 }
