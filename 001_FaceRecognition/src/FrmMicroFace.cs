@@ -51,7 +51,7 @@ namespace FaceRecognition
         /// True means the camera is stopped or asked to stop, and false means the capture thread
         /// runs. The capture loop, both worker loops and the frame callback all check it.
         /// </summary>
-        bool m_judge = true;
+        bool m_stopped = true;
         Mat MatImage;
         int RetValue;
         string strGUID;
@@ -109,7 +109,7 @@ namespace FaceRecognition
         /// <summary>
         /// Written by the frame callback and read every 100 ms by FaceAutoRec.
         /// </summary>
-        private RSCapResult _TempResult;
+        private RSCapResult _latestResult;
 
         /// <summary>
         /// 最小高度
@@ -139,12 +139,12 @@ namespace FaceRecognition
         /// <summary>
         /// 目标区域
         /// </summary>
-        private Rectangle _targetAngle = new Rectangle(0, 0, 1920, 1080);
+        private Rectangle _targetRect = new Rectangle(0, 0, 1920, 1080);
 
         /// <summary>
         /// 调节自动识别的精确度
         /// </summary>
-        private float _FaceFont = 0.9f;
+        private float _FaceFront = 0.9f;
 
         private float _FaceBlur = 0.1f;
 
@@ -160,7 +160,7 @@ namespace FaceRecognition
         /// <summary>
         /// 人脸区域
         /// </summary>
-        private Rectangle rectx = new Rectangle();
+        private Rectangle faceRect = new Rectangle();
 
         private Thread _doubleTh = null;
 
@@ -188,7 +188,7 @@ namespace FaceRecognition
             //等待线程中断
             try
             {
-                if (m_judge != true)
+                if (m_stopped != true)
                 {
                     // Called while the camera runs, this toggles it off and pauses a second before
                     // logging out and aborting the workers.
@@ -292,9 +292,9 @@ namespace FaceRecognition
         {
             try
             {
-                if (m_judge == true)
+                if (m_stopped == true)
                 {
-                    m_judge = false;
+                    m_stopped = false;
                     //====启动子线程
                     m_thread = new Thread(new ThreadStart(FaceUsbDataProcess));
                     m_thread.Start();
@@ -304,8 +304,8 @@ namespace FaceRecognition
                 }
                 else
                 {
-                    m_judge = true;
-                    // The capture thread only leaves its wait after seeing m_judge set. This pause
+                    m_stopped = true;
+                    // The capture thread only leaves its wait after seeing m_stopped set. This pause
                     // gives it time to release the camera before the caller goes on.
                     System.Threading.Thread.Sleep(1000);
                     btn_open.Text = "开启摄像头(&O)";
@@ -335,15 +335,15 @@ namespace FaceRecognition
                 if (ret != 0)
                 {
                     // The camera did not start, so the flag and the button go back to stopped.
-                    m_judge = true;
+                    m_stopped = true;
                     this.BeginInvoke(new Action(() => btn_open.Text = "开启摄像头(&O)"));
                     MessageBox.Show("摄像头初始化失败！" + ret, string.Empty, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
                 {
-                    // Spins until btn_open_Click sets m_judge to true. Frames keep arriving
+                    // Spins until btn_open_Click sets m_stopped to true. Frames keep arriving
                     // through LocalCallBackFun meanwhile.
-                    while (!m_judge)
+                    while (!m_stopped)
                     {
                         //停留在当前
                     }
@@ -371,15 +371,15 @@ namespace FaceRecognition
             }
         }
 
-        private int LocalCallBackFun(IntPtr obj, IntPtr imgArr, int faceCnt, IntPtr capResult)
+        private int LocalCallBackFun(IntPtr context, IntPtr imgArr, int faceCnt, IntPtr capResult)
         {
             try
             {
-                if (this.Created && !this.IsDisposed && !m_judge)
+                if (this.Created && !this.IsDisposed && !m_stopped)
                 {
-                    // obj is the GCHandle pointer handed to StartFaceCapture, so target is this
+                    // context is the GCHandle pointer handed to StartFaceCapture, so target is this
                     // form.
-                    handle = GCHandle.FromIntPtr(obj);
+                    handle = GCHandle.FromIntPtr(context);
                     FrmMicroFace target = (FrmMicroFace)handle.Target;
                     this.image = TypeConver.ToLPXImage(imgArr);
                     RSCapResult[] rsArr = TypeConver.ToRSCapResultArray(capResult, faceCnt);
@@ -400,12 +400,12 @@ namespace FaceRecognition
                         {
                             RSCapResult rs = rsArr[i];
                             System.Drawing.Rectangle rect = new System.Drawing.Rectangle(rs.face_left, rs.face_top, rs.face_width, rs.face_height);
-                            rectx = ExpandRect(rect, 0.5, inputImageRGB.Width, inputImageRGB.Height);
-                            Mat im = new Mat(inputImageRGB, rectx);
+                            faceRect = ExpandRect(rect, 0.5, inputImageRGB.Width, inputImageRGB.Height);
+                            Mat im = new Mat(inputImageRGB, faceRect);
                             // MatImage and capture_at always describe the newest crop. They become
                             // null when the camera is stopping or no face is seen, which makes a
                             // recognise press do nothing.
-                            if (!target.m_judge)
+                            if (!target.m_stopped)
                             {
                                 capture_at = rs.capture_at;
                                 SwapFrame(ref this.MatImage, im);
@@ -417,13 +417,13 @@ namespace FaceRecognition
                                 im.Dispose();
                             }
                             CvInvoke.WaitKey(1);
-                            CvInvoke.Rectangle(inputImageRGB, rectx, new MCvScalar(255, 255, 255), 2, LineType.EightConnected, 0);
-                            _TempResult = rs;
+                            CvInvoke.Rectangle(inputImageRGB, faceRect, new MCvScalar(255, 255, 255), 2, LineType.EightConnected, 0);
+                            _latestResult = rs;
                             // A new auto thread starts only in automatic mode, when none is
                             // scanning, no request is pending, the camera runs and the recognise
                             // button is enabled. A failed login disables the button and so also
                             // stops auto recognition.
-                            if (_autoRecog && !_autoRecog_ing && !Waiting && !m_judge && this.btn_recog.Enabled)
+                            if (_autoRecog && !_autoRecog_ing && !Waiting && !m_stopped && this.btn_recog.Enabled)
                             {
                                 _autoRecog_ing = true;
                                 if (_autoTh == null)
@@ -463,7 +463,7 @@ namespace FaceRecognition
                         bit = framResize.Bitmap;
 
                     //双屏显示
-                    if (FaceMarager.MicroImage != null && !_isDoubleIng && !m_judge)
+                    if (FaceMarager.MicroImage != null && !_isDoubleIng && !m_stopped)
                     {
                         _isDoubleIng = true;
 
@@ -484,7 +484,7 @@ namespace FaceRecognition
                         }
                     }
 
-                    if (target.m_judge)
+                    if (target.m_stopped)
                     {
                         this.WindowsImageShow();
                     }
@@ -645,7 +645,7 @@ namespace FaceRecognition
             {
 
                 if (null == this.MatImage) return;
-                if (m_judge || Waiting)
+                if (m_stopped || Waiting)
                     return;//摄像头没开启或者等待识别时
                 // Waiting and the disabled button block further requests until CallBack resets
                 // both.
@@ -783,15 +783,15 @@ namespace FaceRecognition
             {
                 while (true)
                 {
-                    if (this.Created && !this.IsDisposed && !m_judge)
+                    if (this.Created && !this.IsDisposed && !m_stopped)
                     {
                         Thread.Sleep(100);//休眠100毫秒
-                        RSCapResult Temp = _TempResult;
+                        RSCapResult latest = _latestResult;
 
                         // Auto recognition fires only for a face with frontal score above 0.9 and
                         // blur below 0.1, with width and height strictly between 100 and 400
                         // pixels, and whose expanded box lies inside the 1920x1080 target area.
-                        if (Temp.face_front > _FaceFont && Temp.face_blur < _FaceBlur && Temp.face_height > _minHeight && Temp.face_width > _minWidth && Temp.face_height < _maxHeight && Temp.face_width < _maxWidth && _targetAngle.Contains(rectx))
+                        if (latest.face_front > _FaceFront && latest.face_blur < _FaceBlur && latest.face_height > _minHeight && latest.face_width > _minWidth && latest.face_height < _maxHeight && latest.face_width < _maxWidth && _targetRect.Contains(faceRect))
                         {
                             this.FaceRecog("");
                             // The 5 second pause keeps _autoRecog_ing true, so the frame callback
@@ -821,7 +821,7 @@ namespace FaceRecognition
             {
                 while (true)
                 {
-                    if (!m_judge)
+                    if (!m_stopped)
                     {
                         // About every 80 ms the current preview is sent as a base64 PNG with flag
                         // 0.
@@ -871,8 +871,8 @@ namespace FaceRecognition
                 {
                     return image;
                 }
-                Bitmap n = new Bitmap(image, image.Width, image.Height);
-                Graphics g = Graphics.FromImage(n);
+                Bitmap result = new Bitmap(image, image.Width, image.Height);
+                Graphics g = Graphics.FromImage(result);
                 float fontsize = 9;
                 StringFormat format = new StringFormat();
                 format.Alignment = StringAlignment.Center;//水平对齐
@@ -895,7 +895,7 @@ namespace FaceRecognition
                 writeBrush.Dispose();
                 fillBrush.Dispose();
                 format.Dispose();
-                return n;
+                return result;
             }
             catch
             {
