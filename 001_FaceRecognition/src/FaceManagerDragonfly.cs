@@ -554,8 +554,8 @@ namespace FaceRecognition
 
             Array.Copy(keyBytes, keyBuf, keyBuf.Length);
 
-            var x = new SHA256CryptoServiceProvider();
-            keyBuf = x.ComputeHash(keyBuf);
+            var sha256 = new SHA256CryptoServiceProvider();
+            keyBuf = sha256.ComputeHash(keyBuf);
 
             var vectorBytes = new byte[16];
             // A null or empty vector gives a 16-byte IV of zeros. Otherwise the vector is
@@ -569,11 +569,11 @@ namespace FaceRecognition
                 Array.Copy(System.Text.Encoding.GetEncoding(charset).GetBytes(vector.PadRight(vectorBytes.Length, ' ')), vectorBytes, vectorBytes.Length);
             }
 
-            var rm = new AesCryptoServiceProvider();
-            rm.Mode = CipherMode.CBC;
-            rm.Padding = PaddingMode.PKCS7;
+            var aes = new AesCryptoServiceProvider();
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
 
-            var cTransform = rm.CreateEncryptor(keyBuf, vectorBytes);
+            var cTransform = aes.CreateEncryptor(keyBuf, vectorBytes);
             var toEncryptArray = System.Text.Encoding.GetEncoding(charset).GetBytes(toEncrypt);
 
             // CBC mode with PKCS7 padding; the output is Base64.
@@ -588,8 +588,8 @@ namespace FaceRecognition
 
             Array.Copy(keyBytes, keyBuf, keyBuf.Length);
 
-            var x = new SHA256CryptoServiceProvider();
-            keyBuf = x.ComputeHash(keyBuf);
+            var sha256 = new SHA256CryptoServiceProvider();
+            keyBuf = sha256.ComputeHash(keyBuf);
 
             var vectorBytes = new byte[16];
             if (string.IsNullOrEmpty(vector))
@@ -604,11 +604,11 @@ namespace FaceRecognition
             // The input must be Base64 produced with the same key, vector and charset, or the
             // padding check throws.
             var toDecryptArray = Convert.FromBase64String(txt);
-            var rm = new AesCryptoServiceProvider();
-            rm.Mode = CipherMode.CBC;
-            rm.Padding = PaddingMode.PKCS7;
+            var aes = new AesCryptoServiceProvider();
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
 
-            var cTransform = rm.CreateDecryptor(keyBuf, vectorBytes);
+            var cTransform = aes.CreateDecryptor(keyBuf, vectorBytes);
             var resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
             // Trailing NUL characters are trimmed after decoding.
