@@ -12,7 +12,7 @@ namespace FaceRecognition.Func.ReadSense
 {
     /// <summary>
     /// Builds today's visitor summary for one shop: total entries, entries per two-hour slot, age
-    /// split and gender split. Each stage runs only while flag1 is still true, so the first failure
+    /// split and gender split. Each stage runs only while stagesOk is still true, so the first failure
     /// skips the rest and leaves Status at Fail with that stage's message.
     /// </summary>
     internal class Rs_Sta_TotalDataFunc : Rs_Sta_FuncBase<FaceTotalData>
@@ -50,7 +50,7 @@ namespace FaceRecognition.Func.ReadSense
                 // appended.
                 string shopId = param.FaceSettingData.ShopId ?? "";
                 string url = param.FaceSettingData.Url;
-                bool flag1 = true;
+                bool stagesOk = true;
                 long PeopleTotal = 0;//平台到访总人数统计	
                 string temp;
                 StringBuilder sb;
@@ -72,7 +72,7 @@ namespace FaceRecognition.Func.ReadSense
                 }
                 catch (Exception err)
                 {
-                    flag1 = false;
+                    stagesOk = false;
                     LogWriter.WriteErrLog("获取总人数数据出错", err);
                     // The error text is matched for the platform's unauthorised wording and for a
                     // 404 status to choose a hint for staff; any other error gets the generic
@@ -92,7 +92,7 @@ namespace FaceRecognition.Func.ReadSense
 
                 #region 人数时段分布数据
                 HoursData hoursData = new HoursData();
-                if (flag1)
+                if (stagesOk)
                 {
                     try
                     {
@@ -261,7 +261,7 @@ namespace FaceRecognition.Func.ReadSense
                     }
                     catch (Exception err)
                     {
-                        flag1 = false;
+                        stagesOk = false;
                         LogWriter.WriteErrLog("获取人数时段分布数据出错", err);
                         if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("未经授权"))
                             result.Msg = "平台授权码错误";
@@ -277,7 +277,7 @@ namespace FaceRecognition.Func.ReadSense
                 // Stays null if the reply is empty; the assembly step below then throws on
                 // AgeDataList.Count and the result stays Fail.
                 List<AgeData> AgeDataList = null;
-                if (flag1)
+                if (stagesOk)
                 {
                     try
                     {
@@ -296,7 +296,7 @@ namespace FaceRecognition.Func.ReadSense
                     }
                     catch (Exception err)
                     {
-                        flag1 = false;
+                        stagesOk = false;
                         LogWriter.WriteErrLog("获取年龄分部数据出错", err);
                         if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("未经授权"))
                             result.Msg = "平台授权码错误";
@@ -312,7 +312,7 @@ namespace FaceRecognition.Func.ReadSense
                 // Like the age list, this stays null on an empty reply, and the later field access
                 // then fails inside the assembly try block.
                 SexData SexData = null;
-                if (flag1)
+                if (stagesOk)
                 {
                     try
                     {
@@ -329,7 +329,7 @@ namespace FaceRecognition.Func.ReadSense
                     }
                     catch (Exception err)
                     {
-                        flag1 = false;
+                        stagesOk = false;
                         LogWriter.WriteErrLog("获取性别分部数据出错", err);
                         if (!String.IsNullOrEmpty(err.Message) && err.Message.Contains("未经授权"))
                             result.Msg = "平台授权码错误";
@@ -343,7 +343,7 @@ namespace FaceRecognition.Func.ReadSense
 
                 #region 回调
                 // Runs only when all four fetches succeeded.
-                if (flag1)
+                if (stagesOk)
                 {
                     try
                     {
