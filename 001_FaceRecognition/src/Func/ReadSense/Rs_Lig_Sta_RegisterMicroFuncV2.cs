@@ -113,14 +113,14 @@ namespace FaceRecognition.Func.ReadSense
                 try
                 {
                     //-------查询猎户是否已经登陆-------
-                    JObject oo = HttpClient.DeserializeObject<JObject>(
+                    JObject stateJo = HttpClient.DeserializeObject<JObject>(
                         HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/getOrionState", null, null, true, 30000, 60000)
                     );
 
 
                     // Only the exact text "true" counts as logged in. A missing field, an
                     // unreadable reply or any exception falls back to logging in again.
-                    if (oo["orion_state"].ToString() == "true")
+                    if (stateJo["orion_state"].ToString() == "true")
                     {
                         isNeedAuthentication = false;
                     }
@@ -141,19 +141,19 @@ namespace FaceRecognition.Func.ReadSense
                     //--------登陆------
                     LogWriter.WriteLog("【#1 登陆猎户】...");
 
-                    orionLogin ol = new orionLogin();
-                    ol.app_key = param.FaceSettingData.FaceKey;
-                    ol.app_secret = param.FaceSettingData.FaceSecret;
+                    orionLogin login = new orionLogin();
+                    login.app_key = param.FaceSettingData.FaceKey;
+                    login.app_secret = param.FaceSettingData.FaceSecret;
                     // The camera is told to reach the platform through this address and port, and
                     // it is logged on the next lines. The secret is left out of the log.
-                    ol.proxy_ip = "10.1.0.1";
-                    ol.proxy_port = 12002;
-                    ol.restart = 1;
+                    login.proxy_ip = "10.1.0.1";
+                    login.proxy_port = 12002;
+                    login.restart = 1;
                     LogWriter.WriteLog("【#1.1 登陆猎户请求】...");
-                    LogWriter.WriteLog("app_key:" + ol.app_key + ",proxy_ip:" + ol.proxy_ip + ",proxy_port:" + ol.proxy_port + ",restart:" + ol.restart);
+                    LogWriter.WriteLog("app_key:" + login.app_key + ",proxy_ip:" + login.proxy_ip + ",proxy_port:" + login.proxy_port + ",restart:" + login.restart);
 
                     //请求猎户登陆
-                    var orionLoginRqStr = HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/setOrionAccount", HttpClient.SerializeObject(ol), null, true, 30000, 60000);
+                    var orionLoginRqStr = HttpClient.SendData(ModelType.ReadSense, "http://" + param.FaceSettingData.OrionAddress + "/setOrionAccount", HttpClient.SerializeObject(login), null, true, 30000, 60000);
 
                     LogWriter.WriteLog("【#1.2 登陆猎户响应】...");
                     LogWriter.WriteLog(orionLoginRqStr);
@@ -162,19 +162,19 @@ namespace FaceRecognition.Func.ReadSense
 
                 //  ------------新版猎户api  会员登陆-------------
                 LogWriter.WriteLog("【#2 登陆云平台】...");
-                var RSLoginStr = myOrionDllObj.RSLogin(param.FaceSettingData.FaceKey, param.FaceSettingData.FaceSecret);
+                var sdkReply = myOrionDllObj.RSLogin(param.FaceSettingData.FaceKey, param.FaceSettingData.FaceSecret);
 
                 // The login reply is re-encoded as GBK bytes and then read as UTF-8 before
                 // parsing, so its text decodes correctly. The recognition reply further down is
                 // parsed without this step.
-                var dd = System.Text.Encoding.GetEncoding("GBK").GetBytes(RSLoginStr);//将字节流gbk
-                var d = System.Text.Encoding.UTF8.GetString(dd);
-                var jse = HttpClient.DeserializeObject<JObject>(d);
+                var gbkBytes = System.Text.Encoding.GetEncoding("GBK").GetBytes(sdkReply);//将字节流gbk
+                var reply = System.Text.Encoding.UTF8.GetString(gbkBytes);
+                var replyJo = HttpClient.DeserializeObject<JObject>(reply);
                 LogWriter.WriteLog("【#2.1 登陆云平台响应】...");
-                LogWriter.WriteLog(d);
+                LogWriter.WriteLog(reply);
                 // Any status other than "ok", including a missing one, is reported as a wrong
                 // AppKey or AppSecret.
-                if (jse["status"].TryString("") != "ok")//权限码错误
+                if (replyJo["status"].TryString("") != "ok")//权限码错误
                 {
                     result.Msg = "AppKey或AppSecret错误";
                     LogWriter.WriteLog("AppKey或AppSecret错误");
@@ -185,33 +185,33 @@ namespace FaceRecognition.Func.ReadSense
                 }
 
                 //查询是否已经存在人员
-                int length2 = ReadFileLength(MicroDictionaryV2.MicroDicPath["PicPath"]);
-                byte[] picData = new byte[length2];
+                int picLength = ReadFileLength(MicroDictionaryV2.MicroDicPath["PicPath"]);
+                byte[] picData = new byte[picLength];
 
-                ReadFile(MicroDictionaryV2.MicroDicPath["PicPath"], ref picData, length2);
+                ReadFile(MicroDictionaryV2.MicroDicPath["PicPath"], ref picData, picLength);
 
                 // This buffer is handed to the native recognition call through pData, so it must
                 // stay allocated until that call returns, and is freed right after it.
-                IntPtr unmanagedPointer = Marshal.AllocHGlobal(length2);
-                Marshal.Copy(picData, 0, unmanagedPointer, length2);
+                IntPtr unmanagedPointer = Marshal.AllocHGlobal(picLength);
+                Marshal.Copy(picData, 0, unmanagedPointer, picLength);
 
                 RSXImage rsximage = new RSXImage();
                 rsximage.nFormat = rs_x_pixel_format_t.rs_pixel_format_bgr24;
-                rsximage.nBufLength = length2;
+                rsximage.nBufLength = picLength;
                 rsximage.pData = unmanagedPointer;
 
-                RSLoginStr = myOrionDllObj.RSFaceRecognition(rsximage, param.FaceSettingData.VipGroupId, 0);
+                sdkReply = myOrionDllObj.RSFaceRecognition(rsximage, param.FaceSettingData.VipGroupId, 0);
                 Marshal.FreeHGlobal(unmanagedPointer);
-                jse = HttpClient.DeserializeObject<JObject>(RSLoginStr);
-                if (jse["status"].TryString("") != "ok")
+                replyJo = HttpClient.DeserializeObject<JObject>(sdkReply);
+                if (replyJo["status"].TryString("") != "ok")
                 {
-                    result.Msg = "识别出错," + RSLoginStr;
-                    LogWriter.WriteLog("识别出错，" + RSLoginStr);
+                    result.Msg = "识别出错," + sdkReply;
+                    LogWriter.WriteLog("识别出错，" + sdkReply);
                     new Action(() => { KillProxy(); }).BeginInvoke(null, null);//关闭代理
                     return result;
                 }
 
-                var dataData = jse["data"].ToString();
+                var dataData = replyJo["data"].ToString();
                 var dataJo = HttpClient.DeserializeObject<JObject>(dataData);
 
                 var imagewithcandidateData = dataJo["imagewithcandidate"].ToString();
@@ -261,21 +261,21 @@ namespace FaceRecognition.Func.ReadSense
                 rsxi.nBufLength = length;
                 rsxi.pData = unmaged;
 
-                RSLoginStr = myOrionDllObj.RSCreatePerson(person, rsxi);
+                sdkReply = myOrionDllObj.RSCreatePerson(person, rsxi);
                 Marshal.FreeHGlobal(unmaged);
 
-                dd = System.Text.Encoding.GetEncoding("GBK").GetBytes(RSLoginStr);//将字节流gbk
-                d = System.Text.Encoding.UTF8.GetString(dd);
+                gbkBytes = System.Text.Encoding.GetEncoding("GBK").GetBytes(sdkReply);//将字节流gbk
+                reply = System.Text.Encoding.UTF8.GetString(gbkBytes);
 
-                jse = HttpClient.DeserializeObject<JObject>(d);
-                if (jse["status"].TryString("") != "ok")
+                replyJo = HttpClient.DeserializeObject<JObject>(reply);
+                if (replyJo["status"].TryString("") != "ok")
                 {
-                    result.Msg = "注册出错," + d;
-                    LogWriter.WriteLog("注册出错，" + d);
+                    result.Msg = "注册出错," + reply;
+                    LogWriter.WriteLog("注册出错，" + reply);
                     new Action(() => { KillProxy(); }).BeginInvoke(null, null);//关闭代理
                     return result;
                 }
-                dataData = jse["data"].ToString();
+                dataData = replyJo["data"].ToString();
                 dataJo  = HttpClient.DeserializeObject<JObject>(dataData);
                 var personData = dataJo["person"].ToString();
                 var personJo = HttpClient.DeserializeObject<JObject>(personData);
@@ -292,15 +292,15 @@ namespace FaceRecognition.Func.ReadSense
                 // The native API takes a segment of IDs, so a one-element array wraps the single
                 // new person.
                 ArraySegment<string> personList = new ArraySegment<string>(personRes);
-                RSLoginStr = myOrionDllObj.RSGroupAddPerson(param.FaceSettingData.VipGroupId, personList);
+                sdkReply = myOrionDllObj.RSGroupAddPerson(param.FaceSettingData.VipGroupId, personList);
 
-                dd = System.Text.Encoding.GetEncoding("GBK").GetBytes(RSLoginStr);//将字节流gbk
-                d = System.Text.Encoding.UTF8.GetString(dd);
-                jse = HttpClient.DeserializeObject<JObject>(d);
-                if (jse["status"].TryString("") != "ok")//群组添加失败
+                gbkBytes = System.Text.Encoding.GetEncoding("GBK").GetBytes(sdkReply);//将字节流gbk
+                reply = System.Text.Encoding.UTF8.GetString(gbkBytes);
+                replyJo = HttpClient.DeserializeObject<JObject>(reply);
+                if (replyJo["status"].TryString("") != "ok")//群组添加失败
                 {
-                    result.Msg = "关联用户群组出错," + d;
-                    LogWriter.WriteLog("关联用户群组出错," + d);
+                    result.Msg = "关联用户群组出错," + reply;
+                    LogWriter.WriteLog("关联用户群组出错," + reply);
                     new Action(() => { KillProxy(); }).BeginInvoke(null, null);//关闭代理
                     return result;
                 }
@@ -316,16 +316,16 @@ namespace FaceRecognition.Func.ReadSense
                 personList = new ArraySegment<string>(deviceRes);
 
                 LogWriter.WriteLog("person_uuid:" + faceId + ",Device_uuid:" + param.FaceSettingData.DeviceId);
-                RSLoginStr = myOrionDllObj.RSBatchDeviceAddPerson(faceId, personList);
-                dd = System.Text.Encoding.GetEncoding("GBK").GetBytes(RSLoginStr);//将字节流gbk
-                d = System.Text.Encoding.UTF8.GetString(dd);
+                sdkReply = myOrionDllObj.RSBatchDeviceAddPerson(faceId, personList);
+                gbkBytes = System.Text.Encoding.GetEncoding("GBK").GetBytes(sdkReply);//将字节流gbk
+                reply = System.Text.Encoding.UTF8.GetString(gbkBytes);
                 LogWriter.WriteLog("【#5.1 下发到设备响应】...");
-                LogWriter.WriteLog(d);
-                jse = HttpClient.DeserializeObject<JObject>(d);
-                if (jse["status"].TryString("") != "ok")//用户授权失败
+                LogWriter.WriteLog(reply);
+                replyJo = HttpClient.DeserializeObject<JObject>(reply);
+                if (replyJo["status"].TryString("") != "ok")//用户授权失败
                 {
-                    result.Msg = "人脸下发到设备出错," + d;
-                    LogWriter.WriteLog("人脸下发到设备出错," + d);
+                    result.Msg = "人脸下发到设备出错," + reply;
+                    LogWriter.WriteLog("人脸下发到设备出错," + reply);
                     new Action(() => { KillProxy(); }).BeginInvoke(null, null);//关闭代理
                     return result;
                 }
