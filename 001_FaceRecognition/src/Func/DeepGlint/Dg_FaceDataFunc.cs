@@ -46,15 +46,15 @@ namespace FaceRecognition.Func.DeepGlint
                 dicHeaders.Add("authkey", param.FaceSettingData.DgSignData.authkey);
 
 
-                var strList = new DgPostFaceList();
+                var request = new DgPostFaceList();
                 // Formatting to whole seconds and parsing back drops the milliseconds, so both
                 // window ends fall on second boundaries. For example, 12:00:05.730 with TimeSpace
                 // 10 gives a window of 11:59:55 to 12:00:05.
                 var startDate = DateTime.Parse(DateTime.Now.AddSeconds(-param.FaceSettingData.TimeSpace).ToString("yyyy-MM-dd HH:mm:ss"));
                 var endDate = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                strList.StartTime = HttpClient.DateTimeToUNIX(startDate, HttpClient.UNIXPrecision_Ex);
-                strList.EndTime = HttpClient.DateTimeToUNIX(endDate, HttpClient.UNIXPrecision_Ex);
-                string json = HttpClient.SerializeObject(strList);
+                request.StartTime = HttpClient.DateTimeToUNIX(startDate, HttpClient.UNIXPrecision_Ex);
+                request.EndTime = HttpClient.DateTimeToUNIX(endDate, HttpClient.UNIXPrecision_Ex);
+                string json = HttpClient.SerializeObject(request);
 
                 string result = HttpClient.SendData(ModelType.DeepGlint, url.ToString(), json, dicHeaders, true, 30000, 60000);
                 var dataResult = HttpClient.DeserializeObject<DgMainGet<Dg_CaptureFaces<List<DgGetFaceList>>>>(result);

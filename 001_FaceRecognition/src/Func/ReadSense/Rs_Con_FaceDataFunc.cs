@@ -44,32 +44,32 @@ namespace FaceRecognition.Func.ReadSense
                 Dictionary<string, string> dicHeaders = new Dictionary<string, string>();
                 dicHeaders.Add("authorization", "Bearer " + ((SignInData)param.OtherData).auth_token);
                 var hr = HttpClient.SendData(ModelType.ReadSense, sb.ToString(), string.Empty, dicHeaders, false, 30000, 60000);
-                var evenList = HttpClient.DeserializeObject<List<EventData>>(hr);
-                if (evenList != null && evenList.Count > 0)
+                var eventList = HttpClient.DeserializeObject<List<EventData>>(hr);
+                if (eventList != null && eventList.Count > 0)
                 {
                     //修改原因的过滤 取消face 获取original_face
-                    for (int i = 0; i < evenList.Count; i++)
+                    for (int i = 0; i < eventList.Count; i++)
                     {
                         // Events without a person or an original face URL are removed. i--
                         // re-checks the element that shifted into this index.
-                        if (string.IsNullOrEmpty(evenList[i].person_id) || evenList[i].original_face == null || string.IsNullOrEmpty(evenList[i].original_face.url))
+                        if (string.IsNullOrEmpty(eventList[i].person_id) || eventList[i].original_face == null || string.IsNullOrEmpty(eventList[i].original_face.url))
                         {
-                            evenList.Remove(evenList[i]);
+                            eventList.Remove(eventList[i]);
                             i--;
                         }
                     }
-                    if (evenList.Count > 1)
+                    if (eventList.Count > 1)
                     {
                         // Keeps the first event for each person_id and removes later ones in
                         // place. j-- keeps the scan aligned after each removal.
-                        for (int i = 0; i < evenList.Count; i++)
+                        for (int i = 0; i < eventList.Count; i++)
                         {
-                            var str = evenList[i].person_id;
-                            for (int j = i + 1; j < evenList.Count; j++)
+                            var personId = eventList[i].person_id;
+                            for (int j = i + 1; j < eventList.Count; j++)
                             {
-                                if (evenList[j].person_id == str)
+                                if (eventList[j].person_id == personId)
                                 {
-                                    evenList.Remove(evenList[j]);
+                                    eventList.Remove(eventList[j]);
                                     j--;
                                 }
                             }
@@ -80,12 +80,12 @@ namespace FaceRecognition.Func.ReadSense
 
                     var lstFaceData = new List<FaceData>();
 
-                    for (int i = 0; i < evenList.Count; i++)
+                    for (int i = 0; i < eventList.Count; i++)
                     {
                         var fd = new FaceData();
-                        fd.FaceID = evenList[i].person_id;
-                        fd.PicUrl = evenList[i].original_face.url;
-                        fd.Age = evenList[i].age;
+                        fd.FaceID = eventList[i].person_id;
+                        fd.PicUrl = eventList[i].original_face.url;
+                        fd.Age = eventList[i].age;
                         lstFaceData.Add(fd);
                     }
 

@@ -102,10 +102,10 @@ namespace FaceRecognition.Func.Reconova
                     {
                         for (int i = 0; i < resultInfo.data.Count; i++)
                         {
-                            string tempS = resultInfo.data[i].msgid;
+                            string msgId = resultInfo.data[i].msgid;
                             for (int j = i + 1; j < resultInfo.data.Count; j++)
                             {
-                                if (resultInfo.data[j].msgid == tempS)
+                                if (resultInfo.data[j].msgid == msgId)
                                 {
                                     resultInfo.data.Remove(resultInfo.data[j]);
                                     j--;
