@@ -52,8 +52,8 @@ namespace FaceRecognition.Example
         {
             return new Dictionary<string, Func<string>>()
             {
-                { "R1 Ejeton", Ejeton }, { "R2 蜻蜓", Dragonfly }, { "R3 摄像头登记", CameraRegister }, { "R4 会员注册", Register },
-                { "R3 摄像头识别", CameraRecognise }, { "R5 光线猎手", ReadSense }, { "R6 瑞为", Reconova }, { "R7 深智", DeepGlint },
+                { "Ejeton", Ejeton }, { "蜻蜓", Dragonfly }, { "摄像头登记", CameraRegister }, { "会员注册", Register },
+                { "摄像头识别", CameraRecognise }, { "光线猎手", ReadSense }, { "瑞为", Reconova }, { "深智", DeepGlint },
             };
         }
 
